@@ -5,16 +5,6 @@ namespace SalvagerMod.Art
 {
     // A declarative blockout of the rigged robot, in data rather than nested hierarchy walking.
 
-    public enum BlockoutShape : byte { Primitive, Cylinder, Wedge, ChamferBox, Frustum, Ring, Prism, Mesh, MeshScaled }
-
-    public enum BlockoutMat : byte
-    {
-        Body, BodyDark, GreySteel, Rubber, BlackChrome, Button, Display, Gold, Iris, Shadow,
-        AmberGlow, CyanGlow, RedGlow, HotOrangeGlow
-    }
-
-    public enum BlockoutAnim : byte { None, Lever };
-
     // Visibility condition of a part.
     //   Tier  : the part shows for build tiers from minTier to maxTier.
     //   Slot  : -1 = None (no such module), -2 = Any, otherwise the required module id.
@@ -46,13 +36,13 @@ namespace SalvagerMod.Art
         public readonly BlockoutAnim anim;
         public BlockoutPart(string id, string bone, BlockoutShape shape, BlockoutMat mat,
             float px, float py, float pz, float qx, float qy, float qz, float qw, float sx, float sy, float sz,
-            BlockoutCond cond, string pivot, BlockoutAnim anim, float shapeParam = 0f)
+            BlockoutCond cond, string pivot = null, BlockoutAnim anim = BlockoutAnim.None, float emissive = 0f)
         {
             this.id = id; this.bone = bone; this.shape = shape; this.mat = mat;
             this.px = px; this.py = py; this.pz = pz;
             this.qx = qx; this.qy = qy; this.qz = qz; this.qw = qw;
             this.sx = sx; this.sy = sy; this.sz = sz;
-            this.cond = cond; this.pivot = pivot; this.anim = anim; this.shapeParam = shapeParam;
+            this.cond = cond; this.pivot = pivot; this.anim = anim; this.shapeParam = emissive;
         }
     }
 

@@ -110,7 +110,7 @@ namespace SalvagerMod.Combat
                                                     hit.attacker.damage * s.impaleDamage, 0f,
                                                     hit.damageInfo.crit,
                                                     SalvagerAbilities.Typed(DamageSource.NoneSpecified, DamageType.Generic),
-                                                    hit.damageInfo.procChainMask);
+                                                    hit.damageInfo.procChainMask, 1500f);
             if (SalvagerWeapons.IgnitionBlast)
                 EffectManager.SpawnEffect(SalvagerWeapons.IgnitionBlast,
                                           new EffectData { origin = at, scale = s.impaleRadius }, transmit: true);

@@ -82,18 +82,6 @@ namespace SalvagerMod.Progression
     }
 
     /// <summary>
-    /// Category of a salvage victim. Boss outranks every champion and elite flag
-    /// combination.
-    /// </summary>
-    public enum SalvageCategory
-    {
-        Normal,
-        Elite,
-        Large,
-        Boss,
-    }
-
-    /// <summary>
     /// Pure evolution-threshold and offer-option classification. No Unity or BepInEx dependencies.
     /// </summary>
     public static class EvolutionRules

@@ -1,21 +1,5 @@
 namespace SalvagerMod.UI
 {
-    public enum SelectorEvent
-    {
-        None,
-        Opened,            // window shown, first pending tier loaded
-        Closed,            // window hidden without confirming
-        Highlighted,       // the highlighted choice changed
-        RequestSent,       // confirm clicked; now awaiting confirmation
-        NeedHighlight,     // confirm clicked without a selection
-        Busy,              // confirm clicked while awaiting
-        NothingPending,    // nothing to choose (toggle pressed with no pending tier)
-        Installed,         // awaited tier resolved server-side
-        Advanced,          // next pending tier loaded without explicit closing
-        AllResolved,       // snapshot had no pending tiers
-        NoConfirmation     // awaited tier not confirmed before the timeout
-    }
-
     /// <summary>
     /// Pure state machine behind the evolution selector window, split out of the Unity
     /// render code. No Unity/R2API dependencies: the view reads Is*/Highlight and calls
