@@ -98,9 +98,9 @@ namespace SalvagerMod.Art
             {
                 return false;
             }
-            // A sign is not accepted by the hex style, so six hex digits always fit in an int
+            // Hex digits only (no sign, no surrounding whitespace), so six of them always fit in an int
             // without overflow.
-            if (!int.TryParse(h, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out int v))
+            if (!int.TryParse(h, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out int v))
             {
                 return false;
             }

@@ -115,12 +115,32 @@ namespace SalvagerMod.Progression
         public float teslaProc = 0.10f;
 
         public float railSpikeChargeSeconds = 0.6f;
+        /// <summary>Share of the full charge time that must pass before a release fires the spike.</summary>
+        public float railSpikeMinChargeFraction = 0.25f;
+        /// <summary>Seconds the spike can be held past full charge before it fires on its own.</summary>
+        public float railSpikeHoldSeconds = 1f;
+        /// <summary>Charge time multiplier under Overdrive; 0.5 charges in half the time.</summary>
+        public float railSpikeOverdriveChargeMultiplier = 0.5f;
         public float railSpikeDamage = 6.5f;
         public float railSpikeCooldown = 9f;
         public float railSpikeRange = 80f;
         public int railSpikePierce = 3;
         public float railSpikeProcFirst = 1f;
         public float railSpikeProcRest = 0.5f;
+        /// <summary>Width of the shot, in metres, for the bullet and the pin sweep.</summary>
+        public float railSpikeRadius = 0.5f;
+        public float railSpikeOverdriveRadius = 1f;
+        /// <summary>Charge from which the shot pins what it pierces; Overdrive shots always pin.</summary>
+        public float railSpikePinMinCharge = 0.5f;
+        /// <summary>Stun on every enemy on the line at full charge.</summary>
+        public float railSpikeStunSeconds = 1f;
+        /// <summary>Hold on a pinned enemy at full charge.</summary>
+        public float railSpikePinSeconds = 2f;
+        /// <summary>Root on a heavy target that a pinning shot cannot move.</summary>
+        public float railSpikeRootSeconds = 1f;
+        public float railSpikeOverdriveRootSeconds = 2f;
+        /// <summary>Enemies within this many metres of the wall the shot meets are nailed to it.</summary>
+        public float railSpikePinReach = 4f;
 
         public float impaleSeconds = 4f;
         public float impaleDamage = 2f;
@@ -357,6 +377,104 @@ namespace SalvagerMod.Progression
             // The 0.01 floor keeps a zero or negative attack speed from dividing by zero; at
             // attack speed 2 the charge is 0.3 s, at 4 it clamps to 0.2 s.
             return Math.Max(0.2f, s.railSpikeChargeSeconds / Math.Max(0.01f, attackSpeed));
+        }
+
+        /// <summary>
+        /// Rail Spike full charge time scaled by attack speed; Overdrive shortens it by its
+        /// multiplier. Never below 0.2 seconds.
+        /// </summary>
+        public static float RailSpikeChargeSeconds(float attackSpeed, AbilitySettings s, bool overdrive)
+        {
+            // With defaults Overdrive charges in 0.3 s at attack speed 1; the 0.2 s floor of the
+            // plain charge holds here too, so at attack speed 2 it is 0.2 s rather than 0.15 s.
+            float seconds = overdrive
+                ? s.railSpikeChargeSeconds * s.railSpikeOverdriveChargeMultiplier
+                : s.railSpikeChargeSeconds;
+            return Math.Max(0.2f, seconds / Math.Max(0.01f, attackSpeed));
+        }
+
+        /// <summary>Seconds of charge before a release fires the spike: a share of the full charge time.</summary>
+        public static float RailSpikeMinChargeSeconds(float attackSpeed, AbilitySettings s, bool overdrive)
+        {
+            // The share is held to 0..1 so the minimum never passes full charge; with defaults a
+            // release fires from 0.15 s, at a quarter of the charge.
+            float fraction = Math.Max(0f, Math.Min(1f, s.railSpikeMinChargeFraction));
+            return RailSpikeChargeSeconds(attackSpeed, s, overdrive) * fraction;
+        }
+
+        /// <summary>Charge a shot counts as: its own, held to 0..1, or full under Overdrive.</summary>
+        private static float RailSpikeEffectiveCharge(float charge, bool overdrive)
+        {
+            // An Overdrive shot fires at full power whatever its charge, as its tracer, sound and
+            // shake already show.
+            return overdrive ? 1f : Math.Max(0f, Math.Min(1f, charge));
+        }
+
+        /// <summary>Damage coefficient of the spike: the full damage scaled by the charge, full under Overdrive.</summary>
+        public static float RailSpikeDamage(float charge, bool overdrive, AbilitySettings s)
+        {
+            // Linear in the charge, e.g. a half charge deals 3.25 = 325% with defaults.
+            return s.railSpikeDamage * RailSpikeEffectiveCharge(charge, overdrive);
+        }
+
+        /// <summary>Whether the shot pins what it pierces: from the pin charge up, and always under Overdrive.</summary>
+        public static bool RailSpikePins(float charge, bool overdrive, AbilitySettings s)
+        {
+            return overdrive || charge >= s.railSpikePinMinCharge;
+        }
+
+        /// <summary>Width of the shot in metres, wider under Overdrive.</summary>
+        public static float RailSpikeRadius(bool overdrive, AbilitySettings s)
+        {
+            return overdrive ? s.railSpikeOverdriveRadius : s.railSpikeRadius;
+        }
+
+        /// <summary>Stun on every enemy on the line, scaled by the charge, full under Overdrive.</summary>
+        public static float RailSpikeStunSeconds(float charge, bool overdrive, AbilitySettings s)
+        {
+            // e.g. a quarter charge stuns for 0.25 s with defaults.
+            return s.railSpikeStunSeconds * RailSpikeEffectiveCharge(charge, overdrive);
+        }
+
+        /// <summary>Hold on a pinned enemy, scaled by the charge; zero when the shot does not pin.</summary>
+        public static float RailSpikePinSeconds(float charge, bool overdrive, AbilitySettings s)
+        {
+            // A shot at the default pin charge of 0.5 holds for 1 s, a full or Overdrive shot for 2 s.
+            if (!RailSpikePins(charge, overdrive, s))
+            {
+                return 0f;
+            }
+
+            return s.railSpikePinSeconds * RailSpikeEffectiveCharge(charge, overdrive);
+        }
+
+        /// <summary>Root on a heavy target hit by a pinning shot, longer under Overdrive.</summary>
+        public static float RailSpikeRootSeconds(bool overdrive, AbilitySettings s)
+        {
+            return overdrive ? s.railSpikeOverdriveRootSeconds : s.railSpikeRootSeconds;
+        }
+
+        /// <summary>
+        /// How far back along the shot from the wall point the body at this index of a stack sits,
+        /// the stack ordered nearest the wall first: its own radius, plus the width of every body
+        /// before it and a gap after each. Zero for an index outside the radii.
+        /// </summary>
+        public static float RailSpikeStackOffset(float[] radii, int index, float gap)
+        {
+            if (radii == null || index < 0 || index >= radii.Length)
+            {
+                return 0f;
+            }
+
+            // The first body's back touches the wall; radii 1 and 0.5 with a 0.15 gap put the
+            // second core 2 + 0.15 + 0.5 = 2.65 m back.
+            float offset = radii[index];
+            for (int i = 0; i < index; i++)
+            {
+                offset += 2f * radii[i] + gap;
+            }
+
+            return offset;
         }
 
         /// <summary>Proc coefficient for the pierced enemy at this index, or -1 past the pierce limit.</summary>
