@@ -45,7 +45,6 @@ namespace SalvagerMod
         }
 
         // SalvagerPlugin.VerboseLogging is bound in Awake, after Init, so it can still be null here.
-        // TODO(lead): SalvagerPlugin.VerboseLogging != null && SalvagerPlugin.VerboseLogging.Value once SalvagerPlugin.cs is in the build.
-        private static bool Verbose => false;
+        private static bool Verbose => SalvagerPlugin.VerboseLogging != null && SalvagerPlugin.VerboseLogging.Value;
     }
 }

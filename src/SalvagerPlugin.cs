@@ -47,6 +47,7 @@ namespace SalvagerMod
             Combat.RailSpikeImpale.Init();
             DevTools.SalvagerReport.Init();
             UI.SelectorInputGuards.Init();
+            CommandHelper.AddToConsoleWhenReady();
 
             // Runs last, after the survivor and every system above have been set up.
             new Modules.ContentPacks().Initialize();

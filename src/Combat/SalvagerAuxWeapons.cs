@@ -65,7 +65,7 @@ namespace SalvagerMod.Combat
                     turrets[i] = new Turret
                     {
                         mount = ShoulderMountData.For(shoulder, i),
-                        wf = shoulder == (int)ShoulderWeapon.Rotary ? ShoulderMountData.For(shoulder, i, withholdFingers: true) : null
+                        wf = shoulder == (int)ShoulderWeapon.Rotary ? ShoulderMountData.For(shoulder, i, weaponsFreeHead: true) : null
                     };
                     net.ServerSetShoulder(i, null, 0);
                 }
@@ -283,11 +283,11 @@ namespace SalvagerMod.Combat
                 float wantYaw = valid ? yaw : 0f;
                 // With no target the turret rests at yaw 0 and pitch 5.
                 float wantPitch = valid ? pitch : 5f;
-                t.yaw = ShoulderRules.StepAngle(t.yaw, wantYaw, s.turretYawSpeed * dt, yaw: true);
+                t.yaw = ShoulderRules.StepAngle(t.yaw, wantYaw, s.turretYawSpeed * dt, wrap: true);
                 // Pitch is limited against the current yaw so the barrel stays in a safe range
                 // while it swings.
                 float levelPitch = ShoulderRules.SafePitch(t.mount, t.yaw, wantPitch);
-                t.pitch = ShoulderRules.StepAngle(t.pitch, levelPitch, s.turretPitchSpeed * dt, yaw: false);
+                t.pitch = ShoulderRules.StepAngle(t.pitch, levelPitch, s.turretPitchSpeed * dt, wrap: false);
 
                 // Rounds only fire once both the stepped yaw and pitch are within tolerance of the
                 // target angles.

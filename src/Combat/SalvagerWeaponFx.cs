@@ -1,5 +1,6 @@
 using RoR2;
 using SalvagerMod.Progression;
+using SalvagerMod.Survivors.Salvager;
 using UnityEngine;
 
 namespace SalvagerMod.Combat;

@@ -1,5 +1,6 @@
 using EntityStates.Drone;
 using RoR2;
+using SalvagerMod.Survivors.Salvager;
 using UnityEngine;
 using UnityEngine.Networking;
 

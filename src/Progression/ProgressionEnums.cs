@@ -43,6 +43,24 @@ namespace SalvagerMod.Progression
     }
 
     /// <summary>
+    /// The tier 3 shoulder choice: 0 rotary turrets, 1 missile pods, 2 tesla coils.
+    /// </summary>
+    public enum ShoulderWeapon
+    {
+        Rotary = 0,
+        MissilePods = 1,
+        Tesla = 2,
+    }
+
+    /// <summary>
+    /// The tier 4 choice that keeps the arm weapons carried: 0 Weapons Free.
+    /// </summary>
+    public enum ArmWeapon
+    {
+        Claws = 0,
+    }
+
+    /// <summary>
     /// -1 means no core picked yet; the other values match the choice stored for tier 3.
     /// </summary>
     public enum PrimaryCore

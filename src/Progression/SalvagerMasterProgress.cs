@@ -130,7 +130,7 @@ namespace SalvagerMod.Progression
             Log.Info($"[Salvager] choice request from {source}: tier {tier} option {option} ({id}) -> {result}");
             // Listeners fire only on success; a refused choice changes nothing they need to hear
             // about.
-            if (result == ChoiceResult.Ok) onChanged?.Invoke();
+            if (result == ChoiceResult.Accepted) onChanged?.Invoke();
             return result;
         }
 

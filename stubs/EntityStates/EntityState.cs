@@ -101,8 +101,6 @@ namespace EntityStates
         protected void PlayAnimation(string layerName, string animationStateName) { }
 
         protected static void Destroy(Object obj) => Object.Destroy(obj);
-
-        protected static T Instantiate<T>(T original, Transform parent) where T : Object => Object.Instantiate(original, parent);
     }
 
     public class BaseState : EntityState
@@ -131,11 +129,8 @@ namespace EntityStates
             return new Ray(transform.position, transform.forward);
         }
 
-        protected bool RollCrit()
-        {
-            var body = characterBody;
-            return body && body.RollCrit();
-        }
+        // A crit with the chance read on entry (critStat, in percent).
+        protected bool RollCrit() => UnityEngine.Random.value * 100f < critStat;
 
         // Aim mode turns the model toward the aim: a pure effect here.
         protected void StartAimMode(float duration = 2f, bool snap = false) { }
@@ -148,6 +143,7 @@ namespace EntityStates
 
     public class BaseSkillState : BaseState
     {
+        // The skill slot that started this state (set by GenericSkill when it activates it).
         public GenericSkill activatorSkillSlot;
 
         // True while the button of the skill slot that started this state is held.
@@ -171,18 +167,66 @@ namespace EntityStates
     {
     }
 
-    // The "Body" machine's main state: reads the input bank to move, jump and run the skills.
+    // The "Body" machine's main state: each fixed step on the authority it reads the input bank to move, sprint, turn,
+    // jump and run the skills.
     public class GenericCharacterMain : BaseCharacterMain
     {
-        // Stand-in: computes nothing yet (later issue): moving, jumping and skill activation from the input bank.
+        // The stand-in's jump: the upward speed that a jump gives, about 5 m high (the stand-in body has no jump-power stat).
+        private const float jumpSpeed = 10f;
+
         public override void FixedUpdate()
         {
             base.FixedUpdate();
+            var bank = inputBank;
+            if (!isAuthority || !bank) return;
+
+            Vector3 move = new Vector3(bank.moveVector.x, 0f, bank.moveVector.z);
+            bool moving = move.sqrMagnitude > 1e-4f;
+            var motor = characterMotor;
+            if (motor) motor.moveDirection = move;
+
+            // The body faces where it moves, else where it aims.
+            var direction = GetComponent<CharacterDirection>();
+            if (direction) direction.moveVector = moving ? move : new Vector3(bank.aimDirection.x, 0f, bank.aimDirection.z);
+
+            // A press of sprint sprints until the body stops (or a skill cancels it).
+            var body = characterBody;
+            if (body)
+            {
+                if (bank.sprint.justPressed) body.isSprinting = true;
+                if (!moving) body.isSprinting = false;
+            }
+
             ProcessJump();
+
+            var locator = skillLocator;
+            if (!locator) return;
+            RunSkill(locator.primary, bank.skill1);
+            RunSkill(locator.secondary, bank.skill2);
+            RunSkill(locator.utility, bank.skill3);
+            RunSkill(locator.special, bank.skill4);
         }
 
-        // Stand-in: computes nothing yet (later issue).
-        public virtual void ProcessJump() { }
+        // A skill runs while its button is down, or on the press if its def wants a key press.
+        private static void RunSkill(GenericSkill skill, InputBankTest.ButtonState button)
+        {
+            var def = skill ? skill.skillDef : null;
+            if (!def) return;
+            if (def.mustKeyPress ? button.justPressed : button.down) skill.ExecuteIfReady();
+        }
+
+        // A press of jump while the body has jumps left (baseJumpCount, reset on the ground) sets the upward speed.
+        public virtual void ProcessJump()
+        {
+            var motor = characterMotor;
+            var bank = inputBank;
+            if (!motor || !bank || !bank.jump.justPressed) return;
+            var body = characterBody;
+            if (motor.jumpCount >= (body ? body.baseJumpCount : 1)) return;
+            motor.jumpCount++;
+            if (motor.Motor) motor.Motor.ForceUnground();
+            motor.velocity = new Vector3(motor.velocity.x, jumpSpeed, motor.velocity.z);
+        }
     }
 
     public class GenericCharacterDeath : BaseState
@@ -190,10 +234,18 @@ namespace EntityStates
         public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Death;
     }
 
+    // The body appearing at the teleporter: the stand-in shows nothing of it, so the body is played from its first fixed
+    // step (the machine's main state then runs from the next one).
     public class SpawnTeleporterState : BaseState
     {
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            if (isAuthority) outer.SetNextStateToMain();
+        }
     }
 
+    // Does nothing: the state of a machine with nothing to run.
     public class Idle : EntityState
     {
     }

@@ -1,4 +1,4 @@
-// Stand-in for the game's KinematicCharacterController (can't be had here): the kinematic motor under CharacterMotor.
+// Stand-in for the game's KinematicCharacterController (can't be had here): the kinematic motor under CharacterMotor, which RoR2.CharacterMotor moves each fixed step.
 using System;
 using UnityEngine;
 
@@ -15,19 +15,19 @@ namespace KinematicCharacterController
         public KinematicCharacterMotor Motor => GetComponent<KinematicCharacterMotor>();
     }
 
-    // Grounding and position of one body; the stand-in loop moves it (later issue).
+    // Grounding and position of one body; RoR2.CharacterMotor's step moves it and sets GroundingStatus.
     public class KinematicCharacterMotor : MonoBehaviour
     {
         public CharacterGroundingReport GroundingStatus;
-        // While above zero the motor must not snap back to the ground.
+        // While above zero the body doesn't stand on the ground, even at y = 0.
         [NonSerialized] internal float ungroundTime;
 
         public void ForceUnground() => ForceUnground(0.1f);
 
-        // Stand-in: only records the request; the grounding that honours it comes later.
+        // Leaves the ground at once and for the given seconds, so an upward launch isn't snapped back.
         public void ForceUnground(float time)
         {
-            ungroundTime = time;
+            ungroundTime = Mathf.Max(ungroundTime, time);
             GroundingStatus.IsStableOnGround = false;
         }
 

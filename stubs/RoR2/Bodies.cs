@@ -254,78 +254,18 @@ namespace RoR2
         }
     }
 
-    public class CharacterDirection : NetworkBehaviour
-    {
-        public Vector3 forward = Vector3.forward;
-    }
-
-    public class InputBankTest : MonoBehaviour
-    {
-        public struct ButtonState
-        {
-            public bool down;
-            public bool wasDown;
-
-            public bool justPressed => down && !wasDown;
-
-            public void PushState(bool newState)
-            {
-                wasDown = down;
-                down = newState;
-            }
-        }
-
-        public Vector3 aimDirection = Vector3.forward;
-        public Vector3 moveVector;
-        public ButtonState skill1, skill2, skill3, skill4, jump, sprint;
-
-        public Vector3 aimOrigin => transform.position;
-    }
-
-    public class CharacterMotor : KinematicCharacterController.BaseCharacterController
-    {
-        public class WalkSpeedPenaltyModifier
-        {
-            public float penalty;
-        }
-
-        public Vector3 velocity;
-        public float airControl = 0.25f;
-        public float mass = 100f;
-
-        [NonSerialized] internal readonly List<WalkSpeedPenaltyModifier> walkSpeedPenalties = new List<WalkSpeedPenaltyModifier>();
-
-        public bool isGrounded => Motor && Motor.GroundingStatus.IsStableOnGround;
-
-        // Stand-in: the force changes the velocity at once; the flags take effect with the movement step (later issue).
-        public void ApplyForce(Vector3 force, bool alwaysApply = false, bool disableAirControlUntilCollision = false)
-        {
-            if (mass > 0f) velocity += force / mass;
-        }
-
-        public WalkSpeedPenaltyModifier AddWalkSpeedPenalty(float penalty)
-        {
-            var modifier = new WalkSpeedPenaltyModifier { penalty = penalty };
-            walkSpeedPenalties.Add(modifier);
-            return modifier;
-        }
-
-        public void RemoveWalkSpeedPenalty(WalkSpeedPenaltyModifier modifier) => walkSpeedPenalties.Remove(modifier);
-    }
-
-    public class RigidbodyMotor : MonoBehaviour
-    {
-        public Rigidbody rigid;
-    }
-
     public class CharacterDeathBehavior : MonoBehaviour
     {
         public EntityStateMachine deathStateMachine;
         public SerializableEntityStateType deathState;
+        public EntityStateMachine[] idleStateMachine = Array.Empty<EntityStateMachine>();
     }
 
     public class SetStateOnHurt : NetworkBehaviour
     {
+        public EntityStateMachine targetStateMachine;
+        public EntityStateMachine[] idleStateMachine = Array.Empty<EntityStateMachine>();
+
         // Stand-in: computes nothing yet (later issue): the stun state on the body's machine.
         public static void SetStunOnObject(GameObject target, float duration) { }
     }

@@ -3,7 +3,9 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Reflection;
+using System.Text;
 using UnityEngine;
+using UnityEngine.Networking;
 
 namespace RoR2
 {
@@ -49,7 +51,8 @@ namespace RoR2
             => index >= 0 && index < Count && float.TryParse(userArgs[index], NumberStyles.Float, CultureInfo.InvariantCulture, out float v) ? v : (float?)null;
     }
 
-    // The game's console: the [ConCommand] methods it knows, and the lines typed into it.
+    // The game's console: the [ConCommand] methods it knows (the game's own, and each assembly registered through R2API's
+    // CommandHelper), and the lines typed into it. Each frame it also runs the pause key (Escape) as the "pause" command.
     public class Console : MonoBehaviour
     {
         internal sealed class ConCommand
@@ -60,19 +63,46 @@ namespace RoR2
         }
 
         internal static readonly Dictionary<string, ConCommand> concommandCatalog = new Dictionary<string, ConCommand>(StringComparer.OrdinalIgnoreCase);
+        private static readonly HashSet<Assembly> registered = new HashSet<Assembly>();
+        private static Console current;
 
-        public static Console instance { get; private set; }
+        static Console() => RegisterCommands(typeof(Console).Assembly);
 
-        private void OnEnable() => instance = this;
+        // Made on demand (the game makes it at start) on an object kept across loads; the chat box comes with it.
+        public static Console instance
+        {
+            get
+            {
+                if (!current)
+                {
+                    var go = new GameObject("Console");
+                    DontDestroyOnLoad(go);
+                    current = go.AddComponent<Console>();
+                    go.AddComponent<UI.ChatBox>();
+                }
+                return current;
+            }
+        }
+
+        private void OnEnable()
+        {
+            if (!current) current = this;
+        }
 
         private void OnDisable()
         {
-            if (instance == this) instance = null;
+            if (current == this) current = null;
         }
 
-        // Adds every static [ConCommand] method of the assembly to the catalog.
+        private void Update()
+        {
+            if (current == this && Input.GetKeyDown(KeyCode.Escape)) SubmitCmd(LocalNetworkUser(), "pause");
+        }
+
+        // Adds every static [ConCommand] method of the assembly to the catalog, once per assembly.
         internal static void RegisterCommands(Assembly assembly)
         {
+            if (assembly == null || !registered.Add(assembly)) return;
             Type[] types;
             try { types = assembly.GetTypes(); }
             catch (ReflectionTypeLoadException e) { types = Array.FindAll(e.Types, t => t != null); }
@@ -90,13 +120,82 @@ namespace RoR2
                     }
         }
 
-        // Stand-in: computes nothing yet (later issue): splits the line and runs the command.
-        public void SubmitCmd(NetworkUser sender, string cmd) { }
+        // The local player's user: the one that is the local player, else the one with a LocalUser.
+        internal static NetworkUser LocalNetworkUser()
+        {
+            NetworkUser withLocalUser = null;
+            foreach (var user in NetworkUser.readOnlyInstancesList)
+            {
+                if (!user) continue;
+                if (user.isLocalPlayer) return user;
+                if (!withLocalUser && user.localUser != null) withLocalUser = user;
+            }
+            return withLocalUser;
+        }
+
+        /// <summary>Runs one typed line as the local player: RoR2.Console.instance.SubmitCmd(local user, line).</summary>
+        public static void Run(string line) => instance.SubmitCmd(LocalNetworkUser(), line);
+
+        // Splits the line into words (double quotes keep spaces) and runs the command that the first word names; output
+        // goes to the log. An ExecuteOnServer command runs here when this process is the server (the host always is).
+        public void SubmitCmd(NetworkUser sender, string cmd)
+        {
+            var words = Split(cmd);
+            if (words.Count == 0) return;
+            string commandName = words[0];
+            words.RemoveAt(0);
+            if (!concommandCatalog.TryGetValue(commandName, out var command))
+            {
+                Debug.Log("Unknown command \"" + commandName + "\".");
+                return;
+            }
+            if ((command.flags & ConVarFlags.ExecuteOnServer) != 0 && !NetworkServer.active)
+            {
+                Debug.Log("\"" + commandName + "\" runs on the server, and this process is not the server.");
+                return;
+            }
+            var args = new ConCommandArgs { userArgs = words, sender = sender, commandName = commandName };
+            try { command.action(args); }
+            catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+        }
+
+        private static List<string> Split(string line)
+        {
+            var words = new List<string>();
+            if (string.IsNullOrEmpty(line)) return words;
+            var word = new StringBuilder();
+            bool quoted = false, any = false;
+            foreach (char c in line)
+            {
+                if (c == '"') { quoted = !quoted; any = true; }
+                else if (char.IsWhiteSpace(c) && !quoted)
+                {
+                    if (any) words.Add(word.ToString());
+                    word.Clear();
+                    any = false;
+                }
+                else { word.Append(c); any = true; }
+            }
+            if (any) words.Add(word.ToString());
+            return words;
+        }
     }
 
+    // The game's pause: the "pause" command toggles it through its On hook; paused, the game clock stops (Time.timeScale 0).
     public static class PauseManager
     {
-        public static bool isPaused { get; private set; }
+        private static bool paused;
+
+        // Paused while the clock stands still (a fresh start of the loop, which restarts the clock, unpauses).
+        public static bool isPaused
+        {
+            get => paused && Time.timeScale <= 0f;
+            private set
+            {
+                paused = value;
+                Time.timeScale = value ? 0f : 1f;
+            }
+        }
 
         private static readonly On.RoR2.PauseManager.orig_CCTogglePause togglePauseBody = args => isPaused = !isPaused;
 

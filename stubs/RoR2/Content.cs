@@ -90,12 +90,79 @@ namespace RoR2.ContentManagement
 
         public static event Action<AddContentPackProviderDelegate> collectContentPackProviders;
 
-        // Stand-in: only asks the subscribers for their providers; running their steps and filling the catalogs come later.
-        internal static List<IContentPackProvider> CollectProviders()
+        /// <summary>
+        /// Loads the game's content and every provider's: asks the subscribers for their providers, runs each one's three
+        /// steps to the end, fills the catalogs from the game's pack and theirs, then raises RoR2Application.onLoad.
+        /// </summary>
+        internal static void LoadContent(ContentPack gamePack)
         {
             var providers = new List<IContentPackProvider>();
             collectContentPackProviders?.Invoke(providers.Add);
-            return providers;
+            var packs = new List<ContentPack> { gamePack };
+            foreach (var provider in providers)
+            {
+                RunToEnd(provider.LoadStaticContentAsync(new LoadStaticContentAsyncArgs()));
+                var args = new GetContentPackAsyncArgs();
+                RunToEnd(provider.GenerateContentPackAsync(args));
+                RunToEnd(provider.FinalizeAsync(new FinalizeAsyncArgs()));
+                packs.Add(args.output);
+            }
+            Catalogs.Fill(packs);
+            RoR2Application.RaiseOnLoad();
+        }
+
+        // Enumerates the step and every IEnumerator it yields, depth first, until all are done.
+        private static void RunToEnd(IEnumerator step)
+        {
+            var stack = new Stack<IEnumerator>();
+            if (step != null) stack.Push(step);
+            while (stack.Count > 0)
+            {
+                var top = stack.Peek();
+                if (!top.MoveNext()) stack.Pop();
+                else if (top.Current is IEnumerator nested) stack.Push(nested);
+            }
+        }
+    }
+
+    // Fills each catalog from the loaded packs, in pack order, and gives every def its index.
+    internal static class Catalogs
+    {
+        internal static void Fill(List<ContentPack> packs)
+        {
+            var bodies = new List<GameObject>();
+            var masters = new List<GameObject>();
+            var projectiles = new List<GameObject>();
+            var survivors = new List<SurvivorDef>();
+            var skills = new List<SkillDef>();
+            var families = new List<SkillFamily>();
+            var states = new List<Type>();
+            var buffs = new List<BuffDef>();
+            var effects = new List<EffectDef>();
+            var sounds = new List<NetworkSoundEventDef>();
+            foreach (var pack in packs)
+            {
+                bodies.AddRange(pack.bodyPrefabs);
+                masters.AddRange(pack.masterPrefabs);
+                projectiles.AddRange(pack.projectilePrefabs);
+                survivors.AddRange(pack.survivorDefs);
+                skills.AddRange(pack.skillDefs);
+                families.AddRange(pack.skillFamilies);
+                states.AddRange(pack.entityStateTypes);
+                buffs.AddRange(pack.buffDefs);
+                effects.AddRange(pack.effectDefs);
+                sounds.AddRange(pack.networkSoundEventDefs);
+            }
+            BodyCatalog.SetBodyPrefabs(bodies.ToArray());
+            MasterCatalog.SetMasterPrefabs(masters.ToArray());
+            ProjectileCatalog.SetProjectilePrefabs(projectiles.ToArray());
+            SurvivorCatalog.SetSurvivorDefs(survivors.ToArray());
+            EffectCatalog.SetEffectDefs(effects.ToArray());
+            EntityStateCatalog.SetStateTypes(states.ToArray());
+            for (int i = 0; i < skills.Count; i++) if (skills[i]) skills[i].skillIndex = i;
+            for (int i = 0; i < families.Count; i++) if (families[i]) families[i].catalogIndex = i;
+            for (int i = 0; i < buffs.Count; i++) if (buffs[i]) buffs[i].buffIndex = (BuffIndex)i;
+            for (int i = 0; i < sounds.Count; i++) if (sounds[i]) sounds[i].index = (NetworkSoundEventIndex)i;
         }
     }
 }
@@ -162,7 +229,7 @@ namespace RoR2
         public SurvivorIndex survivorIndex { get; internal set; } = SurvivorIndex.None;
     }
 
-    // Vanilla defs the plugin borrows; null until a later step fills them from the stand-in's asset world.
+    // Vanilla defs the plugin borrows; StandIn.AssetWorld fills them.
     public static class RoR2Content
     {
         public static class Buffs
@@ -186,11 +253,10 @@ namespace RoR2
         internal static void RaiseOnLoad() => onLoad?.Invoke();
     }
 
-    // Legacy path-keyed assets.
+    // Legacy path-keyed assets, from the stand-in's asset world (StandIn.AssetWorld registers them).
     public static class LegacyResourcesAPI
     {
-        // Stand-in: computes nothing yet (later issue): the asset world hands these out.
-        public static T Load<T>(string path) where T : Object => null;
+        public static T Load<T>(string path) where T : Object => StandIn.Assets.Load(path, typeof(T)) as T;
     }
 
     public static class BodyCatalog
@@ -236,6 +302,8 @@ namespace RoR2
 
         internal static void SetMasterPrefabs(GameObject[] prefabs) => masterPrefabs = prefabs;
 
+        internal static GameObject[] allMasters => masterPrefabs;
+
         public static GameObject FindMasterPrefab(string name)
         {
             foreach (var prefab in masterPrefabs)
@@ -247,6 +315,8 @@ namespace RoR2
     public static class SurvivorCatalog
     {
         private static SurvivorDef[] survivorDefs = Array.Empty<SurvivorDef>();
+
+        internal static SurvivorDef[] allSurvivorDefs => survivorDefs;
 
         internal static void SetSurvivorDefs(SurvivorDef[] defs)
         {
@@ -293,5 +363,28 @@ namespace RoR2
                 if (def != null && def.prefab == effectPrefab) return def.index;
             return EffectIndex.Invalid;
         }
+    }
+
+    // The projectile prefabs of the loaded packs (the stand-in's host and tests look them up).
+    public static class ProjectileCatalog
+    {
+        private static GameObject[] projectilePrefabs = Array.Empty<GameObject>();
+
+        internal static void SetProjectilePrefabs(GameObject[] prefabs) => projectilePrefabs = prefabs;
+
+        /// <summary>The prefab's index, or -1.</summary>
+        public static int GetProjectileIndex(GameObject projectilePrefab)
+            => projectilePrefab ? Array.IndexOf(projectilePrefabs, projectilePrefab) : -1;
+    }
+
+    // The entity state types of the loaded packs (the stand-in's host and tests look them up).
+    public static class EntityStateCatalog
+    {
+        private static Type[] stateTypes = Array.Empty<Type>();
+
+        internal static void SetStateTypes(Type[] types) => stateTypes = types;
+
+        /// <summary>The type's index, or -1.</summary>
+        public static int GetStateIndex(Type stateType) => stateType != null ? Array.IndexOf(stateTypes, stateType) : -1;
     }
 }

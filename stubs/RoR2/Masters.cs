@@ -24,12 +24,52 @@ namespace RoR2
 
         public CharacterBody GetBody() => bodyInstanceObject ? bodyInstanceObject.GetComponent<CharacterBody>() : null;
 
-        // Links a spawned body to this master; the spawn itself comes later.
+        // The team its bodies join (the stand-in's run sets it: Player for players, Monster for enemies).
+        [NonSerialized] internal TeamIndex teamIndex = TeamIndex.Monster;
+
+        // Links a spawned body to this master.
         internal void SetBody(GameObject body)
         {
             bodyInstanceObject = body;
             var characterBody = body ? body.GetComponent<CharacterBody>() : null;
             if (characterBody) characterBody.master = this;
+        }
+
+        /// <summary>
+        /// Spawns the body prefab at the spot: links it to this master, puts it on the master's team, gives each skill slot
+        /// the loadout's variant with full stock, wears the loadout's skin and starts at full health. A player's body is
+        /// the local client's to move.
+        /// </summary>
+        internal CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
+        {
+            if (!bodyPrefab) return null;
+            var go = Instantiate(bodyPrefab, position, rotation);
+            var body = go.GetComponent<CharacterBody>();
+            SetBody(go);
+            if (playerCharacterMasterController) StandIn.Net.SetClientAuthority(go, true);
+            var team = go.GetComponent<TeamComponent>();
+            if (team) team.teamIndex = teamIndex;
+            if (!body) return null;
+
+            var slots = go.GetComponents<GenericSkill>();
+            for (int i = 0; i < slots.Length; i++)
+            {
+                var family = slots[i].skillFamily;
+                uint variant = loadout.bodyLoadoutManager.GetSkillVariant(body.bodyIndex, i);
+                if (family && variant < family.variants.Length) slots[i].baseSkill = family.variants[variant].skillDef;
+                slots[i].stock = slots[i].maxStock;
+            }
+
+            uint skin = loadout.bodyLoadoutManager.GetSkinIndex(body.bodyIndex);
+            body.skinIndex = skin;
+            var modelLocator = body.modelLocator;
+            var skins = modelLocator && modelLocator.modelTransform ? modelLocator.modelTransform.GetComponent<ModelSkinController>() : null;
+            if (skins) skins.ApplySkin((int)skin);
+
+            body.RecalculateStats();
+            var health = body.healthComponent;
+            if (health) health.health = health.fullHealth;
+            return body;
         }
     }
 

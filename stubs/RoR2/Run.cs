@@ -17,10 +17,11 @@ namespace RoR2
 
         private void OnEnable() => instance = this;
 
+        // The run is still Run.instance while onRunDestroyGlobal runs.
         private void OnDestroy()
         {
-            if (instance == this) instance = null;
             onRunDestroyGlobal?.Invoke(this);
+            if (instance == this) instance = null;
         }
     }
 
@@ -92,12 +93,17 @@ namespace RoR2
         public class BodyLoadoutManager
         {
             private readonly Dictionary<(BodyIndex, int), uint> skillVariants = new Dictionary<(BodyIndex, int), uint>();
+            private readonly Dictionary<BodyIndex, uint> skins = new Dictionary<BodyIndex, uint>();
 
             public uint GetSkillVariant(BodyIndex bodyIndex, int skillSlotIndex)
                 => skillVariants.TryGetValue((bodyIndex, skillSlotIndex), out uint variant) ? variant : 0u;
 
             internal void SetSkillVariant(BodyIndex bodyIndex, int skillSlotIndex, uint variant)
                 => skillVariants[(bodyIndex, skillSlotIndex)] = variant;
+
+            internal uint GetSkinIndex(BodyIndex bodyIndex) => skins.TryGetValue(bodyIndex, out uint skin) ? skin : 0u;
+
+            internal void SetSkinIndex(BodyIndex bodyIndex, uint skinIndex) => skins[bodyIndex] = skinIndex;
         }
 
         public readonly BodyLoadoutManager bodyLoadoutManager = new BodyLoadoutManager();

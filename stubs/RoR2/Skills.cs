@@ -65,7 +65,9 @@ namespace RoR2
         Special = 3,
     }
 
-    // One skill slot of a body: its family, the loadout's choice, overrides, stock and recharge.
+    // One skill slot of a body: its family, the loadout's choice, overrides, stock and recharge. The stock is full when the
+    // body becomes live and again when the def in use changes (per fullRestockOnAssign); each FixedUpdate recharges it,
+    // except while a beginSkillCooldownOnSkillEnd def's state still runs.
     public class GenericSkill : MonoBehaviour
     {
         public enum SkillOverridePriority
@@ -88,6 +90,9 @@ namespace RoR2
         [NonSerialized] public int stock;
         [NonSerialized] private float rechargeStopwatch;
         [NonSerialized] private readonly List<SkillOverride> overrides = new List<SkillOverride>();
+        [NonSerialized] private SkillDef assignedSkill;
+        // The state this slot last activated, while it may still hold the cooldown.
+        [NonSerialized] private EntityState activatedState;
 
         public SkillFamily skillFamily
         {
@@ -96,7 +101,11 @@ namespace RoR2
         }
 
         // The def the loadout chose for this slot; the family's default until the spawn assigns one.
-        [field: NonSerialized] public SkillDef baseSkill { get; internal set; }
+        public SkillDef baseSkill
+        {
+            get => assignedSkill;
+            internal set => AssignBaseSkill(value);
+        }
 
         // The def in use: the latest override of the highest priority, else the base skill.
         public SkillDef skillDef
@@ -125,16 +134,76 @@ namespace RoR2
             }
         }
 
+        // The loadout's choice for this slot (the spawn calls it); the stock refills if the def in use changes.
+        internal void AssignBaseSkill(SkillDef def)
+        {
+            var before = skillDef;
+            assignedSkill = def;
+            OnSkillDefChanged(before);
+        }
+
         public void SetSkillOverride(object source, SkillDef skillDef, SkillOverridePriority priority)
         {
             foreach (var o in overrides)
                 if (o.source == source && o.skillDef == skillDef && o.priority == priority) return;
+            var before = this.skillDef;
             overrides.Add(new SkillOverride { source = source, skillDef = skillDef, priority = priority });
+            OnSkillDefChanged(before);
         }
 
         public void UnsetSkillOverride(object source, SkillDef skillDef, SkillOverridePriority priority)
         {
+            var before = this.skillDef;
             overrides.RemoveAll(o => o.source == source && o.skillDef == skillDef && o.priority == priority);
+            OnSkillDefChanged(before);
+        }
+
+        private void OnSkillDefChanged(SkillDef before)
+        {
+            var now = skillDef;
+            if (now == before) return;
+            activatedState = null;
+            if (now && now.fullRestockOnAssign) stock = maxStock;
+            else stock = Mathf.Min(stock, maxStock);
+        }
+
+        private void Awake() => stock = maxStock;
+
+        private void FixedUpdate()
+        {
+            var def = skillDef;
+            if (activatedState != null && !IsRunning(activatedState)) activatedState = null;
+            if (def && def.beginSkillCooldownOnSkillEnd && activatedState != null)
+            {
+                rechargeStopwatch = 0f;
+                return;
+            }
+            RunRecharge(Time.deltaTime);
+        }
+
+        private static bool IsRunning(EntityState state)
+            => state.outer && (state.outer.state == state || state.outer.nextState == state);
+
+        // With enough stock, puts the def's state on the machine that activationStateMachineName names, if that machine
+        // takes the def's interrupt priority; then spends stockToConsume.
+        internal bool ExecuteIfReady()
+        {
+            var def = skillDef;
+            if (!def || stock < def.requiredStock) return false;
+            var type = def.activationState.stateType;
+            if (type == null || !typeof(EntityState).IsAssignableFrom(type) || type.IsAbstract) return false;
+            var machine = EntityStateMachine.FindByCustomName(gameObject, def.activationStateMachineName);
+            if (!machine || !machine.CanInterruptState(def.interruptPriority)) return false;
+
+            var state = (EntityState)Activator.CreateInstance(type);
+            if (state is BaseSkillState skillState) skillState.activatorSkillSlot = this;
+            machine.SetInterruptState(state, def.interruptPriority);
+            activatedState = state;
+            DeductStock(def.stockToConsume);
+            if (def.resetCooldownTimerOnUse) rechargeStopwatch = 0f;
+            var body = GetComponent<CharacterBody>();
+            if (def.cancelSprintingOnActivation && body) body.isSprinting = false;
+            return true;
         }
 
         public void DeductStock(int count) => stock = Mathf.Max(0, stock - count);

@@ -1,4 +1,4 @@
-// Stand-in for the game's entity-state machines (the game can't be had here): EntityStateMachine and NetworkStateMachine.
+// Stand-in for the game's entity-state machines (the game can't be had here): EntityStateMachine, run by the stand-in loop, and NetworkStateMachine.
 using System;
 using EntityStates;
 using UnityEngine;
@@ -6,7 +6,11 @@ using UnityEngine.Networking;
 
 namespace RoR2
 {
-    // Runs one EntityState at a time on its object: "Body", "Weapon", ... by customName.
+    // Runs one EntityState at a time on its object: "Body", "Weapon", ... by customName. At Start it enters the initial
+    // state (else the main one); each FixedUpdate it enters the queued next state, then runs the state's FixedUpdate; each
+    // Update runs the state's Update.
+    // In this one-process host a state set on the authority is the same instance that the server runs: nothing goes
+    // through OnSerialize/OnDeserialize, and the fields it was built with are the ones it carries.
     public class EntityStateMachine : MonoBehaviour
     {
         public string customName = "";
@@ -24,7 +28,7 @@ namespace RoR2
             return null;
         }
 
-        // Stand-in: only queues the state; the machine's step that enters it comes later.
+        // Queues the state for the machine's next FixedUpdate; a later call before then replaces it.
         public void SetNextState(EntityState newNextState)
         {
             if (newNextState != null) newNextState.outer = this;
@@ -33,10 +37,18 @@ namespace RoR2
 
         public void SetNextStateToMain() => SetNextState(NewState(mainStateType));
 
-        // Queues the state if the current one allows that priority.
+        // A state can be interrupted at or above its minimum priority; the state that counts is the one that will run
+        // next: the queued one, else the current one.
+        internal bool CanInterruptState(InterruptPriority interruptPriority)
+        {
+            var pending = nextState ?? state;
+            return pending == null || pending.GetMinimumInterruptPriority() <= interruptPriority;
+        }
+
+        // Queues the state if the state that will run next allows that priority.
         public void SetInterruptState(EntityState newNextState, InterruptPriority interruptPriority)
         {
-            if (state == null || state.GetMinimumInterruptPriority() <= interruptPriority) SetNextState(newNextState);
+            if (CanInterruptState(interruptPriority)) SetNextState(newNextState);
         }
 
         // Leaves the current state and enters the new one at once.
@@ -44,9 +56,39 @@ namespace RoR2
         {
             nextState = null;
             if (newState != null) newState.outer = this;
-            state?.OnExit();
+            if (state != null) Guard(state.OnExit);
             state = newState;
-            state?.OnEnter();
+            if (state != null) Guard(state.OnEnter);
+        }
+
+        private void Start()
+        {
+            if (state != null) return;
+            SetState(NewState(initialStateType.stateType != null ? initialStateType : mainStateType));
+        }
+
+        private void FixedUpdate()
+        {
+            if (nextState != null) SetState(nextState);
+            state?.FixedUpdate();
+        }
+
+        private void Update() => state?.Update();
+
+        // The state leaves with its machine, so what it added to the body (penalties, effects) goes too.
+        private void OnDestroy()
+        {
+            var old = state;
+            state = null;
+            nextState = null;
+            if (old != null) Guard(old.OnExit);
+        }
+
+        // A state's OnEnter/OnExit that throws is logged, and the machine goes on.
+        private static void Guard(Action step)
+        {
+            try { step(); }
+            catch (Exception e) { Debug.LogException(e); }
         }
 
         internal static EntityState NewState(SerializableEntityStateType type)
@@ -56,7 +98,7 @@ namespace RoR2
         }
     }
 
-    // Carries the body's state machines over the network.
+    // Carries the body's state machines over the network; with one process there is no wire, so it only lists them.
     public class NetworkStateMachine : NetworkBehaviour
     {
         public EntityStateMachine[] stateMachines = Array.Empty<EntityStateMachine>();

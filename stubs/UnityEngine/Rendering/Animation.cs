@@ -8,6 +8,8 @@ namespace UnityEngine
     {
         private Keyframe[] keyframes;
 
+        public AnimationCurve() => keys = new Keyframe[0];
+
         public AnimationCurve(params Keyframe[] keys) => this.keys = keys;
 
         public Keyframe[] keys

@@ -177,7 +177,7 @@ namespace SalvagerMod.Survivors.Salvager.SkillStates
                 if (EffectManager.ShouldUsePooledEffect(fx))
                     EffectManager.GetAndActivatePooledEffect(fx, jet, true);
                 else
-                    Instantiate(fx, jet);
+                    UnityEngine.Object.Instantiate(fx, jet);
             }
         }
 

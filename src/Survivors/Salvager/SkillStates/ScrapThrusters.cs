@@ -128,7 +128,7 @@ namespace SalvagerMod.Survivors.Salvager.SkillStates
                 if (pooled)
                     EffectManager.GetAndActivatePooledEffect(fx, jet, true);
                 else
-                    Instantiate(fx, jet);
+                    UnityEngine.Object.Instantiate(fx, jet);
             }
         }
 
