@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 
-namespace SalvagerMod.Host
+namespace SalvagerHost
 {
     public static class Program
     {

@@ -458,6 +458,13 @@ namespace SalvagerMod.Art
         /// <summary>What was built, what is shown and why, one item per line.</summary>
         public string Report(string why)
         {
+            // Brought up to date first: a caller between frames (the photo tour's end, which has just left the
+            // preview) would otherwise get the last frame's parts and state under the current preview flag.
+            if (built)
+            {
+                ReadState();
+                if (dirty || Changed()) Refresh();
+            }
             var sb = new StringBuilder();
             sb.Append("[Salvager][Visuals] ").Append(why).Append(": '").Append(name).Append("' (")
               .Append(body ? "body" : "display").AppendLine(")");

@@ -108,6 +108,7 @@ namespace StandIn
 
             FillVanillaStates();
             FillRoR2Content();
+            Stage.onStageStartGlobal += CameraRigController.PlaceInStage;
         }
 
         /// <summary>The game's own content: its bodies, masters, projectiles, effects, buffs and sounds, for the catalogs.</summary>
@@ -309,16 +310,18 @@ namespace StandIn
             var chest = Child(stomach, "chest", new Vector3(0f, 0.25f, 0f));
             var head = Child(chest, "head", new Vector3(0f, 0.35f, 0f));
             var armL = Child(chest, "upper_arm.l", new Vector3(-0.22f, 0.2f, 0f));
-            var handL = Child(armL, "hand.l", new Vector3(-0.05f, -0.5f, 0.15f));
+            var forearmL = Child(armL, "lower_arm.l", new Vector3(-0.02f, -0.27f, 0.02f));
+            var handL = Child(forearmL, "hand.l", new Vector3(-0.03f, -0.23f, 0.13f));
             var armR = Child(chest, "upper_arm.r", new Vector3(0.22f, 0.2f, 0f));
-            var handR = Child(armR, "hand.r", new Vector3(0.05f, -0.5f, 0.15f));
+            var forearmR = Child(armR, "lower_arm.r", new Vector3(0.02f, -0.27f, 0.02f));
+            var handR = Child(forearmR, "hand.r", new Vector3(0.03f, -0.23f, 0.13f));
             var thighL = Child(pelvis, "thigh.l", new Vector3(-0.12f, -0.05f, 0f));
             var calfL = Child(thighL, "calf.l", new Vector3(0f, -0.45f, 0f));
             var footL = Child(calfL, "foot.l", new Vector3(0f, -0.42f, 0.05f));
             var thighR = Child(pelvis, "thigh.r", new Vector3(0.12f, -0.05f, 0f));
             var calfR = Child(thighR, "calf.r", new Vector3(0f, -0.45f, 0f));
             var footR = Child(calfR, "foot.r", new Vector3(0f, -0.42f, 0.05f));
-            var bones = new[] { pelvis, stomach, chest, head, armL, handL, armR, handR, thighL, calfL, footL, thighR, calfR, footR };
+            var bones = new[] { pelvis, stomach, chest, head, armL, forearmL, handL, armR, forearmR, handR, thighL, calfL, footL, thighR, calfR, footR };
 
             var meshGo = Child(model, "CommandoMesh", Vector3.zero);
             var mesh = PrimitiveMeshes.Build(PrimitiveType.Capsule);

@@ -1,4 +1,4 @@
-// Stand-in for the game's body components (the game can't be had here): CharacterBody, HealthComponent, HurtBox, teams.
+// Stand-in for the game's body components (the game can't be had here): CharacterBody (stats, timed buffs), HealthComponent (damage, death), HurtBox, teams, death and stun behaviours, and the stun state.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -52,13 +52,15 @@ namespace RoR2
 
         public bool isSprinting;
 
-        // Stats derived by RecalculateStats from the base stats.
+        // Stats derived by RecalculateStats from the base stats and the buffs (level scaling is left out).
         public float maxHealth { get; private set; }
         public float armor { get; private set; }
         public float damage { get; private set; }
         public float attackSpeed { get; private set; } = 1f;
         public float crit { get; private set; }
         public float moveSpeed { get; private set; }
+        // Health regained per second, by the HealthComponent.
+        internal float regen { get; private set; }
 
         public BodyIndex bodyIndex { get; internal set; } = BodyIndex.None;
         public float radius { get; internal set; } = 1f;
@@ -70,6 +72,7 @@ namespace RoR2
 
         [NonSerialized] private bool statsDirty = true;
         [NonSerialized] internal readonly List<TimedBuff> timedBuffs = new List<TimedBuff>();
+        [NonSerialized] private HurtBox mainHurtBox;
 
         internal struct TimedBuff
         {
@@ -91,8 +94,16 @@ namespace RoR2
         public SkillLocator skillLocator => GetComponent<SkillLocator>();
         public ModelLocator modelLocator => GetComponent<ModelLocator>();
 
-        // The stand-in body is a point at its transform until the physics step gives it a shape (later issue).
-        public Vector3 corePosition => transform.position;
+        // The body's centre is its hurt box's centre (its feet if it has none); the feet are its transform.
+        public Vector3 corePosition
+        {
+            get
+            {
+                if (!mainHurtBox) mainHurtBox = GetComponentInChildren<HurtBox>();
+                return mainHurtBox ? mainHurtBox.transform.position : transform.position;
+            }
+        }
+
         public Vector3 footPosition => transform.position;
 
         // Authority as the body's NetworkIdentity has it: the server's, or the local client's for a player's body.
@@ -104,8 +115,21 @@ namespace RoR2
 
         private void OnDisable() => instances.Remove(this);
 
+        // Each fixed step the timed buffs run down (an expired one marks the stats dirty), then dirty stats are recalculated.
         private void FixedUpdate()
         {
+            float dt = Time.fixedDeltaTime;
+            for (int i = timedBuffs.Count - 1; i >= 0; i--)
+            {
+                var b = timedBuffs[i];
+                b.timer -= dt;
+                if (b.timer > 0f) timedBuffs[i] = b;
+                else
+                {
+                    timedBuffs.RemoveAt(i);
+                    statsDirty = true;
+                }
+            }
             if (statsDirty) RecalculateStats();
         }
 
@@ -123,22 +147,40 @@ namespace RoR2
         // Runs the On.RoR2.CharacterBody.RecalculateStats hooks around the real body.
         public void RecalculateStats() => On.RoR2.CharacterBody.InvokeRecalculateStats(this, recalculateStatsBody);
 
-        // Stand-in: only copies the base stats; level, buffs and items come later.
+        // The base stats as they are during the call (hooks may change them around it), then the game's own buffs:
+        // Slow50 halves the move speed, Entangle roots. Health above a lowered maximum is cut.
         private void RecalculateStatsBody()
         {
             statsDirty = false;
             maxHealth = baseMaxHealth;
+            regen = baseRegen;
             armor = baseArmor;
             damage = baseDamage;
             attackSpeed = baseAttackSpeed;
             crit = baseCrit;
-            moveSpeed = baseMoveSpeed;
+            float speed = baseMoveSpeed;
+            if (HasBuff(RoR2Content.Buffs.Slow50)) speed *= 0.5f;
+            if (HasBuff(RoR2Content.Buffs.Entangle)) speed = 0f;
+            moveSpeed = speed;
+            var health = healthComponent;
+            if (health && health.health > maxHealth) health.health = maxHealth;
         }
 
-        // Stand-in: buffs are kept; their timers don't run down yet (later issue).
+        // A buff that can't stack is refreshed to the longer time; one that can gets another stack with its own timer.
         public void AddTimedBuff(BuffDef buffDef, float duration)
         {
-            if (!buffDef) return;
+            if (!buffDef || duration <= 0f) return;
+            if (!buffDef.canStack)
+            {
+                for (int i = 0; i < timedBuffs.Count; i++)
+                {
+                    if (timedBuffs[i].buffDef != buffDef) continue;
+                    var b = timedBuffs[i];
+                    b.timer = Mathf.Max(b.timer, duration);
+                    timedBuffs[i] = b;
+                    return;
+                }
+            }
             timedBuffs.Add(new TimedBuff { buffDef = buffDef, timer = duration });
             MarkAllStatsDirty();
         }
@@ -157,16 +199,46 @@ namespace RoR2
         }
     }
 
+    /// <summary>
+    /// The body's health. TakeDamage runs the On.RoR2.HealthComponent.TakeDamageProcess hooks around the damage step
+    /// (server only): a dead victim, a hit already rejected or god mode take nothing (god mode rejects the hit); the damage,
+    /// doubled on a crit, is cut by armor (× 100/(100+armor), or × (2 - 100/(100-armor)) below zero); the barrier absorbs
+    /// first, then health; the force pushes the body; GlobalEventManager.onServerDamageDealt gets the report; at 0 health
+    /// the body dies (onCharacterDeathGlobal, CharacterDeathBehavior, its hurt boxes off, its master told, the body
+    /// destroyed after deathDestroySeconds), else a Stun1s hit stuns it for 1 s. Each fixed step a live body regains
+    /// regen × dt.
+    /// </summary>
     public class HealthComponent : NetworkBehaviour
     {
+        // How long a dead body stays before it is destroyed.
+        internal const float deathDestroySeconds = 1f;
+
         public float health;
         public float barrier;
         public bool godMode;
+
+        [NonSerialized] private bool killed;
 
         public CharacterBody body => GetComponent<CharacterBody>();
         public float fullHealth => body ? body.maxHealth : 0f;
         public float fullCombinedHealth => fullHealth;
         public bool alive => health > 0f;
+
+        // A body that was never spawned through its master (so never given its health) starts at full health.
+        private void Start()
+        {
+            var b = body;
+            if (killed || health > 0f || !b) return;
+            b.RecalculateStats();
+            health = fullHealth;
+        }
+
+        private void FixedUpdate()
+        {
+            var b = body;
+            if (!alive || !b || health >= fullHealth) return;
+            health = Mathf.Min(fullHealth, health + b.regen * Time.fixedDeltaTime);
+        }
 
         public void AddBarrier(float value)
         {
@@ -183,8 +255,61 @@ namespace RoR2
             On.RoR2.HealthComponent.InvokeTakeDamageProcess(this, damageInfo, takeDamageProcessBody);
         }
 
-        // Stand-in: computes nothing yet (later issue): health, barrier, godMode, rejected, the damage and death events.
-        private void TakeDamageProcess(DamageInfo damageInfo) { }
+        private void TakeDamageProcess(DamageInfo damageInfo)
+        {
+            if (!NetworkServer.active || !alive || damageInfo.rejected) return;
+            if (godMode)
+            {
+                damageInfo.rejected = true;
+                return;
+            }
+            var b = body;
+            float damage = damageInfo.damage * (damageInfo.crit ? 2f : 1f);
+            float armor = b ? b.armor : 0f;
+            damage = Mathf.Max(0f, damage * (armor >= 0f ? 100f / (100f + armor) : 2f - 100f / (100f - armor)));
+
+            float rest = damage;
+            float absorbed = Mathf.Min(barrier, rest);
+            barrier -= absorbed;
+            rest -= absorbed;
+            health = Mathf.Max(0f, health - rest);
+            Push(b, damageInfo.force);
+
+            var report = new DamageReport(damageInfo, this, damage);
+            GlobalEventManager.RaiseServerDamageDealt(report);
+            if (!alive) Die(report);
+            else if ((damageInfo.damageType.damageType & DamageType.Stun1s) != 0) SetStateOnHurt.SetStunOnObject(gameObject, 1f);
+        }
+
+        private static void Push(CharacterBody b, Vector3 force)
+        {
+            if (!b || force.sqrMagnitude <= 0f || (b.bodyFlags & CharacterBody.BodyFlags.Unmovable) != 0) return;
+            var motor = b.characterMotor;
+            if (motor)
+            {
+                motor.ApplyForce(force, true);
+                return;
+            }
+            var rigidMotor = b.GetComponent<RigidbodyMotor>();
+            if (rigidMotor && rigidMotor.rigid) rigidMotor.rigid.AddForce(force, ForceMode.Impulse);
+        }
+
+        private void Die(DamageReport report)
+        {
+            if (killed) return;
+            killed = true;
+            GlobalEventManager.RaiseCharacterDeath(report);
+            var death = GetComponent<CharacterDeathBehavior>();
+            if (death) death.OnDeath();
+            foreach (var hurtBox in GetComponentsInChildren<HurtBox>(true))
+            {
+                var collider = hurtBox.GetComponent<Collider>();
+                if (collider) collider.enabled = false;
+            }
+            var b = body;
+            if (b && b.master) b.master.OnBodyDeath(b);
+            Destroy(gameObject, deathDestroySeconds);
+        }
     }
 
     public class HurtBox : MonoBehaviour
@@ -245,7 +370,7 @@ namespace RoR2
 
     public static class FriendlyFireManager
     {
-        // Stand-in: without friendly fire, a direct hit proceeds only against another team (later issue may add the mode).
+        // The game runs without friendly fire: a direct hit proceeds only against a body of another team (or of none).
         public static bool ShouldDirectHitProceed(HealthComponent victim, TeamIndex attackerTeamIndex)
         {
             if (!victim) return false;
@@ -254,19 +379,61 @@ namespace RoR2
         }
     }
 
+    // On death the deathStateMachine enters deathState and each idleStateMachine goes Idle, at once.
     public class CharacterDeathBehavior : MonoBehaviour
     {
         public EntityStateMachine deathStateMachine;
         public SerializableEntityStateType deathState;
         public EntityStateMachine[] idleStateMachine = Array.Empty<EntityStateMachine>();
+
+        internal void OnDeath()
+        {
+            if (deathStateMachine) deathStateMachine.SetState(EntityStateMachine.NewState(deathState));
+            foreach (var machine in idleStateMachine)
+                if (machine) machine.SetState(new Idle());
+        }
     }
 
+    // Stuns its body: the targetStateMachine enters StunState for the time, each idleStateMachine goes Idle.
     public class SetStateOnHurt : NetworkBehaviour
     {
         public EntityStateMachine targetStateMachine;
         public EntityStateMachine[] idleStateMachine = Array.Empty<EntityStateMachine>();
 
-        // Stand-in: computes nothing yet (later issue): the stun state on the body's machine.
-        public static void SetStunOnObject(GameObject target, float duration) { }
+        // On the server, a live body with a SetStateOnHurt is stunned from its next fixed step.
+        public static void SetStunOnObject(GameObject target, float duration)
+        {
+            if (!NetworkServer.active || !target || duration <= 0f) return;
+            var onHurt = target.GetComponent<SetStateOnHurt>();
+            var health = target.GetComponent<HealthComponent>();
+            if (!onHurt || (health && !health.alive) || !onHurt.targetStateMachine) return;
+            onHurt.targetStateMachine.SetNextState(new StunState { stunDuration = duration });
+            foreach (var machine in onHurt.idleStateMachine)
+                if (machine) machine.SetNextState(new Idle());
+        }
+    }
+}
+
+namespace EntityStates
+{
+    // A stunned body: it stands still for stunDuration, then its machine goes back to its main state.
+    public class StunState : BaseState
+    {
+        public float stunDuration = 1f;
+
+        public override void OnEnter()
+        {
+            base.OnEnter();
+            var motor = characterMotor;
+            if (motor) motor.moveDirection = Vector3.zero;
+        }
+
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            if (fixedAge >= stunDuration && isAuthority) outer.SetNextStateToMain();
+        }
+
+        public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Death;
     }
 }

@@ -52,7 +52,8 @@ namespace RoR2
     }
 
     // The game's console: the [ConCommand] methods it knows (the game's own, and each assembly registered through R2API's
-    // CommandHelper), and the lines typed into it. Each frame it also runs the pause key (Escape) as the "pause" command.
+    // CommandHelper), and the lines typed into it. Each frame it also runs the pause key (Escape) as the "pause" command
+    // (unless Escape is closing the open chat), and the console key (BackQuote) opens and closes its window.
     public class Console : MonoBehaviour
     {
         internal sealed class ConCommand
@@ -87,16 +88,34 @@ namespace RoR2
         private void OnEnable()
         {
             if (!current) current = this;
+            RoR2.Run.onRunDestroyGlobal += OnRunEnd;
         }
 
         private void OnDisable()
         {
             if (current == this) current = null;
+            RoR2.Run.onRunDestroyGlobal -= OnRunEnd;
         }
 
+        // Leaving a run closes the chat input and the pause menu.
+        private static void OnRunEnd(RoR2.Run run)
+        {
+            UI.ChatBox.IsActive = false;
+            PauseManager.Unpause();
+        }
+
+        // Runs before the chat box's Update (same object, added first), so the chat is still open when Escape closes it.
         private void Update()
         {
-            if (current == this && Input.GetKeyDown(KeyCode.Escape)) SubmitCmd(LocalNetworkUser(), "pause");
+            if (current != this) return;
+            if (Input.GetKeyDown(KeyCode.Escape) && !UI.ChatBox.IsActive) SubmitCmd(LocalNetworkUser(), "pause");
+            if (Input.GetKeyDown(KeyCode.BackQuote))
+            {
+                bool open = UI.ConsoleWindow.instance;
+                if (open) Destroy(UI.ConsoleWindow.instance.gameObject);
+                else new GameObject("ConsoleWindow").AddComponent<UI.ConsoleWindow>();
+                Debug.Log(open ? "[console] window closed" : "[console] window opened");
+            }
         }
 
         // Adds every static [ConCommand] method of the assembly to the catalog, once per assembly.
@@ -197,7 +216,16 @@ namespace RoR2
             }
         }
 
-        private static readonly On.RoR2.PauseManager.orig_CCTogglePause togglePauseBody = args => isPaused = !isPaused;
+        private static readonly On.RoR2.PauseManager.orig_CCTogglePause togglePauseBody = args =>
+        {
+            isPaused = !isPaused;
+            Debug.Log(isPaused ? "[pause] game paused" : "[pause] game resumed");
+        };
+
+        internal static void Unpause()
+        {
+            if (isPaused) isPaused = false;
+        }
 
         // Runs the On.RoR2.PauseManager.CCTogglePause hooks around the toggle.
         [ConCommand(commandName = "pause", flags = ConVarFlags.None, helpText = "Toggles the pause menu.")]
@@ -207,15 +235,29 @@ namespace RoR2
 
 namespace RoR2.UI
 {
+    // The chat box: Return (or the keypad's Enter) opens its input; while it is open, Return sends the message (the host
+    // types none, so nothing is sent) and Escape cancels, both closing it.
     public class ChatBox : MonoBehaviour
     {
         // True while the chat input is open.
         public static bool IsActive { get; internal set; }
 
-        private static readonly On.RoR2.UI.ChatBox.orig_Update updateBody = self => { };
+        private static readonly On.RoR2.UI.ChatBox.orig_Update updateBody = self => self.ChatFrame();
 
-        // Runs the On.RoR2.UI.ChatBox.Update hooks each frame; the chat's own frame (later issue) is the innermost step.
+        // Runs the On.RoR2.UI.ChatBox.Update hooks each frame around the chat's own frame.
         private void Update() => On.RoR2.UI.ChatBox.InvokeUpdate(this, updateBody);
+
+        private void ChatFrame()
+        {
+            bool enter = Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter);
+            if (!IsActive && enter) IsActive = true;
+            else if (IsActive && (enter || Input.GetKeyDown(KeyCode.Escape))) IsActive = false;
+            else return;
+            Debug.Log(IsActive ? "[chat] opened" : "[chat] closed");
+        }
+
+        // The chat input closes with the chat box.
+        private void OnDisable() => IsActive = false;
     }
 
     public class ConsoleWindow : MonoBehaviour

@@ -1,5 +1,7 @@
-// Stand-in for the game's effects and sound (the game can't be had here): pure effects, so they are kept as data or do nothing.
+// Stand-in for the game's effects and sound (the game can't be had here): pure effects, so they are kept as data or recorded (StandIn.Played).
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 
 namespace RoR2
@@ -36,6 +38,7 @@ namespace RoR2
         [field: NonSerialized] public Grumpy.GenericPool<EffectManagerHelper> OwningPool { get; internal set; }
     }
 
+    // Effects and sounds are pure effects: each one spawned or played is only recorded in StandIn.Played.
     public static class EffectManager
     {
         // The stand-in keeps no effect pools: every effect is a fresh instance.
@@ -45,23 +48,32 @@ namespace RoR2
 
         public static EffectManagerHelper GetAndActivatePooledEffect(GameObject effectPrefab, Transform parentTransform, bool inResetLocal) => null;
 
-        // Stand-in: computes nothing yet (later issue): the effect instance with its EffectData.
-        public static void SpawnEffect(GameObject effectPrefab, EffectData effectData, bool transmit) { }
+        public static void SpawnEffect(GameObject effectPrefab, EffectData effectData, bool transmit)
+            => Record(Name(effectPrefab), effectData != null ? effectData.origin : Vector3.zero, effectData != null ? effectData.scale : 1f);
 
-        // Stand-in: computes nothing yet (later issue).
-        public static void SimpleEffect(GameObject effectPrefab, Vector3 position, Quaternion rotation, bool transmit) { }
+        public static void SimpleEffect(GameObject effectPrefab, Vector3 position, Quaternion rotation, bool transmit)
+            => Record(Name(effectPrefab), position);
 
-        // Stand-in: computes nothing yet (later issue).
-        public static void SimpleMuzzleFlash(GameObject effectPrefab, GameObject obj, string muzzleName, bool transmit) { }
+        public static void SimpleMuzzleFlash(GameObject effectPrefab, GameObject obj, string muzzleName, bool transmit)
+            => StandIn.Played.Add("effect " + Name(effectPrefab) + " on " + (obj ? obj.name : "nothing") + " at " + muzzleName);
 
-        // Sound: does nothing.
-        public static void SimpleSoundEffect(NetworkSoundEventIndex soundEventIndex, Vector3 position, bool transmit) { }
+        public static void SimpleSoundEffect(NetworkSoundEventIndex soundEventIndex, Vector3 position, bool transmit)
+            => StandIn.Played.Add("sound #" + (int)soundEventIndex + " at " + StandIn.Played.V(position));
+
+        internal static void Record(string effect, Vector3 position, float scale = 1f)
+            => StandIn.Played.Add("effect " + effect + " at " + StandIn.Played.V(position) + (scale != 1f ? " scale " + StandIn.Played.F(scale) : ""));
+
+        private static string Name(GameObject prefab) => prefab ? prefab.name : "nothing";
     }
 
     public static class Util
     {
-        // Sound: does nothing; 0 is no playing sound.
-        public static uint PlaySound(string soundString, GameObject gameObject) => 0u;
+        // Sound: recorded in StandIn.Played; 0 is no playing sound.
+        public static uint PlaySound(string soundString, GameObject gameObject)
+        {
+            if (!string.IsNullOrEmpty(soundString)) StandIn.Played.Add("sound " + soundString + " on " + (gameObject ? gameObject.name : "nothing"));
+            return 0u;
+        }
 
         public static Quaternion QuaternionSafeLookRotation(Vector3 forward)
             => forward.sqrMagnitude > Mathf.Epsilon ? Quaternion.LookRotation(forward) : Quaternion.identity;
@@ -95,4 +107,28 @@ public class BezierCurveLine : MonoBehaviour
 
     // Drawing: does nothing.
     public void UpdateBezier(float deltaTime) { }
+}
+
+namespace StandIn
+{
+    /// <summary>The pure effects of the game, as they would have been seen or heard: the latest lines, oldest first, with the game time.</summary>
+    public static class Played
+    {
+        private const int keep = 500;
+        private static readonly List<string> lines = new List<string>();
+
+        public static IReadOnlyList<string> Lines => lines;
+
+        public static void Clear() => lines.Clear();
+
+        internal static void Add(string line)
+        {
+            if (lines.Count >= keep) lines.RemoveAt(0);
+            lines.Add("t=" + F(Time.time) + " " + line);
+        }
+
+        internal static string F(float v) => v.ToString("0.##", CultureInfo.InvariantCulture);
+
+        internal static string V(Vector3 v) => "(" + F(v.x) + ", " + F(v.y) + ", " + F(v.z) + ")";
+    }
 }

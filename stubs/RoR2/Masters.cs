@@ -35,6 +35,12 @@ namespace RoR2
             if (characterBody) characterBody.master = this;
         }
 
+        // Told by the body's HealthComponent when its body dies: an AI master goes with its body; a player's stays.
+        internal void OnBodyDeath(CharacterBody body)
+        {
+            if (!playerCharacterMasterController) Destroy(gameObject, HealthComponent.deathDestroySeconds);
+        }
+
         /// <summary>
         /// Spawns the body prefab at the spot: links it to this master, puts it on the master's team, gives each skill slot
         /// the loadout's variant with full stock, wears the loadout's skin and starts at full health. A player's body is

@@ -86,6 +86,7 @@ namespace RoR2
         public SkinChangeResponse[] skinChangeResponses = Array.Empty<SkinChangeResponse>();
     }
 
+    // The local player's gameplay camera: the rig and its scene camera.
     public class CameraRigController : MonoBehaviour
     {
         private static readonly List<CameraRigController> instances = new List<CameraRigController>();
@@ -96,6 +97,15 @@ namespace RoR2
         private void OnEnable() => instances.Add(this);
 
         private void OnDisable() => instances.Remove(this);
+
+        // Stand-in: each stage gets the local player's rig as it starts (AssetWorld hooks this at boot); it goes with the
+        // run's scene. Its view is never drawn (renders are blank), so it doesn't follow the body.
+        internal static void PlaceInStage(Stage stage)
+        {
+            var go = new GameObject("Main Camera");
+            var rig = go.AddComponent<CameraRigController>();
+            rig.sceneCam = go.AddComponent<Camera>();
+        }
     }
 }
 

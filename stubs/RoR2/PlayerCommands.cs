@@ -1,4 +1,4 @@
-// Stand-in for the player at the keyboard (no part of the game): the host's console lines that play (spawn, aim, hold, press, wait) or look (bodies, screen); other lines go to the game's console.
+// Stand-in for the player at the keyboard (no part of the game): the host's console lines that play (spawn, aim, move, hold, press, wait) or look (bodies, screen); other lines go to the game's console.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -32,7 +32,7 @@ namespace StandIn
             }
         }
 
-        /// <summary>Runs the line if it is a player command (spawn, aim, hold, press, wait, bodies, screen); false otherwise.</summary>
+        /// <summary>Runs the line if it is a player command (spawn, aim, move, hold, press, wait, bodies, screen); false otherwise.</summary>
         public static bool TryRun(string line, out string reply)
         {
             reply = null;
@@ -44,6 +44,7 @@ namespace StandIn
             {
                 case "spawn": reply = Spawn(words); return true;
                 case "aim": reply = Aim(words); return true;
+                case "move": reply = Move(words); return true;
                 case "hold": reply = Hold(words); return true;
                 case "press": reply = Press(words); return true;
                 case "wait":
@@ -104,6 +105,19 @@ namespace StandIn
             return "aim " + V(PlayerInput.aimDirection) + " at " + best.name + " (" + F(Mathf.Sqrt(bestDistance)) + " m)";
         }
 
+        // move <x> <z> | move stop: the stick held toward that world direction (length up to 1) until changed.
+        private static string Move(List<string> words)
+        {
+            if (words.Count == 1 && words[0].ToLowerInvariant() == "stop") PlayerInput.moveVector = Vector3.zero;
+            else if (words.Count == 2)
+            {
+                var move = new Vector3(Number(words, 0, 0f), 0f, Number(words, 1, 0f));
+                PlayerInput.moveVector = move.sqrMagnitude > 1f ? move.normalized : move;
+            }
+            else throw new ArgumentException("usage: move <x> <z> | move stop");
+            return "move " + V(PlayerInput.moveVector);
+        }
+
         // hold <skill1|skill2|skill3|skill4|jump|sprint> [seconds]: down while the game runs; the release
         // reaches the game with the next frame that runs.
         private static string Hold(List<string> words)
@@ -134,7 +148,7 @@ namespace StandIn
             return sb.Length > 0 ? sb.ToString().TrimEnd('\n') : "no bodies";
         }
 
-        // One body: name, team, health/full, barrier, position, velocity, buffs, and each machine's state.
+        // One body: name, team, health/full, barrier, armor, move speed, position, velocity, buffs, skill stocks and cooldowns, and each machine's state.
         private static string Describe(CharacterBody body)
         {
             if (!body) return "nothing";
@@ -143,6 +157,7 @@ namespace StandIn
             sb.Append(" team ").Append(team ? team.teamIndex.ToString() : "none");
             var health = body.healthComponent;
             if (health) sb.Append(" health ").Append(F(health.health)).Append('/').Append(F(health.fullHealth)).Append(" barrier ").Append(F(health.barrier));
+            sb.Append(" armor ").Append(F(body.armor)).Append(" speed ").Append(F(body.moveSpeed));
             if (body.isElite) sb.Append(" elite");
             if (body.isBoss) sb.Append(" boss");
             if (body.isChampion) sb.Append(" champion");
@@ -159,6 +174,18 @@ namespace StandIn
             foreach (var kv in seen)
                 buffs.Add(kv.Key.name + (kv.Value.count > 1 ? " x" + kv.Value.count : "") + " " + F(kv.Value.time) + "s");
             sb.Append(" buffs [").Append(string.Join(", ", buffs)).Append(']');
+
+            // The four skill buttons: stock, and the cooldown while it recharges.
+            var locator = body.skillLocator;
+            var skills = new List<string>();
+            var slots = locator ? new[] { locator.primary, locator.secondary, locator.utility, locator.special } : new GenericSkill[0];
+            for (int i = 0; i < slots.Length; i++)
+            {
+                if (!slots[i] || !slots[i].skillDef) continue;
+                float cooldown = slots[i].cooldownRemaining;
+                skills.Add("skill" + (i + 1) + " " + slots[i].stock + (cooldown > 0f ? " " + F(cooldown) + "s" : ""));
+            }
+            if (skills.Count > 0) sb.Append(" skills [").Append(string.Join(", ", skills)).Append(']');
 
             foreach (var machine in body.GetComponents<EntityStateMachine>())
                 sb.Append(' ').Append(machine.customName).Append('=').Append(machine.state != null ? machine.state.GetType().Name : "none");

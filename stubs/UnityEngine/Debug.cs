@@ -19,10 +19,12 @@ namespace UnityEngine
         public static void LogError(object message) => Application.Raise(Text(message), LogType.Error, null);
         public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
 
+        // The trace is the exception's own, from where it was thrown to where it was caught.
         public static void LogException(Exception exception)
         {
+            var traceType = Application.GetStackTraceLogType(LogType.Exception);
             Application.Raise(exception.GetType().Name + ": " + exception.Message, LogType.Exception,
-                exception.StackTrace ?? "");
+                traceType == StackTraceLogType.None ? "" : Application.Trace(new StackTrace(exception, true), traceType == StackTraceLogType.ScriptOnly));
         }
 
         public static void DrawLine(Vector3 start, Vector3 end, Color color = default, float duration = 0f) { }
@@ -58,22 +60,35 @@ namespace UnityEngine
 
         public static StackTraceLogType GetStackTraceLogType(LogType logType) => traceTypes[logType];
 
+        // Called on the caller's thread, at once, like the engine's; the trace is the caller's (below).
         internal static void Raise(string condition, LogType type, string stackTrace)
         {
-            // The trace holds the managed frames of the caller, skipping the logging calls themselves.
             if (stackTrace == null)
-                stackTrace = traceTypes[type] == StackTraceLogType.None ? "" : CallerTrace();
+            {
+                var traceType = traceTypes[type];
+                stackTrace = traceType == StackTraceLogType.None ? "" : Trace(new StackTrace(1, true), traceType == StackTraceLogType.ScriptOnly);
+            }
             logMessageReceived?.Invoke(condition, stackTrace, type);
         }
 
-        private static string CallerTrace()
+        // One "Type:Method () (at file:line)" line a frame, from the caller of Debug outward. In the engine the frames
+        // below the scripts' entry (Update, a coroutine step, a console line) are native and not in a ScriptOnly trace;
+        // here that is where the stand-in's own loop and host (namespace StandIn) begin, so ScriptOnly stops there.
+        internal static string Trace(StackTrace trace, bool scriptOnly)
         {
             var sb = new StringBuilder();
-            foreach (var frame in new StackTrace(3, false).GetFrames() ?? Array.Empty<StackFrame>())
+            bool inCaller = false;
+            foreach (var frame in trace.GetFrames() ?? Array.Empty<StackFrame>())
             {
                 var m = frame.GetMethod();
+                var type = m != null ? m.DeclaringType : null;
+                if (!inCaller && (type == typeof(Debug) || type == typeof(Application))) continue;
+                inCaller = true;
                 if (m == null) continue;
-                sb.Append(m.DeclaringType != null ? m.DeclaringType.FullName : "?").Append(':').Append(m.Name).Append("()\n");
+                if (scriptOnly && type != null && type.Namespace == "StandIn") break;
+                sb.Append(type != null ? type.FullName : "?").Append(':').Append(m.Name).Append(" ()");
+                if (frame.GetFileName() != null) sb.Append(" (at ").Append(frame.GetFileName()).Append(':').Append(frame.GetFileLineNumber()).Append(')');
+                sb.Append('\n');
             }
             return sb.ToString();
         }

@@ -796,7 +796,7 @@ namespace SalvagerMod.Survivors.Salvager
                 if (EvolutionSettings.TryParseThresholds(TierThresholds.Value, out var parsed, out var err))
                     s.tierThresholds = parsed;
                 else
-                    Log.Warning("[Salvager] Invalid Evolution.TierThresholds '" + TierThresholds.Value + "' (" + err + "); using defaults 35,95,195,320.");
+                    Log.Warning("[Salvager] Invalid Evolution.TierThresholds '" + TierThresholds.Value + "' (" + err + "); using defaults 70,190,390,640.");
                 s.radiusMeters = Mathf.Max(0f, SalvageRadius.Value);
                 s.rewardNormal = Mathf.Max(0, RewardNormal.Value);
                 s.rewardElite = Mathf.Max(0, RewardElite.Value);

@@ -50,9 +50,10 @@ namespace StandIn
 
         internal static float ScaleY(Matrix4x4 m) => m.MultiplyVector(Vector3.up).magnitude;
 
-        /// <summary>One line per draw of the last frame: kind, rect (x,y wxh), colour as #RRGGBBAA, text.</summary>
+        /// <summary>One line per draw of the last frame: kind, rect (x,y wxh), colour as #RRGGBBAA, text; "nothing drawn" if none.</summary>
         public static string Dump()
         {
+            if (last.Count == 0) return "nothing drawn\n";
             var sb = new StringBuilder();
             foreach (var d in last)
             {

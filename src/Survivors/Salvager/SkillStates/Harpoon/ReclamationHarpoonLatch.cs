@@ -164,9 +164,9 @@ namespace SalvagerMod.Survivors.Salvager.SkillStates.Harpoon
                     float d = to.magnitude;
                     // Per-tick step toward the relinquish line (see CombatRules.PullStepSpeed).
                     float step = CombatRules.PullStepSpeed(d, 3.5f, s.heavySelfPullSpeed, Time.fixedDeltaTime);
-                    // A step of zero or less means the player is already inside the 3.5 m stop
-                    // distance.
-                    if (step <= 0f)
+                    // A step of under 1 cm means the player has reached the 3.5 m stop distance;
+                    // the step closes the gap exactly, so the player lands on it, never inside.
+                    if (step * Time.fixedDeltaTime < 0.01f)
                         stop = true;
                     else
                         characterMotor.velocity = (to / d) * step;
