@@ -111,9 +111,43 @@ namespace RoR2
         public CharacterMaster Perform() => null;
     }
 
-    // The AI that drives a non-player master.
+    // The AI that drives a non-player master: its body stands its ground and strikes the nearest enemy within
+    // melee reach, so a player who comes close takes hits.
     public class BaseAI : MonoBehaviour
     {
+        public float meleeReach = 3f;
+        public float attackInterval = 1.5f;
+
+        [NonSerialized] private float attackTimer;
+
+        private void FixedUpdate()
+        {
+            var master = GetComponent<CharacterMaster>();
+            var body = master ? master.GetBody() : null;
+            if (!NetworkServer.active || !body || !body.healthComponent || !body.healthComponent.alive) return;
+            attackTimer -= Time.fixedDeltaTime;
+            if (attackTimer > 0f) return;
+
+            HealthComponent target = null;
+            float nearest = meleeReach;
+            foreach (var other in CharacterBody.readOnlyInstancesList)
+            {
+                if (!other || other == body || !other.healthComponent || !other.healthComponent.alive) continue;
+                if (!FriendlyFireManager.ShouldDirectHitProceed(other.healthComponent, body.teamComponent.teamIndex)) continue;
+                float gap = Vector3.Distance(other.corePosition, body.corePosition) - other.radius - body.radius;
+                if (gap < nearest) { nearest = gap; target = other.healthComponent; }
+            }
+            if (!target) return;
+
+            attackTimer = attackInterval;
+            target.TakeDamage(new DamageInfo
+            {
+                attacker = body.gameObject,
+                inflictor = body.gameObject,
+                damage = body.damage,
+                position = target.body.corePosition,
+            });
+        }
     }
 
     public class AISkillDriver : MonoBehaviour
