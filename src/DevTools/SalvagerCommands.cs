@@ -83,7 +83,7 @@ namespace SalvagerMod.DevTools
         // Core/upgrade are choose-ONCE normally; these dev commands replace an installed choice mid-run
         // (and reach the required tier first). Option -1 = back to Scrapcaster on the Primary core.
         [ConCommand(commandName = "salvager_set_core", flags = ConVarFlags.ExecuteOnServer,
-            helpText = "salvager_set_core <shredder|siege|arc|none> : DEV - swap the installed primary core mid-run (reaches 35 Scrap first if needed)")]
+            helpText = "salvager_set_core <shredder|siege|arc|none> : DEV - swap the installed primary core mid-run (reaches tier 1 first if needed)")]
         private static void CCSetCore(ConCommandArgs args)
         {
             var n = GetCallerSalvager(args);

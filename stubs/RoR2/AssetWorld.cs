@@ -76,8 +76,8 @@ namespace StandIn
             Add(masterKeys, drones + "FlameDroneMaster.prefab", () => Master("FlameDroneMaster", drones + "FlameDroneBody.prefab"));
 
             // Projectiles.
-            Add(projectileKeys, drones + "MicroMissileProjectile.prefab", () => Projectile("MicroMissileProjectile", 25f, 10f));
-            Add(projectileKeys, "RoR2/Base/Toolbot/ToolbotGrenadeLauncherProjectile.prefab", () => Projectile("ToolbotGrenadeLauncherProjectile", 80f, 5f));
+            Add(projectileKeys, drones + "MicroMissileProjectile.prefab", () => Projectile("MicroMissileProjectile", 25f, 10f, 2f, true));
+            Add(projectileKeys, "RoR2/Base/Toolbot/ToolbotGrenadeLauncherProjectile.prefab", () => Projectile("ToolbotGrenadeLauncherProjectile", 80f, 5f, 3f, false));
 
             // Effects: tracers, impacts, muzzle flashes, explosions, lightning orbs; some shake the camera or distort the screen.
             Effect("RoR2/Base/Commando/TracerCommandoDefault.prefab", Kind.Tracer);
@@ -434,7 +434,8 @@ namespace StandIn
 
         // ---------------------------------------------------------------- projectiles
 
-        private static GameObject Projectile(string name, float speed, float lifetime)
+        // A projectile that flies ahead and explodes at its first contact; a homing one steers toward its target.
+        private static GameObject Projectile(string name, float speed, float lifetime, float blastRadius, bool homing)
         {
             var go = Prefab(name);
             go.AddComponent<ProjectileController>();
@@ -442,7 +443,14 @@ namespace StandIn
             var simple = go.AddComponent<ProjectileSimple>();
             simple.desiredForwardSpeed = speed;
             simple.lifetime = lifetime;
-            go.AddComponent<ProjectileExplosion>();
+            if (homing)
+            {
+                go.AddComponent<ProjectileTargetComponent>();
+                go.AddComponent<ProjectileSteerTowardTarget>().rotationSpeed = 180f;
+            }
+            var explosion = go.AddComponent<ProjectileImpactExplosion>();
+            explosion.blastRadius = blastRadius;
+            explosion.explosionEffect = Get("RoR2/Base/Common/VFX/OmniExplosionVFXQuick.prefab");
             return go;
         }
 

@@ -1,4 +1,4 @@
-// Stand-in for the game's effects and sound (the game can't be had here): pure effects, so they are kept as data or recorded (StandIn.Played).
+// Stand-in for the game's effects and sound (the game can't be had here): pure effects, so they are kept as data or recorded (StandIn.Played); an effect that carries a script of the plugin's is also played, so the script runs.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -38,7 +38,8 @@ namespace RoR2
         [field: NonSerialized] public Grumpy.GenericPool<EffectManagerHelper> OwningPool { get; internal set; }
     }
 
-    // Effects and sounds are pure effects: each one spawned or played is only recorded in StandIn.Played.
+    // Effects and sounds are pure effects: each one spawned or played is recorded in StandIn.Played; only the plugin's effect
+    // scripts are run.
     public static class EffectManager
     {
         // The stand-in keeps no effect pools: every effect is a fresh instance.
@@ -49,10 +50,16 @@ namespace RoR2
         public static EffectManagerHelper GetAndActivatePooledEffect(GameObject effectPrefab, Transform parentTransform, bool inResetLocal) => null;
 
         public static void SpawnEffect(GameObject effectPrefab, EffectData effectData, bool transmit)
-            => Record(Name(effectPrefab), effectData != null ? effectData.origin : Vector3.zero, effectData != null ? effectData.scale : 1f);
+        {
+            Record(Name(effectPrefab), effectData != null ? effectData.origin : Vector3.zero, effectData != null ? effectData.scale : 1f);
+            PlayScripts(effectPrefab, effectData);
+        }
 
         public static void SimpleEffect(GameObject effectPrefab, Vector3 position, Quaternion rotation, bool transmit)
-            => Record(Name(effectPrefab), position);
+        {
+            Record(Name(effectPrefab), position);
+            PlayScripts(effectPrefab, new EffectData { origin = position, rotation = rotation });
+        }
 
         public static void SimpleMuzzleFlash(GameObject effectPrefab, GameObject obj, string muzzleName, bool transmit)
             => StandIn.Played.Add("effect " + Name(effectPrefab) + " on " + (obj ? obj.name : "nothing") + " at " + muzzleName);
@@ -64,6 +71,37 @@ namespace RoR2
             => StandIn.Played.Add("effect " + effect + " at " + StandIn.Played.V(position) + (scale != 1f ? " scale " + StandIn.Played.F(scale) : ""));
 
         private static string Name(GameObject prefab) => prefab ? prefab.name : "nothing";
+
+        // An effect prefab that carries a script of the plugin's is also played: an instance at the data's origin and
+        // rotation (scaled by it where applyScale), its EffectComponent holding a copy of the data, so that the script runs;
+        // the instance is gone after 20 s if the script has not ended it before (the game's effects end on their own timers).
+        private static void PlayScripts(GameObject effectPrefab, EffectData effectData)
+        {
+            if (!effectPrefab || effectData == null || !HasPluginScript(effectPrefab)) return;
+            var data = new EffectData
+            {
+                origin = effectData.origin,
+                start = effectData.start,
+                rotation = effectData.rotation,
+                scale = effectData.scale,
+                genericFloat = effectData.genericFloat,
+            };
+            var instance = UnityEngine.Object.Instantiate(effectPrefab, data.origin, data.rotation);
+            var component = instance.GetComponent<EffectComponent>();
+            if (component)
+            {
+                component.effectData = data;
+                if (component.applyScale) instance.transform.localScale = Vector3.one * data.scale;
+            }
+            UnityEngine.Object.Destroy(instance, 20f);
+        }
+
+        private static bool HasPluginScript(GameObject prefab)
+        {
+            foreach (var behaviour in prefab.GetComponentsInChildren<MonoBehaviour>(true))
+                if (behaviour && behaviour.GetType().Assembly != typeof(EffectManager).Assembly) return true;
+            return false;
+        }
     }
 
     public static class Util

@@ -1,4 +1,4 @@
-// Stand-in for the player at the keyboard (no part of the game): the host's console lines that play (spawn, aim, move, hold, press, wait) or look (bodies, screen); other lines go to the game's console.
+// Stand-in for the player at the keyboard (no part of the game): the host's console lines that play (spawn, aim, move, hold, press, wait, wall) or look (bodies, screen); other lines go to the game's console.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -10,6 +10,8 @@ namespace StandIn
 {
     public static class PlayerCommands
     {
+        private static readonly List<GameObject> walls = new List<GameObject>();
+
         /// <summary>
         /// Runs one typed line: a player command of this class, else the game's console (whose output goes to the log).
         /// Returns the reply to print (empty for the game's console); errors come back as "error: ...".
@@ -32,7 +34,7 @@ namespace StandIn
             }
         }
 
-        /// <summary>Runs the line if it is a player command (spawn, aim, move, hold, press, wait, bodies, screen); false otherwise.</summary>
+        /// <summary>Runs the line if it is a player command (spawn, aim, move, hold, press, wait, wall, bodies, screen); false otherwise.</summary>
         public static bool TryRun(string line, out string reply)
         {
             reply = null;
@@ -47,6 +49,7 @@ namespace StandIn
                 case "move": reply = Move(words); return true;
                 case "hold": reply = Hold(words); return true;
                 case "press": reply = Press(words); return true;
+                case "wall": reply = Wall(words); return true;
                 case "wait":
                     float seconds = Number(words, 0, 1f);
                     Loop.Run(seconds);
@@ -138,6 +141,34 @@ namespace StandIn
             Keys.Press(key);
             Loop.Step();
             return "pressed " + key;
+        }
+
+        // wall <distance> | wall clear: a wall on the world layer (40 m wide, 20 m high, 1 m thick) standing across the
+        // player's level aim, its near face that far from the player; clear takes every such wall away.
+        private static string Wall(List<string> words)
+        {
+            if (words.Count == 1 && words[0].ToLowerInvariant() == "clear")
+            {
+                int count = 0;
+                foreach (var w in walls)
+                    if (w) { UnityEngine.Object.DestroyImmediate(w); count++; }
+                walls.Clear();
+                return "cleared " + count + " wall" + (count == 1 ? "" : "s");
+            }
+            if (words.Count != 1) throw new ArgumentException("usage: wall <distance> | wall clear");
+            float distance = Number(words, 0, 10f);
+            var player = Game.playerBody;
+            if (!player) throw new InvalidOperationException("The player has no body.");
+            Vector3 forward = PlayerInput.aimDirection;
+            forward.y = 0f;
+            forward = forward.sqrMagnitude > 1e-6f ? forward.normalized : Vector3.forward;
+            Vector3 feet = player.transform.position;
+            var wall = new GameObject("StandIn Wall") { layer = PhysicsWorld.groundLayer };
+            wall.transform.position = new Vector3(feet.x, 10f, feet.z) + forward * (distance + 0.5f);
+            wall.transform.rotation = Quaternion.LookRotation(forward);
+            wall.AddComponent<BoxCollider>().size = new Vector3(40f, 20f, 1f);
+            walls.Add(wall);
+            return "wall " + F(distance) + " m ahead along " + V(forward);
         }
 
         private static string Bodies()
