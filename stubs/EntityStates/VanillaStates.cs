@@ -1,6 +1,7 @@
 // Stand-in for the game's vanilla entity states whose asset fields the plugin borrows (the game can't be had here).
 using RoR2;
 using UnityEngine;
+using UnityEngine.Networking;
 
 // The static asset fields below are null or empty for now: a later step fills them from the stand-in's asset world.
 
@@ -71,7 +72,8 @@ namespace EntityStates.Captain.Weapon
 
 namespace EntityStates.Drone
 {
-    // A drone's death: it falls, and hitting something explodes it on the server.
+    // A drone's death: its body falls (its rigidbody's gravity on), and on the server its reaching the ground calls
+    // OnImpactServer once.
     public class DeathState : GenericCharacterDeath
     {
         public GameObject initialExplosionEffect;
@@ -79,7 +81,24 @@ namespace EntityStates.Drone
         public string initialSoundString = "";
         public string deathSoundString = "";
 
-        // Stand-in: computes nothing yet (later issue): the fall and the impact that calls OnImpactServer.
+        private bool impacted;
+
+        public override void OnEnter()
+        {
+            base.OnEnter();
+            var rigidbody = GetComponent<Rigidbody>();
+            if (rigidbody) rigidbody.useGravity = true;
+        }
+
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            if (impacted || !NetworkServer.active || !transform || transform.position.y > 0.05f) return;
+            impacted = true;
+            OnImpactServer(transform.position);
+        }
+
+        // The vanilla drone's explosion on impact is a pure effect here.
         public virtual void OnImpactServer(Vector3 contactPoint) { }
     }
 }

@@ -70,10 +70,11 @@ namespace StandIn
             Add(bodyKeys, drones + "Drone2Body.prefab", () => Drone("Drone2Body", "DRONE_HEALING_BODY_NAME", 150f, 10f));
             Add(bodyKeys, drones + "MissileDroneBody.prefab", () => Drone("MissileDroneBody", "DRONE_MISSILE_BODY_NAME", 200f, 12f));
             Add(bodyKeys, drones + "FlameDroneBody.prefab", () => Drone("FlameDroneBody", "FLAMEDRONE_BODY_NAME", 200f, 12f));
-            Add(masterKeys, drones + "Drone1Master.prefab", () => Master("Drone1Master", drones + "Drone1Body.prefab"));
-            Add(masterKeys, drones + "Drone2Master.prefab", () => Master("Drone2Master", drones + "Drone2Body.prefab"));
-            Add(masterKeys, drones + "DroneMissileMaster.prefab", () => Master("DroneMissileMaster", drones + "MissileDroneBody.prefab"));
-            Add(masterKeys, drones + "FlameDroneMaster.prefab", () => Master("FlameDroneMaster", drones + "FlameDroneBody.prefab"));
+            // Their AI follows the owner and shoots (the gunner often, the missile drone far, the flame drone close), or heals.
+            Add(masterKeys, drones + "Drone1Master.prefab", () => DroneMaster("Drone1Master", drones + "Drone1Body.prefab", 40f, 0.5f, false));
+            Add(masterKeys, drones + "Drone2Master.prefab", () => DroneMaster("Drone2Master", drones + "Drone2Body.prefab", 20f, 1f, true));
+            Add(masterKeys, drones + "DroneMissileMaster.prefab", () => DroneMaster("DroneMissileMaster", drones + "MissileDroneBody.prefab", 60f, 2f, false));
+            Add(masterKeys, drones + "FlameDroneMaster.prefab", () => DroneMaster("FlameDroneMaster", drones + "FlameDroneBody.prefab", 12f, 0.25f, false));
 
             // Projectiles.
             Add(projectileKeys, drones + "MicroMissileProjectile.prefab", () => Projectile("MicroMissileProjectile", 25f, 10f, 2f, true));
@@ -411,6 +412,17 @@ namespace StandIn
             var shoot = go.AddComponent<AISkillDriver>();
             shoot.customName = "ShootPrimary";
             shoot.skillSlot = SkillSlot.Primary;
+            return go;
+        }
+
+        // A drone's master: its AI hovers by the owner and shoots within range every interval, or heals the owner.
+        private static GameObject DroneMaster(string name, string bodyKey, float range, float interval, bool heals)
+        {
+            var go = Master(name, bodyKey);
+            var ai = go.GetComponent<BaseAI>();
+            ai.droneRange = range;
+            ai.attackInterval = interval;
+            ai.healsOwner = heals;
             return go;
         }
 

@@ -281,6 +281,15 @@ namespace RoR2
             else if ((damageInfo.damageType.damageType & DamageType.Stun1s) != 0) SetStateOnHurt.SetStunOnObject(gameObject, 1f);
         }
 
+        // Health lost to decay (the HealthDecay item, run by the master's Inventory): neither the barrier nor armor
+        // stops it, and no damage event is raised; at 0 the body dies with no attacker.
+        internal void Decay(float amount)
+        {
+            if (!NetworkServer.active || !alive || amount <= 0f) return;
+            health = Mathf.Max(0f, health - amount);
+            if (!alive) Die(new DamageReport(new DamageInfo { position = body ? body.corePosition : transform.position }, this, amount));
+        }
+
         private static void Push(CharacterBody b, Vector3 force)
         {
             if (!b || force.sqrMagnitude <= 0f || (b.bodyFlags & CharacterBody.BodyFlags.Unmovable) != 0) return;
