@@ -1,14 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using EntityStates;
 using RoR2;
-using SalvagerMod.Network;
 using SalvagerMod.Survivors.Salvager;
 using StandIn;
 using UnityEngine;
 using Xunit;
+using static SalvagerMod.Tests.Host.Host;
 using Object = UnityEngine.Object;
 
 namespace SalvagerMod.Tests.Host
@@ -19,61 +18,16 @@ namespace SalvagerMod.Tests.Host
     public sealed class CombatTests : IDisposable
     {
         private readonly List<DamageReport> hits = new List<DamageReport>();
-        private readonly Action<DamageReport> record;
-        private readonly bool devCommands = SalvagerConfig.EnableDevCommands.Value;
+        private readonly TestScope scope;
 
-        public CombatTests()
-        {
-            PlayerInput.Reset();
-            record = hits.Add;
-            GlobalEventManager.onServerDamageDealt += record;
-        }
+        public CombatTests() => scope = new TestScope(hits.Add, SalvagerConfig.EnableDevCommands);
 
-        public void Dispose()
-        {
-            GlobalEventManager.onServerDamageDealt -= record;
-            PlayerInput.Reset();
-            Game.EndRun();
-            if (SalvagerConfig.EnableDevCommands.Value != devCommands) SalvagerConfig.EnableDevCommands.Value = devCommands;
-        }
+        public void Dispose() => scope.Dispose();
 
-        private static CharacterBody Start(string loadout = null)
-        {
-            var choices = new Dictionary<string, int>();
-            if (loadout != null) choices[loadout.Split('=')[0]] = int.Parse(loadout.Split('=')[1]);
-            Game.StartRun(choices);
-            Loop.Run(0.2f);
-            LogOutput.Clear();
-            return Game.playerBody;
-        }
-
-        private static string Play(string line)
-        {
-            string reply = PlayerCommands.Run(line);
-            Assert.False(reply.StartsWith("error"), reply);
-            return reply;
-        }
-
-        private static CharacterBody Spawn(string enemy, float distance)
-        {
-            var body = Game.SpawnEnemy(enemy, distance);
-            Loop.Step();
-            return body;
-        }
-
-        private static string MachineState(CharacterBody body, string machine)
-            => EntityStateMachine.FindByCustomName(body.gameObject, machine).state?.GetType().Name;
-
-        private static int Scrap => Game.playerBody.GetComponent<SalvagerEvolutionNetworker>().salvageTotal;
-
-        private static string[] Log(string part) => LogOutput.Lines.Where(l => l.Contains(part)).ToArray();
+        private static int Scrap => Networker.salvageTotal;
 
         private DamageReport[] HitsOn(CharacterBody victim, DamageSource source)
             => hits.Where(h => h.victimBody == victim && h.damageInfo.damageType.damageSource == source).ToArray();
-
-        // The player kills it outright (what the skills' DamageInfo carries, with a damage no body survives).
-        private static void Kill(CharacterBody victim)
-            => victim.healthComponent.TakeDamage(new DamageInfo { damage = 1e6f, attacker = Game.playerBody.gameObject, position = victim.corePosition });
 
         [Fact]
         public void J6_EachScrapcasterVolley_HitsWhatItAimsAt_AndOverdriveDoublesTheVolley()
@@ -116,7 +70,7 @@ namespace SalvagerMod.Tests.Host
             for (int i = 0; i < 180 && !stunned; i++)
             {
                 Loop.Step();
-                stunned = MachineState(lemurian, "Body") == nameof(StunState);
+                stunned = State(lemurian, "Body") == nameof(StunState);
             }
             Assert.True(stunned);
             float distance = Vector3.Distance(lemurian.corePosition, player.corePosition);
@@ -138,7 +92,7 @@ namespace SalvagerMod.Tests.Host
             Assert.Equal(0, player.skillLocator.secondary.stock);
             // Reeled in to the stop line, the latch lets go.
             Play("wait 1");
-            Assert.Equal("Idle", MachineState(player, "Weapon2"));
+            Assert.Equal("Idle", State(player, "Weapon2"));
         }
 
         [Fact]
@@ -162,7 +116,7 @@ namespace SalvagerMod.Tests.Host
             Play("hold skill2 0.1");
             Play("wait 1");
             Assert.Single(Log("harpoon missed at 125.0 m: reeling in, no cooldown"));
-            Assert.Equal("Idle", MachineState(player, "Weapon2"));
+            Assert.Equal("Idle", State(player, "Weapon2"));
             Assert.Equal(1, player.skillLocator.secondary.stock);
             Assert.Equal(0f, player.skillLocator.secondary.cooldownRemaining);
             Assert.Empty(hits);
@@ -181,9 +135,9 @@ namespace SalvagerMod.Tests.Host
             {
                 Loop.Step();
                 peak = Mathf.Max(peak, player.transform.position.y);
-                stunned |= MachineState(lemurian, "Body") == nameof(StunState);
+                stunned |= State(lemurian, "Body") == nameof(StunState);
             }
-            Assert.Equal(nameof(Survivors.Salvager.SkillStates.ScrapThrusters), MachineState(player, "Body"));
+            Assert.Equal(nameof(Survivors.Salvager.SkillStates.ScrapThrusters), State(player, "Body"));
             PlayerInput.Hold("skill3", false);
             Play("move stop");
             Play("wait 1");
@@ -191,7 +145,7 @@ namespace SalvagerMod.Tests.Host
             Assert.True(peak > 2f && player.transform.position.z > 8f, "flew to " + player.transform.position);
             Assert.Equal(2.5f * player.damage, Assert.Single(HitsOn(lemurian, DamageSource.Utility)).damageDealt, 3);
             Assert.True(stunned);
-            Assert.Equal(nameof(GenericCharacterMain), MachineState(player, "Body"));
+            Assert.Equal(nameof(GenericCharacterMain), State(player, "Body"));
         }
 
         [Fact]
@@ -215,7 +169,7 @@ namespace SalvagerMod.Tests.Host
             Assert.Single(Log("piston leap: slam"));
             Assert.Single(Log("(slam): 800% shockwave, 1 hit"));
             Assert.Equal(8f * player.damage, Assert.Single(HitsOn(golem, DamageSource.Utility)).damageDealt, 3);
-            Assert.Equal(nameof(StunState), MachineState(golem, "Body"));
+            Assert.Equal(nameof(StunState), State(golem, "Body"));
         }
 
         [Fact]

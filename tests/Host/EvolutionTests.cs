@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using RoR2;
 using SalvagerMod.Combat;
 using SalvagerMod.Network;
@@ -11,6 +10,7 @@ using SalvagerMod.Survivors.Salvager.SkillStates.Weapons;
 using StandIn;
 using UnityEngine;
 using Xunit;
+using static SalvagerMod.Tests.Host.Host;
 using Object = UnityEngine.Object;
 
 namespace SalvagerMod.Tests.Host
@@ -23,63 +23,28 @@ namespace SalvagerMod.Tests.Host
     {
         private readonly List<DamageReport> hits = new List<DamageReport>();
         private readonly Dictionary<DamageReport, float> hitTimes = new Dictionary<DamageReport, float>();
-        private readonly Action<DamageReport> record;
-        private readonly bool devCommands = SalvagerConfig.EnableDevCommands.Value;
-        private readonly bool manualPicker = SalvagerConfig.ManualEvolutionPicker.Value;
+        private readonly TestScope scope;
 
         public EvolutionTests()
         {
-            PlayerInput.Reset();
-            record = r =>
+            scope = new TestScope(r =>
             {
                 hits.Add(r);
                 hitTimes[r] = Time.time;
-            };
-            GlobalEventManager.onServerDamageDealt += record;
+            }, SalvagerConfig.EnableDevCommands, SalvagerConfig.ManualEvolutionPicker);
             SalvagerConfig.EnableDevCommands.Value = true;
         }
 
-        public void Dispose()
-        {
-            GlobalEventManager.onServerDamageDealt -= record;
-            PlayerInput.Reset();
-            Game.EndRun();
-            Restore(SalvagerConfig.EnableDevCommands, devCommands);
-            Restore(SalvagerConfig.ManualEvolutionPicker, manualPicker);
-        }
-
-        private static void Restore<T>(ConfigEntry<T> entry, T value)
-        {
-            if (!Equals(entry.Value, value)) entry.Value = value;
-        }
+        public void Dispose() => scope.Dispose();
 
         // A run with the loadout ("EvolutionCore=1,EvolutionMod=2"), as --loadout gives it; the log then holds the run's lines.
         private static CharacterBody Start(string loadout = "")
         {
-            var choices = loadout.Split(',', StringSplitOptions.RemoveEmptyEntries).ToDictionary(p => p.Split('=')[0], p => int.Parse(p.Split('=')[1]));
             LogOutput.Clear();
-            Game.StartRun(choices);
+            Game.StartRun(Loadout(loadout));
             Loop.Run(0.2f);
             return Game.playerBody;
         }
-
-        private static string Play(string line)
-        {
-            string reply = PlayerCommands.Run(line);
-            Assert.False(reply.StartsWith("error"), reply);
-            return reply;
-        }
-
-        private static CharacterBody Spawn(string enemy, float distance)
-        {
-            var body = Game.SpawnEnemy(enemy, distance);
-            Loop.Step();
-            return body;
-        }
-
-        private static SalvagerEvolutionNetworker Networker => Game.playerBody.GetComponent<SalvagerEvolutionNetworker>();
-
-        private static string[] Log(string part) => LogOutput.Lines.Where(l => l.Contains(part)).ToArray();
 
         // What a console command answered: its [Salvager] lines, without the prefix.
         private static string[] Run(string command)
@@ -88,8 +53,6 @@ namespace SalvagerMod.Tests.Host
             Play(command);
             return LogOutput.Lines.Where(l => l.Contains("Unity Log] [Salvager] ")).Select(l => l.Substring(l.IndexOf("[Salvager] ") + 11)).ToArray();
         }
-
-        private static string WeaponState => EntityStateMachine.FindByCustomName(Game.playerBody.gameObject, "Weapon").state?.GetType().Name;
 
         private DamageReport[] HitsOn(CharacterBody victim, DamageSource source)
             => hits.Where(h => h.victimBody == victim && h.damageInfo.damageType.damageSource == source).ToArray();
@@ -109,8 +72,6 @@ namespace SalvagerMod.Tests.Host
             PlayerInput.Hold("skill1", false);
             return times;
         }
-
-        private static float[] Gaps(List<float> times) => times.Zip(times.Skip(1), (a, b) => b - a).ToArray();
 
         // A fresh progress record for the player's master, as when the master has none yet; the networker binds it within 0.5 s.
         private static SalvagerMasterProgress FreshRecord()
@@ -242,7 +203,7 @@ namespace SalvagerMod.Tests.Host
             Assert.Equal(7f, player.characterMotor.velocity.z, 2);
 
             var times = Fire(golem, 2f);
-            Assert.Equal(nameof(ShredderFire), WeaponState);
+            Assert.Equal(nameof(ShredderFire), State(Game.playerBody, "Weapon"));
             var gaps = Gaps(times);
             // 7 shots a second from rest, 11 at full spin (1.2 s), each gap a whole number of 1/60 s steps.
             Assert.InRange(gaps[0], 0.13f, 0.151f);
@@ -262,7 +223,7 @@ namespace SalvagerMod.Tests.Host
             var lemurian = Spawn("Lemurian", 23f);
             Play("aim Golem");
             Play("hold skill1 0.1");
-            Assert.Equal(nameof(SiegeFire), WeaponState);
+            Assert.Equal(nameof(SiegeFire), State(Game.playerBody, "Weapon"));
             Play("wait 0.4");
             Assert.Equal(5.5f * player.damage, Assert.Single(HitsOn(golem, DamageSource.Primary)).damageDealt, 3);
             Assert.Equal(3.3f * player.damage, Assert.Single(HitsOn(lemurian, DamageSource.NoneSpecified)).damageDealt, 3);
@@ -292,7 +253,7 @@ namespace SalvagerMod.Tests.Host
             Play("aim Golem");
             Played.Clear();
             Play("hold skill1 0.1");
-            Assert.Equal(nameof(ArcDischarge), WeaponState);
+            Assert.Equal(nameof(ArcDischarge), State(Game.playerBody, "Weapon"));
             Assert.Contains(Loop.SceneObjects(), go => go.name == "SalvagerArcBolt(Clone)" && go.GetComponent<SalvagerMod.Art.SalvagerLightningBolt>());
             Play("wait 0.5");
 

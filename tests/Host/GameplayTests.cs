@@ -17,21 +17,17 @@ namespace SalvagerMod.Tests.Host
     [Collection("Booted game")]
     public sealed class GameplayTests : IDisposable
     {
+        private readonly TestScope scope = new TestScope();
         private readonly CharacterBody body;
 
         public GameplayTests()
         {
-            PlayerInput.Reset();
             Game.StartRun();
             body = Game.playerBody;
             Assert.True(body);
         }
 
-        public void Dispose()
-        {
-            PlayerInput.Reset();
-            Game.EndRun();
-        }
+        public void Dispose() => scope.Dispose();
 
         [Fact]
         public void J12_HoldingJumpInTheAir_FallsNoFasterThanTheHoverCap()

@@ -1,12 +1,11 @@
 using System;
 using System.Linq;
-using BepInEx.Configuration;
 using RoR2.UI;
-using SalvagerMod.Network;
 using SalvagerMod.Survivors.Salvager;
 using StandIn;
 using UnityEngine;
 using Xunit;
+using static SalvagerMod.Tests.Host.Host;
 
 namespace SalvagerMod.Tests.Host
 {
@@ -35,18 +34,11 @@ namespace SalvagerMod.Tests.Host
             Restore(SalvagerConfig.HudScale, hudScale);
         }
 
-        private static void Restore<T>(ConfigEntry<T> entry, T value)
-        {
-            if (!Equals(entry.Value, value)) entry.Value = value;
-        }
-
         private static string Play(string line) => PlayerCommands.Run(line);
 
         private static string[] Labels() => Gui.lastFrame.Where(d => d.kind == GuiDrawKind.Label).Select(d => d.text).ToArray();
 
         private static GuiDraw Label(string text) => Gui.lastFrame.First(d => d.kind == GuiDrawKind.Label && d.text == text);
-
-        private static SalvagerEvolutionNetworker Networker => Game.playerBody.GetComponent<SalvagerEvolutionNetworker>();
 
         [Fact]
         public void J23_AfterAnAward_TheHudShowsScrapTierBarNext_AndTheInstalledBanner_ScaledOrHiddenByTheSettings()

@@ -9,6 +9,7 @@ using SalvagerMod.Survivors.Salvager.SkillStates.RailSpike;
 using StandIn;
 using UnityEngine;
 using Xunit;
+using static SalvagerMod.Tests.Host.Host;
 
 namespace SalvagerMod.Tests.Host
 {
@@ -19,49 +20,17 @@ namespace SalvagerMod.Tests.Host
     public sealed class RailSpikeTests : IDisposable
     {
         private readonly List<DamageReport> hits = new List<DamageReport>();
-        private readonly Action<DamageReport> record;
-        private readonly bool devCommands = SalvagerConfig.EnableDevCommands.Value;
+        private readonly TestScope scope;
         private readonly CharacterBody player;
 
         public RailSpikeTests()
         {
-            PlayerInput.Reset();
-            record = hits.Add;
-            GlobalEventManager.onServerDamageDealt += record;
-            Game.StartRun(new Dictionary<string, int> { ["secondary"] = 1 });
-            Loop.Run(0.2f);
-            LogOutput.Clear();
-            player = Game.playerBody;
+            scope = new TestScope(hits.Add, SalvagerConfig.EnableDevCommands);
+            player = Start("secondary=1");
             Assert.Equal("SalvagerRailSpike", player.skillLocator.secondary.skillDef.skillName);
         }
 
-        public void Dispose()
-        {
-            GlobalEventManager.onServerDamageDealt -= record;
-            PlayerInput.Reset();
-            Game.EndRun();
-            if (SalvagerConfig.EnableDevCommands.Value != devCommands) SalvagerConfig.EnableDevCommands.Value = devCommands;
-        }
-
-        private static string Play(string line)
-        {
-            string reply = PlayerCommands.Run(line);
-            Assert.False(reply.StartsWith("error"), reply);
-            return reply;
-        }
-
-        private static CharacterBody Spawn(string enemy, float distance)
-        {
-            var body = Game.SpawnEnemy(enemy, distance);
-            Loop.Step();
-            return body;
-        }
-
-        private static string Weapon2 => EntityStateMachine.FindByCustomName(Game.playerBody.gameObject, "Weapon2").state?.GetType().Name;
-
-        private static string BodyState(CharacterBody body) => EntityStateMachine.FindByCustomName(body.gameObject, "Body").state?.GetType().Name;
-
-        private static string[] Log(string part) => LogOutput.Lines.Where(l => l.Contains(part)).ToArray();
+        public void Dispose() => scope.Dispose();
 
         private float FullDamage => 6.5f * player.damage;
 
@@ -88,13 +57,13 @@ namespace SalvagerMod.Tests.Host
             Assert.Equal((0f, 11f), (golem.moveSpeed, golem.transform.position.z));
             Assert.True(golem.HasBuff(RoR2Content.Buffs.Entangle));
             Assert.True(Vector3.Distance(new Vector3(0f, 1.5f, 16.85f), lemurian.corePosition) < 1e-3f, "nailed at " + lemurian.corePosition);
-            Assert.Equal(nameof(StunState), BodyState(lemurian));
+            Assert.Equal(nameof(StunState), State(lemurian, "Body"));
 
             // The golem's stun and root end after 1 s; the lemurian is held (and stunned) for the 2 s pin, then falls.
             Play("wait 1");
-            Assert.Equal(nameof(GenericCharacterMain), BodyState(golem));
+            Assert.Equal(nameof(GenericCharacterMain), State(golem, "Body"));
             Assert.Equal(5f, golem.moveSpeed);
-            Assert.Equal(nameof(StunState), BodyState(lemurian));
+            Assert.Equal(nameof(StunState), State(lemurian, "Body"));
             Assert.Equal(16.85f, lemurian.corePosition.z, 3);
             Play("wait 1.5");
             Assert.Equal(0f, lemurian.transform.position.y);
@@ -112,7 +81,7 @@ namespace SalvagerMod.Tests.Host
             var lemurian = Spawn("Lemurian", 12f);
             Play("aim Lemurian");
             Play("hold skill2 0.05");
-            Assert.Equal(nameof(RailSpikeCharge), Weapon2);
+            Assert.Equal(nameof(RailSpikeCharge), State(Game.playerBody, "Weapon2"));
             Play("wait 0.3");
             // A quarter charge: a quarter of the damage and of the stun, no pin, so the force throws it back.
             Assert.Single(Log("rail spike: charge 0.25, 1 enemy pierced"));
@@ -125,7 +94,7 @@ namespace SalvagerMod.Tests.Host
             Play("aim Lemurian");
             PlayerInput.Hold("skill2", true);
             float held = 0f;
-            for (; held < 3f && Weapon2 != nameof(RailSpikeFire); held += Time.fixedDeltaTime) Loop.Step();
+            for (; held < 3f && State(Game.playerBody, "Weapon2") != nameof(RailSpikeFire); held += Time.fixedDeltaTime) Loop.Step();
             PlayerInput.Hold("skill2", false);
             Assert.InRange(held, 1.6f, 1.7f);
             Assert.Equal(FullDamage, Hit(lemurian, DamageSource.Secondary).damageDealt, 3);
@@ -157,7 +126,7 @@ namespace SalvagerMod.Tests.Host
             Play("salvager_rail 0.5 nearest");
             Assert.Single(Log("rail spike: aiming at LemurianBody(Clone) (12 m)"));
             Play("wait 0.4");
-            Assert.Equal(nameof(RailSpikeCharge), Weapon2);
+            Assert.Equal(nameof(RailSpikeCharge), State(Game.playerBody, "Weapon2"));
             Play("wait 0.3");
             // Released after 0.5 s of a 0.6 s charge.
             Assert.InRange(Hit(lemurian, DamageSource.Secondary).damageDealt, 0.75f * FullDamage, 0.9f * FullDamage);

@@ -1,13 +1,13 @@
 using System;
 using System.IO;
 using System.Linq;
-using BepInEx.Configuration;
 using RoR2;
 using SalvagerMod.Progression;
 using SalvagerMod.Survivors.Salvager;
 using StandIn;
 using UnityEngine;
 using Xunit;
+using static SalvagerMod.Tests.Host.Host;
 
 namespace SalvagerMod.Tests.Host
 {
@@ -23,7 +23,7 @@ namespace SalvagerMod.Tests.Host
         {
             PlayerInput.Reset();
             LogOutput.Clear();
-            Game.StartRun(new System.Collections.Generic.Dictionary<string, int> { { "EvolutionCore", 2 } }, skin: 1);
+            Game.StartRun(Loadout("EvolutionCore=2"), skin: 1);
             body = Game.playerBody;
             Assert.True(body);
         }
@@ -32,7 +32,7 @@ namespace SalvagerMod.Tests.Host
         {
             PlayerInput.Reset();
             if (Run.instance) Game.EndRun();
-            if (SalvagerConfig.EnableDevCommands.Value != devCommands) SalvagerConfig.EnableDevCommands.Value = devCommands;
+            Restore(SalvagerConfig.EnableDevCommands, devCommands);
         }
 
         // What the console's commands replied (the plugin's Reply goes through Debug.Log), since the last Clear.

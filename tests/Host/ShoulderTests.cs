@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using RoR2;
 using SalvagerMod.Combat;
 using SalvagerMod.Network;
@@ -10,6 +9,7 @@ using SalvagerMod.Survivors.Salvager;
 using StandIn;
 using UnityEngine;
 using Xunit;
+using static SalvagerMod.Tests.Host.Host;
 
 namespace SalvagerMod.Tests.Host
 {
@@ -20,33 +20,16 @@ namespace SalvagerMod.Tests.Host
     public sealed class ShoulderTests : IDisposable
     {
         private readonly List<(float time, DamageReport report)> hits = new List<(float, DamageReport)>();
-        private readonly Action<DamageReport> record;
-        private readonly bool devCommands = SalvagerConfig.EnableDevCommands.Value;
-        private readonly int maxDrones = SalvagerConfig.AbAssimilationMaxDrones.Value;
-        private readonly float droneSeconds = SalvagerConfig.AbAssimilationSeconds.Value;
+        private readonly TestScope scope;
 
         public ShoulderTests()
         {
-            PlayerInput.Reset();
-            record = r => hits.Add((Time.time, r));
-            GlobalEventManager.onServerDamageDealt += record;
+            scope = new TestScope(r => hits.Add((Time.time, r)),
+                SalvagerConfig.EnableDevCommands, SalvagerConfig.AbAssimilationMaxDrones, SalvagerConfig.AbAssimilationSeconds);
             SalvagerConfig.EnableDevCommands.Value = true;
         }
 
-        public void Dispose()
-        {
-            GlobalEventManager.onServerDamageDealt -= record;
-            PlayerInput.Reset();
-            Game.EndRun();
-            Restore(SalvagerConfig.EnableDevCommands, devCommands);
-            Restore(SalvagerConfig.AbAssimilationMaxDrones, maxDrones);
-            Restore(SalvagerConfig.AbAssimilationSeconds, droneSeconds);
-        }
-
-        private static void Restore<T>(ConfigEntry<T> entry, T value)
-        {
-            if (!Equals(entry.Value, value)) entry.Value = value;
-        }
+        public void Dispose() => scope.Dispose();
 
         private static AbilitySettings S => SalvagerConfig.Abilities;
 
@@ -54,33 +37,17 @@ namespace SalvagerMod.Tests.Host
         // dev command; the log then holds what followed.
         private static CharacterBody Start(string loadout, int tier)
         {
-            var choices = loadout.Split(',', StringSplitOptions.RemoveEmptyEntries).ToDictionary(p => p.Split('=')[0], p => int.Parse(p.Split('=')[1]));
-            Game.StartRun(choices);
-            Loop.Run(0.2f);
-            LogOutput.Clear();
+            Host.Start(loadout);
             if (tier > 0) Play("salvager_set_tier " + tier);
             return Game.playerBody;
-        }
-
-        private static string Play(string line)
-        {
-            string reply = PlayerCommands.Run(line);
-            Assert.False(reply.StartsWith("error"), reply);
-            return reply;
         }
 
         // An enemy that far along the level aim (set with "aim x y z" first), the player's aim then left where it was.
         private static CharacterBody Spawn(string enemy, float distance)
         {
             Loop.Step();
-            var body = Game.SpawnEnemy(enemy, distance);
-            Loop.Step();
-            return body;
+            return Host.Spawn(enemy, distance);
         }
-
-        private static SalvagerEvolutionNetworker Networker => Game.playerBody.GetComponent<SalvagerEvolutionNetworker>();
-
-        private static string[] Log(string part) => LogOutput.Lines.Where(l => l.Contains(part)).ToArray();
 
         private (float time, DamageReport report)[] HitsOn(CharacterBody victim, Func<DamageInfo, bool> which, float from = 0f)
             => hits.Where(h => h.report.victimBody == victim && h.time >= from && which(h.report.damageInfo)).ToArray();
@@ -91,16 +58,8 @@ namespace SalvagerMod.Tests.Host
         private static (float time, int count)[] Volleys((float time, DamageReport report)[] of)
             => of.GroupBy(h => h.time).Select(g => (g.Key, g.Count())).ToArray();
 
-        private static float[] Gaps(IEnumerable<float> times) => times.Zip(times.Skip(1), (a, b) => b - a).ToArray();
-
-        // The player kills it outright (with a damage no body survives).
-        private static void Kill(CharacterBody victim)
-            => victim.healthComponent.TakeDamage(new DamageInfo { damage = 1e6f, attacker = Game.playerBody.gameObject, position = victim.corePosition });
-
         private static CharacterBody[] Drones()
             => CharacterBody.readOnlyInstancesList.Where(b => b && b.GetComponent<ScrapDroneLifetime>()).ToArray();
-
-        private static string BodyState(CharacterBody body) => EntityStateMachine.FindByCustomName(body.gameObject, "Body").state?.GetType().Name;
 
         [Fact]
         public void J20_TheRotaryTurrets_FireBurstsAtAnEnemyInTheirReach_AndHoldFireAtOneOverhead()
@@ -267,7 +226,7 @@ namespace SalvagerMod.Tests.Host
 
             // Their life decays away; gone, they free their places for the next kill.
             Play("wait 2.1");
-            Assert.All(drones, d => Assert.Equal(nameof(ScrapDroneDeath), BodyState(d)));
+            Assert.All(drones, d => Assert.Equal(nameof(ScrapDroneDeath), State(d, "Body")));
             Assert.Equal(2, Log("broke after 2.0 s (decays over 2 s)").Length);
             Play("wait 1");
             Assert.Empty(Drones());
@@ -297,7 +256,7 @@ namespace SalvagerMod.Tests.Host
             Assert.InRange(Vector3.Distance(drone.transform.position, player.transform.position), 1f, 5f);
             Assert.Contains(hits, h => h.report.victimBody == golem && h.report.attackerBody == drone);
             Play("wait 2.1");
-            Assert.Equal(nameof(ScrapDroneDeath), BodyState(drone));
+            Assert.Equal(nameof(ScrapDroneDeath), State(drone, "Body"));
             Assert.Single(Log("broke after 4.0 s (decays over 4 s)"));
         }
 

@@ -13,6 +13,7 @@ using SalvagerMod.Survivors.Salvager;
 using StandIn;
 using UnityEngine;
 using Xunit;
+using static SalvagerMod.Tests.Host.Host;
 
 namespace SalvagerMod.Tests.Host
 {
@@ -124,7 +125,7 @@ namespace SalvagerMod.Tests.Host
         [Fact]
         public void J4_TheRunsPlayerSpawnsWithTheLoadoutAndSkinPicked()
         {
-            var master = Game.StartRun(new Dictionary<string, int> { ["secondary"] = 1, ["EvolutionCore"] = 2 }, 1);
+            var master = Game.StartRun(Loadout("secondary=1,EvolutionCore=2"), 1);
             try
             {
                 var body = master.GetBody();

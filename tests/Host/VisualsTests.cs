@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -11,6 +10,7 @@ using SalvagerMod.Survivors.Salvager;
 using StandIn;
 using UnityEngine;
 using Xunit;
+using static SalvagerMod.Tests.Host.Host;
 
 namespace SalvagerMod.Tests.Host
 {
@@ -33,10 +33,7 @@ namespace SalvagerMod.Tests.Host
 
         private static CharacterBody Start(string loadout = null, int skin = 0)
         {
-            var picks = new Dictionary<string, int>();
-            foreach (string pair in (loadout ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries))
-                picks[pair.Split('=')[0]] = int.Parse(pair.Split('=')[1]);
-            Game.StartRun(picks, skin);
+            Game.StartRun(Loadout(loadout), skin);
             Loop.Run(0.1f);
             return Game.playerBody;
         }
