@@ -1,8 +1,21 @@
 // Stand-in for the game's On.* hook events (MonoMod HookGen, which can't be had here): each event wraps one game method.
+using System;
 using System.Collections.Generic;
 
-// The game's own method calls Invoke..., which runs the hooks as a chain: the hook added last runs first, each gets an
-// orig that runs the rest of the chain, and the innermost orig is the method's real body.
+namespace On
+{
+    // The game's own method calls Invoke..., which runs the hooks as a chain: the hook added last runs first, each gets an
+    // orig that runs the rest of the chain, and the innermost orig is the method's real body.
+    internal static class HookChain
+    {
+        internal static TOrig Build<THook, TOrig>(List<THook> hooks, TOrig body, Func<THook, TOrig, TOrig> wrap)
+        {
+            TOrig call = body;
+            foreach (var hook in hooks.ToArray()) call = wrap(hook, call);
+            return call;
+        }
+    }
+}
 
 namespace On.RoR2
 {
@@ -21,13 +34,7 @@ namespace On.RoR2
 
         internal static void InvokeTakeDamageProcess(global::RoR2.HealthComponent self, global::RoR2.DamageInfo damageInfo, orig_TakeDamageProcess body)
         {
-            orig_TakeDamageProcess call = body;
-            foreach (var hook in takeDamageProcess.ToArray())
-            {
-                var inner = call;
-                call = (s, d) => hook(inner, s, d);
-            }
-            call(self, damageInfo);
+            HookChain.Build(takeDamageProcess, body, (hook, inner) => (s, d) => hook(inner, s, d))(self, damageInfo);
         }
     }
 
@@ -46,13 +53,7 @@ namespace On.RoR2
 
         internal static void InvokeRecalculateStats(global::RoR2.CharacterBody self, orig_RecalculateStats body)
         {
-            orig_RecalculateStats call = body;
-            foreach (var hook in recalculateStats.ToArray())
-            {
-                var inner = call;
-                call = s => hook(inner, s);
-            }
-            call(self);
+            HookChain.Build(recalculateStats, body, (hook, inner) => s => hook(inner, s))(self);
         }
     }
 
@@ -71,13 +72,7 @@ namespace On.RoR2
 
         internal static void InvokeCCTogglePause(global::RoR2.ConCommandArgs args, orig_CCTogglePause body)
         {
-            orig_CCTogglePause call = body;
-            foreach (var hook in ccTogglePause.ToArray())
-            {
-                var inner = call;
-                call = a => hook(inner, a);
-            }
-            call(args);
+            HookChain.Build(ccTogglePause, body, (hook, inner) => a => hook(inner, a))(args);
         }
     }
 }
@@ -99,13 +94,7 @@ namespace On.RoR2.UI
 
         internal static void InvokeUpdate(global::RoR2.UI.ChatBox self, orig_Update body)
         {
-            orig_Update call = body;
-            foreach (var hook in update.ToArray())
-            {
-                var inner = call;
-                call = s => hook(inner, s);
-            }
-            call(self);
+            HookChain.Build(update, body, (hook, inner) => s => hook(inner, s))(self);
         }
     }
 }

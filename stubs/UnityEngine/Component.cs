@@ -28,7 +28,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => gameObjectRef.GetComponent<T>();
         public Component GetComponent(Type type) => gameObjectRef.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => gameObjectRef.TryGetComponent(out component);
         public T[] GetComponents<T>() => gameObjectRef.GetComponents<T>();
         public void GetComponents<T>(List<T> results) => gameObjectRef.GetComponents(results);
         public T GetComponentInChildren<T>() => gameObjectRef.GetComponentInChildren<T>(false);
@@ -37,19 +36,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObjectRef.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => gameObjectRef.GetComponentsInChildren(includeInactive, results);
         public T GetComponentInParent<T>() => gameObjectRef.GetComponentInParent<T>();
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => gameObjectRef.GetComponentsInParent<T>(includeInactive);
-        public bool CompareTag(string value) => gameObjectRef.CompareTag(value);
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-            => gameObjectRef.SendMessage(methodName, value, options);
-
-        internal override void DestroyNow()
-        {
-            if (destroyed) return;
-            if (this is Transform) { gameObjectRef.DestroyNow(); return; }
-            bool wasActive = gameObjectRef != null && gameObjectRef.activeInHierarchy;
-            if (wasActive) StandIn.Messages.Disable(this);
-            StandIn.Messages.DestroyComponent(this, wasActive);
-        }
     }
 
     public class Behaviour : Component
@@ -92,18 +78,6 @@ namespace UnityEngine
 
         public void StopAllCoroutines() => StandIn.Coroutines.Stop(this, null);
 
-        public void Invoke(string methodName, float time)
-        {
-            StartCoroutine(InvokeLater(methodName, time));
-        }
-
-        private IEnumerator InvokeLater(string methodName, float time)
-        {
-            yield return new WaitForSeconds(time);
-            StandIn.Messages.Send(this, methodName);
-        }
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public sealed class Coroutine : YieldInstruction
@@ -160,17 +134,4 @@ namespace UnityEngine
         }
     }
 
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-        public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => !predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => predicate();
-    }
 }

@@ -1,7 +1,6 @@
 // Stand-in for UnityEngine's GameObject (the engine can't be had here): components, activity, hierarchy search.
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 
 namespace UnityEngine
 {
@@ -51,8 +50,6 @@ namespace UnityEngine
             }
         }
 
-        public Scene scene => default;
-
         public void SetActive(bool value)
         {
             if (activeSelfFlag == value) return;
@@ -86,19 +83,6 @@ namespace UnityEngine
             foreach (var c in components)
                 if (!c.destroyed && type.IsInstanceOfType(c)) return c;
             return null;
-        }
-
-        public Component GetComponent(string type)
-        {
-            foreach (var c in components)
-                if (!c.destroyed && c.GetType().Name == type) return c;
-            return null;
-        }
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null && (!(component is Object o) || o);
         }
 
         public T[] GetComponents<T>()
@@ -169,15 +153,6 @@ namespace UnityEngine
             return default;
         }
 
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var list = new List<T>();
-            for (Transform t = transform; t != null; t = t.parentRef)
-                foreach (var c in t.gameObjectRef.components)
-                    if (!c.destroyed && c is T found) list.Add(found);
-            return list.ToArray();
-        }
-
         // Depth first, this object first; inactive children are skipped unless asked for
         // (prefabs count as active here, as the engine's search of a prefab asset does).
         internal IEnumerable<Component> EnumerateChildren(bool includeInactive)
@@ -189,30 +164,6 @@ namespace UnityEngine
                 foreach (var c in child.gameObjectRef.EnumerateChildren(includeInactive))
                     yield return c;
         }
-
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            foreach (var c in components.ToArray())
-            {
-                if (!(c is MonoBehaviour) || c.destroyed) continue;
-                for (var type = c.GetType(); type != null && type != typeof(MonoBehaviour); type = type.BaseType)
-                {
-                    var m = type.GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-                    if (m == null) continue;
-                    m.Invoke(c, m.GetParameters().Length == 0 ? null : new[] { value });
-                    break;
-                }
-            }
-        }
-
-        public static GameObject Find(string name)
-        {
-            foreach (var go in StandIn.Loop.SceneObjects())
-                if (go.name == name && go.activeInHierarchy) return go;
-            return null;
-        }
-
-        public bool CompareTag(string value) => tag == value;
 
         internal override void DestroyNow()
         {
@@ -235,11 +186,4 @@ namespace UnityEngine
         }
     }
 
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
-
-    public struct Scene
-    {
-        public string name => "stand-in";
-        public bool IsValid() => true;
-    }
 }

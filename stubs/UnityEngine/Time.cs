@@ -23,10 +23,6 @@ namespace UnityEngine
             internal set => deltaTimeValue = value;
         }
 
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
-        public static float smoothDeltaTime => deltaTime;
-        public static float timeSinceLevelLoad => time;
-
         internal static void ResetClock()
         {
             time = fixedTime = unscaledTime = unscaledDeltaTime = realtimeSinceStartup = 0f;

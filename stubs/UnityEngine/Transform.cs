@@ -1,10 +1,9 @@
 // Stand-in for UnityEngine's Transform (the engine can't be had here): parent/child hierarchy with local and world maths.
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform parentRef;
         internal readonly List<Transform> children = new List<Transform>();
@@ -27,46 +26,6 @@ namespace UnityEngine
                 while (t.parentRef != null) t = t.parentRef;
                 return t;
             }
-        }
-
-        public int childCount => children.Count;
-
-        public Transform GetChild(int index) => children[index];
-
-        public Transform Find(string n)
-        {
-            Transform t = this;
-            foreach (var part in n.Split('/'))
-            {
-                Transform next = null;
-                foreach (var c in t.children)
-                    if (c.name == part) { next = c; break; }
-                if (next == null) return null;
-                t = next;
-            }
-            return t;
-        }
-
-        public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
-
-        public int GetSiblingIndex() => parentRef != null ? parentRef.children.IndexOf(this) : 0;
-
-        public void SetSiblingIndex(int index)
-        {
-            if (parentRef == null) return;
-            parentRef.children.Remove(this);
-            parentRef.children.Insert(Mathf.Clamp(index, 0, parentRef.children.Count), this);
-        }
-
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
-        public bool IsChildOf(Transform p)
-        {
-            for (var t = this; t != null; t = t.parentRef)
-                if (t == p) return true;
-            return false;
         }
 
         public void SetParent(Transform p) => SetParent(p, true);
@@ -94,12 +53,6 @@ namespace UnityEngine
 
         private static float Div(float a, float b) => Mathf.Abs(b) < 1e-8f ? a : a / b;
 
-        public void SetPositionAndRotation(Vector3 pos, Quaternion rot)
-        {
-            position = pos;
-            rotation = rot;
-        }
-
         public Vector3 position
         {
             get => parentRef != null ? parentRef.TransformPoint(localPosition) : localPosition;
@@ -116,12 +69,6 @@ namespace UnityEngine
         {
             get => rotation.eulerAngles;
             set => rotation = Quaternion.Euler(value);
-        }
-
-        public Vector3 localEulerAngles
-        {
-            get => localRotation.eulerAngles;
-            set => localRotation = Quaternion.Euler(value);
         }
 
         public Vector3 lossyScale
@@ -171,19 +118,6 @@ namespace UnityEngine
 
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
 
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-
-        public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
-
-        public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
-
-        public void Translate(Vector3 translation) => position += rotation * translation;
-
-        public void Translate(Vector3 translation, Space relativeTo)
-        {
-            position += relativeTo == Space.Self ? rotation * translation : translation;
-        }
-
         public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
         {
             var q = Quaternion.Euler(eulers);
@@ -200,20 +134,6 @@ namespace UnityEngine
             rotation = q * rotation;
         }
 
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            Vector3 d = worldPosition - position;
-            if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(d, worldUp);
-        }
-
-        public void LookAt(Transform target) => LookAt(target.position);
-
-        public void DetachChildren()
-        {
-            foreach (var c in children.ToArray()) c.SetParent(null, true);
-        }
     }
 
     public enum Space { World, Self }

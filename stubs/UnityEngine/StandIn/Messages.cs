@@ -23,8 +23,6 @@ namespace StandIn
             return m;
         }
 
-        public static bool Has(object target, string message) => Find(target.GetType(), message) != null;
-
         // Runs the message if the target declares it; an exception is logged and play goes on.
         public static void Send(object target, string message)
         {
