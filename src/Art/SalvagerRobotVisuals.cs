@@ -40,9 +40,14 @@ namespace SalvagerMod.Art
         private const string StabiliserAnim = "Stabiliser";
         // Seconds the legs take to fold or plant fully.
         private const float StowSeconds = 0.25f;
+        // The blockout's Shredder rotor at full spin, the Siege slide's kick and return, the Arc core's swell after a
+        // shot (twice that after an Overdrive one) and its settling time, and the glow parts' lights.
+        private const float RotorDegreesPerSecond = 1500f, SlideKick = 0.06f, SlideReturnSeconds = 0.3f;
+        private const float CorePulse = 0.25f, CorePulseSeconds = 0.35f, GlowIntensity = 1.5f, GlowRange = 1.5f;
 
         private CharacterBody body;
         private SalvagerEvolutionNetworker net;
+        private SalvagerWeaponFx fx;
         private ModelSkinController skinController;
         private Transform model;
         private SkinnedMeshRenderer rig;
@@ -55,6 +60,8 @@ namespace SalvagerMod.Art
         private ConceptModel concept;
         private ShoulderAnimator shoulders;
         private readonly List<Piece> pieces = new List<Piece>();
+        private readonly List<Moving> moving = new List<Moving>();
+        private float rotorAngle;
         private readonly List<Renderer> vanilla = new List<Renderer>();
         private readonly Dictionary<string, Transform> muzzles = new Dictionary<string, Transform>();
         private Posed chest, head, gunArm;
@@ -74,7 +81,17 @@ namespace SalvagerMod.Art
             public BlockoutPart data;
             public GameObject go;
             public Renderer renderer;
+            public Light light;
             public bool shown;
+        }
+
+        // A blockout pivot or part that its animation moves from the pose it was built in.
+        private sealed class Moving
+        {
+            public BlockoutAnim anim;
+            public Transform t;
+            public Vector3 pos, size;
+            public Quaternion rot;
         }
 
         // A bone leaned on top of the animation.
@@ -98,6 +115,7 @@ namespace SalvagerMod.Art
         {
             body = GetComponent<CharacterBody>();
             net = GetComponent<SalvagerEvolutionNetworker>();
+            fx = GetComponent<SalvagerWeaponFx>();
             skinController = GetComponentInChildren<ModelSkinController>(true);
             // Off: the plain Commando placeholder, no parts at all and no entry in instances.
             if (!SalvagerConfig.PlaceholderHardware.Value) enabled = false;
@@ -121,6 +139,7 @@ namespace SalvagerMod.Art
             ReadState();
             if (dirty || Changed()) Refresh();
             if (concept != null) Animate();
+            else AnimateBlockout();
         }
 
         private Transform FindModel()
@@ -216,6 +235,7 @@ namespace SalvagerMod.Art
                 if (!Attach(t, pv.bone, new Vector3(pv.px, pv.py, pv.pz), new Quaternion(pv.qx, pv.qy, pv.qz, pv.qw), Vector3.one)) unrigged++;
                 pivots[pv.id] = pv;
                 pivotT[pv.id] = t;
+                if (pv.anim != BlockoutAnim.None) moving.Add(new Moving { anim = pv.anim, t = t, pos = t.localPosition, rot = t.localRotation });
             }
             foreach (var p in RobotBlockoutData.Parts)
             {
@@ -237,9 +257,22 @@ namespace SalvagerMod.Art
                 go.layer = layer;
                 var r = go.GetComponent<Renderer>();
                 if (RobotBlockoutModel.IsGlow(p.mat)) r.shadowCastingMode = ShadowCastingMode.Off;
+                if (p.anim == BlockoutAnim.ArcCore) moving.Add(new Moving { anim = p.anim, t = go.transform, size = go.transform.localScale });
+                Light light = null;
+                if (p.anim == BlockoutAnim.GlowLight)
+                {
+                    // A point light in the part's glow colour, disabled until Refresh shows the part.
+                    light = go.AddComponent<Light>();
+                    light.type = LightType.Point;
+                    light.shadows = LightShadows.None;
+                    light.color = r.sharedMaterial.GetColor("_EmColor");
+                    light.intensity = GlowIntensity;
+                    light.range = GlowRange;
+                    light.enabled = false;
+                }
                 // Parts start hidden; Refresh shows those whose conditions hold.
                 go.SetActive(false);
-                pieces.Add(new Piece { data = p, go = go, renderer = r });
+                pieces.Add(new Piece { data = p, go = go, renderer = r, light = light });
             }
         }
 
@@ -392,6 +425,7 @@ namespace SalvagerMod.Art
                     p.go.SetActive(visible);
                 }
                 p.renderer.forceRenderingOff = hidden;
+                if (p.light) p.light.enabled = visible && !hidden;
             }
             bool hideVanilla = HidesVanilla;
             foreach (var r in vanilla)
@@ -416,6 +450,24 @@ namespace SalvagerMod.Art
             concept.Pose(StabiliserAnim, stow);
 
             if (shoulders != null) shoulders.Tick(net, body, tier, choices, overdrive, !hidden);
+        }
+
+        // The Shredder rotor turns about its barrels with their spin, the Siege slide kicks back along the barrel on
+        // each shot, and the Arc core swells after each shot; all from what the weapon states record on the body.
+        private void AnimateBlockout()
+        {
+            if (!fx) return;
+            float now = Time.time;
+            rotorAngle = Mathf.Repeat(rotorAngle + RotorDegreesPerSecond * fx.shredderSpin * Time.deltaTime, 360f);
+            float slide = SlideKick * (1f - Mathf.Clamp01((now - fx.lastSiegeShotTime) / SlideReturnSeconds));
+            float swell = CorePulse * (fx.lastArcOverdrive ? 2f : 1f) * (1f - Mathf.Clamp01((now - fx.lastArcShotTime) / CorePulseSeconds));
+            foreach (var m in moving)
+            {
+                // The pivots' local z runs along the barrels, towards the muzzle.
+                if (m.anim == BlockoutAnim.ShredderRotor) m.t.localRotation = m.rot * Quaternion.AngleAxis(rotorAngle, Vector3.forward);
+                else if (m.anim == BlockoutAnim.SiegeSlide) m.t.localPosition = m.pos - m.rot * Vector3.forward * (slide * m.t.localScale.z);
+                else if (m.anim == BlockoutAnim.ArcCore) m.t.localScale = m.size * (1f + swell);
+            }
         }
 
         // Folded (1) while moving or airborne, planted (0) when still; always planted with auto-stow off.

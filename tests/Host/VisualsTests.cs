@@ -95,6 +95,37 @@ namespace SalvagerMod.Tests.Host
         }
 
         [Fact]
+        public void J30_TheBlockoutsShredderRotorTurnsWithItsSpinAndTheSiegeSlideKicksBackOnAShot()
+        {
+            SalvagerConfig.ModelSource.Value = "Blockout";
+            SalvagerConfig.EnableDevCommands.Value = true;
+            var body = Start("EvolutionCore=0");
+            Transform Pivot(string id) => body.modelLocator.modelTransform.GetComponentsInChildren<Transform>(true).Single(t => t.name == "SalvagerRobot_Pivot_" + id);
+            var rotor = Pivot("ShredderRotor");
+            var slide = Pivot("SiegeSlide");
+            var rest = rotor.localRotation;
+            var slideRest = slide.localPosition;
+            Loop.Step();
+            Assert.Equal(rest, rotor.localRotation);
+
+            Say("salvager_set_tier 1");
+            PlayerInput.Hold("skill1", true);
+            Loop.Run(0.5f);
+            var turned = rotor.localRotation;
+            Loop.Step();
+            Assert.True(Quaternion.Angle(turned, rotor.localRotation) > 5f, "the rotor turns while the barrels spin");
+            Assert.True(Vector3.Distance(Vector3.forward, Quaternion.Inverse(rest) * rotor.localRotation * Vector3.forward) < 1e-3f, "about the barrels' axis");
+            PlayerInput.Hold("skill1", false);
+            Loop.Run(1f);
+
+            Say("salvager_set_core siege");
+            Say("hold skill1 0.05");
+            Assert.True(Vector3.Distance(slideRest, slide.localPosition) > 0.01f, "the slide kicks back on the shot");
+            Loop.Run(1f);
+            Assert.True(Vector3.Distance(slideRest, slide.localPosition) < 1e-4f, "and returns");
+        }
+
+        [Fact]
         public void J30_TheSkinPickedAtTheStartColoursTheModel_OnTheBodyAndTheDisplay()
         {
             var body = Start(skin: 1);
