@@ -9,6 +9,7 @@ namespace SalvagerMod
 {
     [BepInDependency("com.bepis.r2api.prefab")]
     [BepInDependency("com.bepis.r2api.language")]
+    [BepInDependency("com.bepis.r2api.commandhelper")]
     [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.EveryoneNeedSameModVersion)]
     [BepInPlugin(MODUID, MODNAME, "0.8.2")]
     public class SalvagerPlugin : BaseUnityPlugin

@@ -44,11 +44,6 @@ namespace RoR2
         public float baseCrit;
         public float baseMoveSpeed;
         public int baseJumpCount = 1;
-        public float levelMaxHealth;
-        public float levelRegen;
-        public float levelArmor;
-        public float levelDamage;
-        public float levelMoveSpeed;
 
         public bool isSprinting;
 
@@ -78,12 +73,6 @@ namespace RoR2
         {
             public BuffDef buffDef;
             public float timer;
-        }
-
-        public GameObject defaultCrosshairPrefab
-        {
-            get => _defaultCrosshairPrefab;
-            set => _defaultCrosshairPrefab = value;
         }
 
         public HealthComponent healthComponent => GetComponent<HealthComponent>();

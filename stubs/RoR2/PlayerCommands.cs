@@ -86,6 +86,7 @@ namespace StandIn
             if (words.Count == 3)
             {
                 PlayerInput.aimDirection = new Vector3(Number(words, 0, 0f), Number(words, 1, 0f), Number(words, 2, 1f)).normalized;
+                Loop.Step();
                 return "aim " + V(PlayerInput.aimDirection);
             }
             if (words.Count != 1) throw new ArgumentException("usage: aim <body> | aim <x> <y> <z>");

@@ -25,13 +25,10 @@ namespace RoR2.Skills
         public int stockToConsume = 1;
         public bool isCombatSkill = true;
         public bool cancelSprintingOnActivation = true;
-        public bool canceledFromSprinting;
-        public bool forceSprintDuringState;
         public bool mustKeyPress;
         public bool beginSkillCooldownOnSkillEnd;
         public bool resetCooldownTimerOnUse;
         public bool fullRestockOnAssign = true;
-        public bool dontAllowPastMaxStocks;
 
         public int skillIndex { get; internal set; } = -1;
     }
@@ -239,8 +236,6 @@ namespace RoR2
         public GenericSkill utility;
         public GenericSkill special;
         public PassiveSkill passiveSkill;
-
-        public GenericSkill[] allSkills => GetComponents<GenericSkill>();
 
         internal SkillSlot FindSkillSlot(GenericSkill skill)
         {

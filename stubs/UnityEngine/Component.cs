@@ -76,8 +76,6 @@ namespace UnityEngine
 
         public void StopCoroutine(IEnumerator routine) => StandIn.Coroutines.Stop(this, routine);
 
-        public void StopAllCoroutines() => StandIn.Coroutines.Stop(this, null);
-
     }
 
     public sealed class Coroutine : YieldInstruction

@@ -13,11 +13,8 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Application.Raise(Text(message), LogType.Log, null);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
         public static void LogWarning(object message) => Application.Raise(Text(message), LogType.Warning, null);
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
         public static void LogError(object message) => Application.Raise(Text(message), LogType.Error, null);
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
 
         // The trace is the exception's own, from where it was thrown to where it was caught.
         public static void LogException(Exception exception)
@@ -26,9 +23,6 @@ namespace UnityEngine
             Application.Raise(exception.GetType().Name + ": " + exception.Message, LogType.Exception,
                 traceType == StackTraceLogType.None ? "" : Application.Trace(new StackTrace(exception, true), traceType == StackTraceLogType.ScriptOnly));
         }
-
-        public static void DrawLine(Vector3 start, Vector3 end, Color color = default, float duration = 0f) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color = default, float duration = 0f) { }
 
         private static string Text(object message) => message == null ? "Null" : message.ToString();
     }
@@ -46,15 +40,7 @@ namespace UnityEngine
 
         public static event LogCallback logMessageReceived;
 
-        public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static bool isBatchMode => true;
         public static string version => "stand-in";
-        public static string unityVersion => "stand-in";
-        public static string productName => "stand-in";
-        public static int targetFrameRate { get; set; } = -1;
-        public static string persistentDataPath => System.IO.Directory.GetCurrentDirectory();
-        public static string dataPath => System.IO.Directory.GetCurrentDirectory();
 
         public static void SetStackTraceLogType(LogType logType, StackTraceLogType stackTraceType) => traceTypes[logType] = stackTraceType;
 
@@ -92,7 +78,5 @@ namespace UnityEngine
             }
             return sb.ToString();
         }
-
-        public static void Quit() { }
     }
 }

@@ -82,24 +82,6 @@ namespace UnityEngine
             => (T)StandIn.Cloner.Instantiate(original, parent, true, position, rotation);
 
         public static Object Instantiate(Object original) => StandIn.Cloner.Instantiate(original, null, false, null, null);
-
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            foreach (var o in FindObjectsOfType<T>()) return o;
-            return null;
-        }
-
-        public static T[] FindObjectsOfType<T>() where T : Object
-        {
-            var found = new List<T>();
-            foreach (var go in StandIn.Loop.SceneObjects())
-            {
-                if (go is T g) found.Add(g);
-                foreach (var c in go.components)
-                    if (c is T t && c) found.Add(t);
-            }
-            return found.ToArray();
-        }
     }
 
     public enum HideFlags

@@ -18,20 +18,9 @@ namespace UnityEngine
             set { switch (i) { case 0: r = value; break; case 1: g = value; break; case 2: b = value; break; case 3: a = value; break; default: throw new IndexOutOfRangeException("Invalid Color index!"); } }
         }
 
-        public static Color red => new Color(1f, 0f, 0f, 1f);
-        public static Color green => new Color(0f, 1f, 0f, 1f);
-        public static Color blue => new Color(0f, 0f, 1f, 1f);
         public static Color white => new Color(1f, 1f, 1f, 1f);
         public static Color black => new Color(0f, 0f, 0f, 1f);
-        public static Color yellow => new Color(1f, 0.92156863f, 0.015686275f, 1f);
-        public static Color cyan => new Color(0f, 1f, 1f, 1f);
-        public static Color magenta => new Color(1f, 0f, 1f, 1f);
-        public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
-        public static Color grey => gray;
         public static Color clear => new Color(0f, 0f, 0f, 0f);
-
-        public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
-        public float maxColorComponent => MathF.Max(MathF.Max(r, g), b);
 
         public static Color Lerp(Color x, Color y, float t) => LerpUnclamped(x, y, Mathf.Clamp01(t));
         public static Color LerpUnclamped(Color x, Color y, float t) =>
@@ -92,58 +81,6 @@ namespace UnityEngine
         {
             Color32 c = color;
             return c.r.ToString("X2") + c.g.ToString("X2") + c.b.ToString("X2") + c.a.ToString("X2");
-        }
-
-        /// <summary>Parses "#RGB", "#RGBA", "#RRGGBB", "#RRGGBBAA" or a few colour names.</summary>
-        public static bool TryParseHtmlString(string htmlString, out Color color)
-        {
-            color = new Color(0f, 0f, 0f, 0f);
-            if (string.IsNullOrEmpty(htmlString)) return false;
-            string s = htmlString.Trim();
-            if (s[0] != '#') return TryNamed(s.ToLowerInvariant(), out color);
-            s = s.Substring(1);
-            if (s.Length == 3 || s.Length == 4)
-            {
-                var e = new System.Text.StringBuilder();
-                foreach (char ch in s) e.Append(ch).Append(ch);
-                s = e.ToString();
-            }
-            if (s.Length != 6 && s.Length != 8) return false;
-            if (!uint.TryParse(s, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out uint v)) return false;
-            if (s.Length == 6) v = (v << 8) | 0xFF;
-            color = new Color32((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
-            return true;
-        }
-
-        static bool TryNamed(string name, out Color color)
-        {
-            uint rgb;
-            switch (name)
-            {
-                case "red": rgb = 0xFF0000; break;
-                case "cyan": case "aqua": rgb = 0x00FFFF; break;
-                case "blue": rgb = 0x0000FF; break;
-                case "darkblue": rgb = 0x0000A0; break;
-                case "lightblue": rgb = 0xADD8E6; break;
-                case "purple": rgb = 0x800080; break;
-                case "yellow": rgb = 0xFFFF00; break;
-                case "lime": rgb = 0x00FF00; break;
-                case "fuchsia": case "magenta": rgb = 0xFF00FF; break;
-                case "white": rgb = 0xFFFFFF; break;
-                case "silver": rgb = 0xC0C0C0; break;
-                case "grey": case "gray": rgb = 0x808080; break;
-                case "black": rgb = 0x000000; break;
-                case "orange": rgb = 0xFFA500; break;
-                case "brown": rgb = 0xA52A2A; break;
-                case "maroon": rgb = 0x800000; break;
-                case "green": rgb = 0x008000; break;
-                case "olive": rgb = 0x808000; break;
-                case "navy": rgb = 0x000080; break;
-                case "teal": rgb = 0x008080; break;
-                default: color = new Color(0f, 0f, 0f, 0f); return false;
-            }
-            color = new Color32((byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb, 255);
-            return true;
         }
     }
 }

@@ -42,14 +42,10 @@ namespace UnityEngine
 
         public static Matrix4x4 zero => default;
         public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
-        public bool isIdentity => this == identity;
 
         public Vector4 GetColumn(int i) => new Vector4(this[0, i], this[1, i], this[2, i], this[3, i]);
         public Vector4 GetRow(int i) => new Vector4(this[i, 0], this[i, 1], this[i, 2], this[i, 3]);
-        public void SetColumn(int i, Vector4 c) { this[0, i] = c.x; this[1, i] = c.y; this[2, i] = c.z; this[3, i] = c.w; }
-        public void SetRow(int i, Vector4 r) { this[i, 0] = r.x; this[i, 1] = r.y; this[i, 2] = r.z; this[i, 3] = r.w; }
 
-        public static Matrix4x4 Translate(Vector3 v) { var m = identity; m.m03 = v.x; m.m13 = v.y; m.m23 = v.z; return m; }
         public static Matrix4x4 Scale(Vector3 v) => new Matrix4x4 { m00 = v.x, m11 = v.y, m22 = v.z, m33 = 1f };
         public static Matrix4x4 Rotate(Quaternion q)
         {
@@ -74,7 +70,6 @@ namespace UnityEngine
             m.m03 = pos.x; m.m13 = pos.y; m.m23 = pos.z;
             return m;
         }
-        public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) => this = TRS(pos, q, s);
 
         public Quaternion rotation
         {
@@ -91,16 +86,6 @@ namespace UnityEngine
                 Vector3 c0 = GetColumn(0), c1 = GetColumn(1), c2 = GetColumn(2);
                 float det = Vector3.Dot(Vector3.Cross(c0, c1), c2);
                 return new Vector3(det < 0f ? -c0.magnitude : c0.magnitude, c1.magnitude, c2.magnitude);
-            }
-        }
-
-        public Matrix4x4 transpose
-        {
-            get
-            {
-                var t = new Matrix4x4();
-                for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) t[r, c] = this[c, r];
-                return t;
             }
         }
 
@@ -128,17 +113,7 @@ namespace UnityEngine
             }
         }
         public static Matrix4x4 Inverse(Matrix4x4 m) => m.inverse;
-        public static Matrix4x4 Transpose(Matrix4x4 m) => m.transpose;
 
-        /// <summary>Full projective transform of a point (divides by w).</summary>
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-            w = 1f / w;
-            return new Vector3((m00 * p.x + m01 * p.y + m02 * p.z + m03) * w,
-                               (m10 * p.x + m11 * p.y + m12 * p.z + m13) * w,
-                               (m20 * p.x + m21 * p.y + m22 * p.z + m23) * w);
-        }
         /// <summary>Affine transform of a point (ignores the bottom row).</summary>
         public Vector3 MultiplyPoint3x4(Vector3 p) =>
             new Vector3(m00 * p.x + m01 * p.y + m02 * p.z + m03,

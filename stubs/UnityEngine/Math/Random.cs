@@ -8,9 +8,6 @@ namespace UnityEngine
         static System.Random s_Rng = new System.Random(0);
         static readonly object s_Lock = new object();
 
-        /// <summary>Restarts the sequence from the given seed.</summary>
-        public static void InitState(int seed) { lock (s_Lock) s_Rng = new System.Random(seed); }
-
         static float Next() { lock (s_Lock) return (float)s_Rng.NextDouble(); }
 
         /// <summary>Uniform in [0, 1).</summary>
@@ -37,31 +34,6 @@ namespace UnityEngine
                 while (true)
                 {
                     var v = new Vector3(Next() * 2f - 1f, Next() * 2f - 1f, Next() * 2f - 1f);
-                    if (v.sqrMagnitude <= 1f) return v;
-                }
-            }
-        }
-
-        public static Vector3 onUnitSphere
-        {
-            get
-            {
-                while (true)
-                {
-                    Vector3 v = insideUnitSphere;
-                    float sq = v.sqrMagnitude;
-                    if (sq > 1e-6f) return v / MathF.Sqrt(sq);
-                }
-            }
-        }
-
-        public static Vector2 insideUnitCircle
-        {
-            get
-            {
-                while (true)
-                {
-                    var v = new Vector2(Next() * 2f - 1f, Next() * 2f - 1f);
                     if (v.sqrMagnitude <= 1f) return v;
                 }
             }

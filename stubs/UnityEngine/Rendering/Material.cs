@@ -32,7 +32,6 @@ namespace UnityEngine
         public Color GetColor(string name) => colors.TryGetValue(name, out var c) ? c : default;
 
         public void SetFloat(string name, float value) => floats[name] = value;
-        public float GetFloat(string name) => floats.TryGetValue(name, out var f) ? f : 0f;
 
         public void SetTexture(string name, Texture value) => textures[name] = value;
         public Texture GetTexture(string name) => textures.TryGetValue(name, out var t) ? t : null;
