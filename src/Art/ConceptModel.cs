@@ -357,17 +357,23 @@ namespace SalvagerMod.Art
                 go.layer = layer;
                 go.transform.SetParent(bone.Value.Item1, false);
                 go.transform.localPosition = bone.Value.Item2.MultiplyPoint3x4(new Vector3(pl.Pos[0], pl.Pos[1], pl.Pos[2]));
-                var light = go.AddComponent<Light>();
-                light.type = LightType.Point;
-                light.shadows = LightShadows.None;
                 var lc = SkinPalettes.LightColor(pl.Color, Pack.Materials, palette);
-                light.color = new Color(lc[0], lc[1], lc[2]);
-                light.intensity = pl.Intensity;
-                light.range = pl.Range;
-                light.enabled = false;
-                cm.lights.Add(new LightState { data = pl, light = light });
+                cm.lights.Add(new LightState { data = pl, light = AddLight(go, new Color(lc[0], lc[1], lc[2]), pl.Intensity, pl.Range) });
             }
             return cm;
+        }
+
+        // A point light without shadows on go, disabled until it is shown.
+        internal static Light AddLight(GameObject go, Color color, float intensity, float range)
+        {
+            var light = go.AddComponent<Light>();
+            light.type = LightType.Point;
+            light.shadows = LightShadows.None;
+            light.color = color;
+            light.intensity = intensity;
+            light.range = range;
+            light.enabled = false;
+            return light;
         }
 
         // Returns the number of visible parts.

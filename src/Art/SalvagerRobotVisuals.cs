@@ -258,18 +258,8 @@ namespace SalvagerMod.Art
                 var r = go.GetComponent<Renderer>();
                 if (RobotBlockoutModel.IsGlow(p.mat)) r.shadowCastingMode = ShadowCastingMode.Off;
                 if (p.anim == BlockoutAnim.ArcCore) moving.Add(new Moving { anim = p.anim, t = go.transform, size = go.transform.localScale });
-                Light light = null;
-                if (p.anim == BlockoutAnim.GlowLight)
-                {
-                    // A point light in the part's glow colour, disabled until Refresh shows the part.
-                    light = go.AddComponent<Light>();
-                    light.type = LightType.Point;
-                    light.shadows = LightShadows.None;
-                    light.color = r.sharedMaterial.GetColor("_EmColor");
-                    light.intensity = GlowIntensity;
-                    light.range = GlowRange;
-                    light.enabled = false;
-                }
+                // A light in the part's glow colour, which Refresh turns on with the part.
+                var light = p.anim == BlockoutAnim.GlowLight ? ConceptModel.AddLight(go, r.sharedMaterial.GetColor("_EmColor"), GlowIntensity, GlowRange) : null;
                 // Parts start hidden; Refresh shows those whose conditions hold.
                 go.SetActive(false);
                 pieces.Add(new Piece { data = p, go = go, renderer = r, light = light });
