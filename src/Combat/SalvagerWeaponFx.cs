@@ -37,9 +37,9 @@ public class SalvagerWeaponFx : MonoBehaviour
     private void NotePrimaryShot()
     {
         float interval = Time.time - lastPrimaryShotTime;
-        // A gap too long restarts the streak; otherwise the interval is remembered so the allowed
-        // gap follows the weapon's own rhythm.
-        if (interval > Allowed) firingStartTime = Time.time; else lastInterval = interval;
+        // A gap too long restarts the streak and forgets the old rhythm; otherwise the interval is
+        // remembered so the allowed gap follows the weapon's own rhythm.
+        if (interval > Allowed) { firingStartTime = Time.time; lastInterval = 1.5f; } else lastInterval = interval;
         lastPrimaryShotTime = Time.time;
     }
     /// <summary>

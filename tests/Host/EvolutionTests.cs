@@ -278,6 +278,14 @@ namespace SalvagerMod.Tests.Host
             var gaps = Gaps(Fire(golem, 3f));
             Assert.All(gaps.Take(2), g => Assert.InRange(g, 0.62f, 0.66f));
             Assert.All(gaps.Skip(2), g => Assert.InRange(g, 0.5f, 0.55f));
+
+            // Two shots noted in one frame leave no rhythm behind once the streak restarts.
+            var fx = Game.playerBody.GetComponent<SalvagerWeaponFx>();
+            fx.NoteArcShot(false);
+            fx.NoteArcShot(false);
+            Loop.Run(1f);
+            gaps = Gaps(Fire(golem, 3f));
+            Assert.All(gaps.Skip(2), g => Assert.InRange(g, 0.5f, 0.55f));
         }
 
         [Fact]
