@@ -606,6 +606,7 @@ namespace SalvagerMod.Progression
         private bool wasHeld;
         private float autoPullLeft;
         private bool autoPull;
+        private bool pullEndReported;
 
         public bool Reeling { get; private set; }
 
@@ -661,6 +662,7 @@ namespace SalvagerMod.Progression
                 {
                     autoPull = false;
                     Reeling = false;
+                    pullEndReported = true;
                     result = GrappleInputEvent.AutoPullEnded;
                 }
                 else
@@ -669,8 +671,9 @@ namespace SalvagerMod.Progression
                     AutoPulledSeconds += dt;
                 }
             }
-            else if (!held && !Reeling && result == GrappleInputEvent.None)
+            else if (!held && !Reeling && result == GrappleInputEvent.None && !pullEndReported)
             {
+                pullEndReported = true;
                 result = GrappleInputEvent.AutoPullEnded;
             }
 
