@@ -279,9 +279,9 @@ namespace SalvagerMod.Art
                 Renderer r;
                 if (detached)
                 {
-                    // The mesh was already created, but the module is skipped without an entry in
-                    // parts, so DestroyMeshes will not release it.
-                    if (!pivotT.TryGetValue(pm.Pivot, out var parent)) { cm.missingBones++; continue; }
+                    // The mesh was already created, and the skipped module has no entry in parts for
+                    // DestroyMeshes to release, so it is destroyed here.
+                    if (!pivotT.TryGetValue(pm.Pivot, out var parent)) { cm.missingBones++; UnityEngine.Object.Destroy(mesh); continue; }
                     mesh.RecalculateBounds();
                     go = new GameObject("SalvagerModel_" + pm.Id);
                     go.transform.SetParent(parent, false);
