@@ -202,7 +202,7 @@ namespace SalvagerMod.Survivors.Salvager
             BindAbilities(cfg);
             MigrateBalance(cfg);
 
-            cfg.SettingChanged += (s, e) => { cached = null; cachedHarpoon = null; cachedShredder = null; cachedSiege = null; cachedArc = null; cachedAbilities = null; };
+            cfg.SettingChanged += (s, e) => { cachedEvolution = null; cachedHarpoon = null; cachedShredder = null; cachedSiege = null; cachedArc = null; cachedAbilities = null; };
         }
 
         // ---- Ability tuning ----
@@ -679,7 +679,7 @@ namespace SalvagerMod.Survivors.Salvager
             }
         }
 
-        private static EvolutionSettings cached;
+        private static EvolutionSettings cachedEvolution;
 
         // One-time defaults migration. An unmodified old default becomes the new default.
 
@@ -791,7 +791,7 @@ namespace SalvagerMod.Survivors.Salvager
         {
             get
             {
-                if (cached != null) return cached;
+                if (cachedEvolution != null) return cachedEvolution;
                 var s = new EvolutionSettings();
                 if (EvolutionSettings.TryParseThresholds(TierThresholds.Value, out var parsed, out var err))
                     s.tierThresholds = parsed;
@@ -802,7 +802,7 @@ namespace SalvagerMod.Survivors.Salvager
                 s.rewardElite = Mathf.Max(0, RewardElite.Value);
                 s.rewardLarge = Mathf.Max(0, RewardLarge.Value);
                 s.rewardBoss = Mathf.Max(0, RewardBoss.Value);
-                cached = s;
+                cachedEvolution = s;
                 return s;
             }
         }

@@ -114,10 +114,9 @@ namespace SalvagerMod.Survivors.Salvager {
                     return false;
                 }
                 uint variant = master.loadout.bodyLoadoutManager.GetSkillVariant(bodyIndex, slotIndex);
-                // Variants above int.MaxValue become uint.MaxValue, which turns into -1 after the
-                // unchecked cast; for example 3000000000 reads as -1 and not as a large negative
-                // number.
-                plan[tier] = unchecked((int)(variant > int.MaxValue ? uint.MaxValue : variant));
+                // Variants above int.MaxValue read as -1; for example 3000000000 reads as -1 and not
+                // as a large negative number.
+                plan[tier] = variant > int.MaxValue ? -1 : (int)variant;
             }
             return true;
         }

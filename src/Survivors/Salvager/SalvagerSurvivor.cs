@@ -78,13 +78,13 @@ namespace SalvagerMod.Survivors.Salvager
             crosshair = Modules.Asset.LoadCrosshair("Standard"),
             podPrefab = LegacyResourcesAPI.Load<GameObject>("Prefabs/NetworkedObjects/SurvivorPod"),
 
-            maxHealth = 160f,
-            healthRegen = 1.5f,
-            armor = 10f,
+            maxHealth = SalvagerStaticValues.baseHealth,
+            healthRegen = SalvagerStaticValues.baseRegen,
+            armor = SalvagerStaticValues.baseArmor,
 
-            damage = 12f,
+            damage = SalvagerStaticValues.baseDamage,
 
-            moveSpeed = 7f,
+            moveSpeed = SalvagerStaticValues.baseMoveSpeed,
 
             jumpCount = 1,
         };
@@ -450,7 +450,7 @@ namespace SalvagerMod.Survivors.Salvager
                 activationStateMachineName = "Overdrive",
                 interruptPriority = InterruptPriority.Skill,
 
-                baseRechargeInterval = 20f,
+                baseRechargeInterval = SalvagerStaticValues.overdriveCooldown,
                 baseMaxStock = 1,
                 rechargeStock = 1,
                 requiredStock = 1,
@@ -484,7 +484,7 @@ namespace SalvagerMod.Survivors.Salvager
 
             // Every palette reuses the cloned skin's root object and skin parameters.
             SkinDef clonedSkin = skinController.skins[0];
-            SkinPalette[] palettes = global::SalvagerMod.Art.SalvagerSkins.Set.skins;
+            SkinPalette[] palettes = SalvagerSkins.Set.skins;
             SkinDef[] skins = new SkinDef[palettes.Length];
 
             for (int i = 0; i < palettes.Length; i++)

@@ -18,7 +18,7 @@ namespace SalvagerMod.Survivors.Salvager
         {
             // All keys share this prefix, so it must match the tokens the survivor and skill
             // definitions look up.
-            string pre = "ZENLAVEX_SALVAGER_";
+            string pre = SalvagerSurvivor.SALVAGER_PREFIX;
             AbilitySettings a = SalvagerConfig.Abilities;
 
             // Each tip is separated by a blank line. The color tag opened after the first sentence
@@ -205,9 +205,9 @@ namespace SalvagerMod.Survivors.Salvager
             Language.Add(pre + "SPECIAL_OVERDRIVE_NAME", "Overdrive");
             Language.Add(pre + "SPECIAL_OVERDRIVE_DESCRIPTION",
                 string.Format("Vent the furnace in a {0:0} m blast for {1} that <style=cIsDamage>ignites</style> and knocks enemies back, then push every system past safe limits for ", a.ignitionRadius, Tokens.DamageValueText(a.ignitionDamage))
-                + string.Format("<style=cIsUtility>{0} seconds</style>: your primary weapon unlocks its <style=cIsDamage>Overdrive form</style>, ", 6f)
+                + string.Format("<style=cIsUtility>{0} seconds</style>: your primary weapon unlocks its <style=cIsDamage>Overdrive form</style>, ", SalvagerStaticValues.overdriveDuration)
                 + string.Format("you move <style=cIsUtility>{0:0}% faster</style>, shoulder weapons fire faster, and your first primary hit on each harpoon-marked enemy adds an extra <style=cIsDamage>120% damage</style> hit.", a.overdriveMoveSpeedBonus * 100f)
-                + StatsLine("Cooldown " + Seconds(20f), "Lasts " + Seconds(6f)));
+                + StatsLine("Cooldown " + Seconds(SalvagerStaticValues.overdriveCooldown), "Lasts " + Seconds(SalvagerStaticValues.overdriveDuration)));
         }
 
         /// <summary>

@@ -133,25 +133,26 @@ namespace SalvagerMod.Survivors.Salvager
 
         public static void Init()
         {
-            const string P = "ZENLAVEX_SALVAGER_";
-
             shredderSkill = Skills.CreateSkillDef(new SkillDefInfo(
                 "SalvagerShredderCore",
-                P + "PRIMARY_SHREDDER_NAME", P + "PRIMARY_SHREDDER_DESCRIPTION",
+                SalvagerSurvivor.SALVAGER_PREFIX + "PRIMARY_SHREDDER_NAME",
+                SalvagerSurvivor.SALVAGER_PREFIX + "PRIMARY_SHREDDER_DESCRIPTION",
                 SalvagerAssets.LoadSprite("texEvoShredderCore"),
                 new EntityStates.SerializableEntityStateType(typeof(ShredderFire)),
                 "Weapon", false));
 
             siegeSkill = Skills.CreateSkillDef(new SkillDefInfo(
                 "SalvagerSiegeCore",
-                P + "PRIMARY_SIEGE_NAME", P + "PRIMARY_SIEGE_DESCRIPTION",
+                SalvagerSurvivor.SALVAGER_PREFIX + "PRIMARY_SIEGE_NAME",
+                SalvagerSurvivor.SALVAGER_PREFIX + "PRIMARY_SIEGE_DESCRIPTION",
                 SalvagerAssets.LoadSprite("texEvoSiegeCore"),
                 new EntityStates.SerializableEntityStateType(typeof(SiegeFire)),
                 "Weapon", false));
 
             arcSkill = Skills.CreateSkillDef(new SkillDefInfo(
                 "SalvagerArcCore",
-                P + "PRIMARY_ARC_NAME", P + "PRIMARY_ARC_DESCRIPTION",
+                SalvagerSurvivor.SALVAGER_PREFIX + "PRIMARY_ARC_NAME",
+                SalvagerSurvivor.SALVAGER_PREFIX + "PRIMARY_ARC_DESCRIPTION",
                 SalvagerAssets.LoadSprite("texEvoArcCore"),
                 new EntityStates.SerializableEntityStateType(typeof(ArcDischarge)),
                 "Weapon", false));
@@ -470,7 +471,7 @@ namespace SalvagerMod.Survivors.Salvager
         public static GameObject OverchargeBurst => fbArcHit;
         /// <summary>Assimilation arrival: the omni impact, shake-free.</summary>
         public static GameObject AssimilationEffect => fxSoftImpact;
-        /// <summary>Ignition of a fully-charged Rapid Ignition shot: the Siege's own shell burst.</summary>
+        /// <summary>The Overdrive ignition blast: the Siege's own shell burst.</summary>
         public static GameObject IgnitionBlast => fbSiegeExplosion;
 
         /// <summary>The Commando tracer.</summary>

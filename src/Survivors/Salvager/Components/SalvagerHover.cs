@@ -35,9 +35,8 @@ namespace SalvagerMod.Survivors.Salvager.Components
             // Visual state is the same predicate every tick, on every machine.
             float vy = motor.velocity.y;
             // Hovering starts within 0.5 m/s of the glide speed, so falls already slower than the
-            // clamp count as not hovering. `&` evaluates both sides, which gives the same result
-            // as `&&` for these bools.
-            hovering = s.hoverEnabled & jumpHeld && !motor.isGrounded && vy <= -s.hoverMaxFallSpeed + 0.5f;
+            // clamp count as not hovering.
+            hovering = s.hoverEnabled && jumpHeld && !motor.isGrounded && vy <= -s.hoverMaxFallSpeed + 0.5f;
 
             // Authority applies the slower fall; the decision is in AbilityRules.
             if (body.hasEffectiveAuthority)

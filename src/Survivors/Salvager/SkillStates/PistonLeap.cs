@@ -49,7 +49,7 @@ namespace SalvagerMod.Survivors.Salvager.SkillStates
         {
             base.OnEnter();
             var s = SalvagerConfig.Abilities;
-            if ((bool)characterMotor)
+            if (characterMotor)
             {
                 previousAirControl = characterMotor.airControl;
                 // Lower air control keeps the spring arc mostly as launched while still allowing
@@ -58,14 +58,14 @@ namespace SalvagerMod.Survivors.Salvager.SkillStates
             }
 
             // Crouch-jump only from the ground; a mid-air cast launches right away.
-            crouchSeconds = (bool)characterMotor && characterMotor.isGrounded ? s.pistonCrouchSeconds : 0f;
+            crouchSeconds = characterMotor && characterMotor.isGrounded ? s.pistonCrouchSeconds : 0f;
             Util.PlaySound(PreGroundSlam.enterSoundString, gameObject);
             if (isAuthority)
             {
                 // Crit is rolled once on the authority and reused by the landing blast, so the
                 // shockwave crits or not as a whole.
                 crit = RollCrit();
-                if ((bool)characterMotor && crouchSeconds > 0f)
+                if (characterMotor && crouchSeconds > 0f)
                 {
                     // kill most of the run before the squat, so the jump starts from near a stop
                     Vector3 v = characterMotor.velocity;
@@ -81,7 +81,7 @@ namespace SalvagerMod.Survivors.Salvager.SkillStates
             base.FixedUpdate();
             // All movement and the landing hit run on the authority only; other clients just see
             // the synced motor.
-            if (!isAuthority || !(bool)characterMotor) return;
+            if (!isAuthority || !characterMotor) return;
 
             if (!launched)
             {
@@ -94,7 +94,7 @@ namespace SalvagerMod.Survivors.Salvager.SkillStates
             float sinceLaunch = fixedAge - launchedAt;
 
             // Listen for the slam shortly after the launch.
-            if (!slamming && sinceLaunch > 0.25f && (bool)inputBank && inputBank.skill3.justPressed)
+            if (!slamming && sinceLaunch > 0.25f && inputBank && inputBank.skill3.justPressed)
             {
                 slamming = true;
                 Util.PlaySound(GroundSlam.enterSoundString, gameObject);
@@ -139,7 +139,7 @@ namespace SalvagerMod.Survivors.Salvager.SkillStates
             float stick = Mathf.Clamp01(leap.magnitude);
             // Move speed relative to base is clamped to 0.5–1.5, so speed items stretch the leap
             // by at most half again. With base 7 and current 14, the ratio of 2 is clamped to 1.5.
-            float speedScale = (bool)characterBody && characterBody.baseMoveSpeed > 0f
+            float speedScale = characterBody && characterBody.baseMoveSpeed > 0f
                 ? Mathf.Clamp(moveSpeedStat / characterBody.baseMoveSpeed, 0.5f, 1.5f) : 1f;
             // The forward push scales with stick tilt, so a half-tilted stick gives half the
             // horizontal speed; no input means a straight-up leap.
@@ -153,7 +153,7 @@ namespace SalvagerMod.Survivors.Salvager.SkillStates
             characterMotor.velocity = new Vector3(v.x * 0.3f + forward.x, Mathf.Max(v.y, 0f) + s.pistonLaunchSpeed, v.z * 0.3f + forward.z);
 
             Util.PlaySound(DodgeState.dodgeSoundString, gameObject);
-            if ((bool)SalvagerWeapons.RamImpact && (bool)characterBody)
+            if (SalvagerWeapons.RamImpact && characterBody)
                 EffectManager.SpawnEffect(SalvagerWeapons.RamImpact, new EffectData
                 {
                     origin = characterBody.footPosition,
@@ -183,7 +183,7 @@ namespace SalvagerMod.Survivors.Salvager.SkillStates
 
         void LandAuthority(AbilitySettings s)
         {
-            if (!(bool)characterBody) return;
+            if (!characterBody) return;
             // A slam always counts as at least slam speed, even if it landed before the override
             // took hold.
             float speed = slamming ? Mathf.Max(peakDownSpeed, s.pistonSlamSpeed) : peakDownSpeed;
@@ -192,13 +192,13 @@ namespace SalvagerMod.Survivors.Salvager.SkillStates
             float pct = slamming ? s.pistonMaxDamage : AbilityRules.PistonLandingDamage(speed, s);
 
             Vector3 pos = characterBody.footPosition;
-            if ((bool)GroundSlam.blastEffectPrefab)
+            if (GroundSlam.blastEffectPrefab)
                 EffectManager.SpawnEffect(GroundSlam.blastEffectPrefab, new EffectData
                 {
                     origin = pos,
                     scale = s.pistonRadius,
                 }, true);
-            if ((bool)BaseLeap.landingSound)
+            if (BaseLeap.landingSound)
                 EffectManager.SimpleSoundEffect(BaseLeap.landingSound.index, pos, true);
 
             var blast = new BlastAttack
@@ -225,7 +225,7 @@ namespace SalvagerMod.Survivors.Salvager.SkillStates
 
         public override void OnExit()
         {
-            if ((bool)characterMotor) characterMotor.airControl = previousAirControl;
+            if (characterMotor) characterMotor.airControl = previousAirControl;
             base.OnExit();
         }
 

@@ -39,14 +39,14 @@ namespace SalvagerMod.Survivors.Salvager.SkillStates
             Util.PlaySound(DodgeState.dodgeSoundString, gameObject);
             startHeight = peakHeight = transform.position.y;
 
-            if ((bool)characterMotor)
+            if (characterMotor)
             {
                 previousAirControl = characterMotor.airControl;
                 characterMotor.airControl = 0f;   // the flare gives the arc; stick can't spoil it
             }
 
             // Keep existing forward momentum and lift off with at least a small upward push.
-            if (isAuthority && (bool)characterMotor)
+            if (isAuthority && characterMotor)
             {
                 characterMotor.Motor.ForceUnground(0.1f);
                 characterMotor.velocity = new Vector3(
@@ -74,7 +74,7 @@ namespace SalvagerMod.Survivors.Salvager.SkillStates
 
             peakHeight = Mathf.Max(peakHeight, transform.position.y);
 
-            if (isAuthority && (bool)characterMotor)
+            if (isAuthority && characterMotor)
             {
                 var s = SalvagerConfig.Abilities;
                 Vector3 aim = inputBank ? inputBank.aimDirection : transform.forward;
@@ -83,8 +83,8 @@ namespace SalvagerMod.Survivors.Salvager.SkillStates
                 float pitchDeg = Mathf.Asin(Mathf.Clamp(aim.y, -1f, 1f)) * Mathf.Rad2Deg;
                 Vector3 wish = inputBank ? inputBank.moveVector : Vector3.zero;
 
-                float baseSpd = characterBody ? characterBody.baseMoveSpeed : 7f;
-                float flySpeed = AbilityRules.JetFlySpeed(moveSpeedStat, baseSpd, s, 1.5f);
+                float baseSpd = characterBody ? characterBody.baseMoveSpeed : SalvagerStaticValues.baseMoveSpeed;
+                float flySpeed = AbilityRules.JetFlySpeed(moveSpeedStat, baseSpd, s, SalvagerStaticValues.thrustersMaxMoveSpeedScale);
                 float climbTarget = AbilityRules.JetClimbTarget(pitchDeg, s);
 
                 Vector3 v = characterMotor.velocity;
@@ -148,7 +148,7 @@ namespace SalvagerMod.Survivors.Salvager.SkillStates
                 default, s.thrusterRamForce, null,
                 hc =>
                 {
-                    if ((bool)SalvagerWeapons.RamImpact && (bool)hc.body)
+                    if (SalvagerWeapons.RamImpact && hc.body)
                         EffectManager.SimpleEffect(SalvagerWeapons.RamImpact, hc.body.corePosition, Quaternion.identity, true);
                     if (SalvagerPlugin.VerboseLogging.Value)
                         Log.Debug($"[Salvager] thruster ram hit {hc.name}");
@@ -158,11 +158,11 @@ namespace SalvagerMod.Survivors.Salvager.SkillStates
 
         public override void OnExit()
         {
-            if ((bool)characterMotor)
+            if (characterMotor)
                 characterMotor.airControl = previousAirControl;
 
             // Bleed the launch off toward a stop instead of exiting at peak speed.
-            if (isAuthority && (bool)characterMotor)
+            if (isAuthority && characterMotor)
             {
                 Vector3 v = characterMotor.velocity;
                 Vector3 horizontal = new Vector3(v.x, 0f, v.z);

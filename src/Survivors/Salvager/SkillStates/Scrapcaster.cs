@@ -40,7 +40,7 @@ namespace SalvagerMod.Survivors.Salvager.SkillStates
 
         private void Fire(Ray aimRay, bool overdrive)
         {
-            SalvagerMod.Progression.CombatRules.ScrapcasterVolley(
+            CombatRules.ScrapcasterVolley(
                 overdrive,
                 SalvagerConfig.ScrapOverdriveTwinPorts.Value,
                 SalvagerConfig.ScrapDamage.Value,
@@ -89,7 +89,7 @@ namespace SalvagerMod.Survivors.Salvager.SkillStates
                 }.Fire();
             }
 
-            characterBody.AddSpreadBloom(0.35f);
+            characterBody.AddSpreadBloom(SalvagerStaticValues.scrapcasterSpreadBloom);
         }
 
         public override void FixedUpdate()

@@ -22,10 +22,10 @@ namespace SalvagerMod.Survivors.Salvager.SkillStates
     {
         public const string muzzleName = "MuzzleLeft";
 
-        public static float damageCoefficient = 4f;
-        public static float procCoefficient = 1f;
-        public static float range = 45f;
-        public static float baseDuration = 0.45f;
+        public static float damageCoefficient = SalvagerStaticValues.harpoonDamageCoefficient;
+        public static float procCoefficient = SalvagerStaticValues.harpoonProcCoefficient;
+        public static float range = SalvagerStaticValues.harpoonRange;
+        public static float baseDuration = SalvagerStaticValues.harpoonBaseDuration;
         public static float force = 1200f;
         public static float recoilAmplitude = 2.5f;
 
@@ -97,7 +97,7 @@ namespace SalvagerMod.Survivors.Salvager.SkillStates
     // One-shot activation on the body's "Overdrive" EntityStateMachine.
     public class OverdriveActivate : BaseState
     {
-        public static float activationDuration = 0.35f;
+        public static float activationDuration = SalvagerStaticValues.overdriveActivationSeconds;
 
         /// <summary>
         /// The server applies the buff and the blast; the sound and jet flare play on every
@@ -112,7 +112,7 @@ namespace SalvagerMod.Survivors.Salvager.SkillStates
             {
                 // Fixed at 6 s here, independent of the 0.35 s state length, so the buff outlasts
                 // the state.
-                const float overdriveDuration = 6f;
+                const float overdriveDuration = SalvagerStaticValues.overdriveDuration;
                 characterBody.AddTimedBuff(SalvagerBuffs.overdriveBuff, overdriveDuration);
                 Log.Info($"[Salvager] Overdrive ON for {overdriveDuration} s ({characterBody.name})");
 

@@ -62,7 +62,7 @@ namespace SalvagerMod.Survivors.Salvager.SkillStates.Harpoon
 
         // The muzzle socket, falling back to the body's core and then to the transform.
         Vector3 MuzzlePosition =>
-            muzzle ? muzzle.position : (characterBody ? characterBody.corePosition : base.transform.position);
+            muzzle ? muzzle.position : (characterBody ? characterBody.corePosition : transform.position);
 
         public override void FixedUpdate()
         {
@@ -191,10 +191,10 @@ namespace SalvagerMod.Survivors.Salvager.SkillStates.Harpoon
                     if (decided) return false;
                     decided = true;
                     point = hit.point;
-                    HurtBox group = hit.hitHurtBox;
-                    if (group && group.healthComponent)
+                    HurtBox hurtBox = hit.hitHurtBox;
+                    if (hurtBox && hurtBox.healthComponent)
                     {
-                        HealthComponent h = group.healthComponent;
+                        HealthComponent h = hurtBox.healthComponent;
                         bool enemy = FriendlyFireManager.ShouldDirectHitProceed(h, myTeam)
                             && h.body && h.body.teamComponent && h.body.teamComponent.teamIndex != myTeam;
                         if (enemy && h.alive && !HarpoonTargeting.IsValidTarget(h.body))
@@ -271,8 +271,7 @@ namespace SalvagerMod.Survivors.Salvager.SkillStates.Harpoon
                 Vector3 toMuzzle = headPosition - muzzle;
                 // When the head is on the muzzle, the aim direction stands in to avoid normalizing
                 // a zero vector.
-                Vector3 reeledIn = muzzle + (toMuzzle.sqrMagnitude > 1e-4f ? toMuzzle.normalized : direction) * retractDistance;
-                headPosition = reeledIn;
+                headPosition = muzzle + (toMuzzle.sqrMagnitude > 1e-4f ? toMuzzle.normalized : direction) * retractDistance;
             }
             cable.Update(muzzle, headPosition, characterBody.HasBuff(SalvagerBuffs.overdriveBuff));
         }

@@ -101,8 +101,8 @@ namespace SalvagerMod.Survivors.Salvager.SkillStates.RailSpike
                 hitEffectPrefab = SalvagerWeapons.RailImpact(overdrive),
                 hitCallback = delegate(BulletAttack ba, ref BulletAttack.BulletHit hit)
                 {
-                    HurtBox group = hit.hitHurtBox;
-                    HealthComponent h = group ? group.healthComponent : null;
+                    HurtBox hurtBox = hit.hitHurtBox;
+                    HealthComponent h = hurtBox ? hurtBox.healthComponent : null;
                     // Anything that is not a live enemy is a plain hit and does not count
                     // against the pierce budget.
                     if (!h || !FriendlyFireManager.ShouldDirectHitProceed(h, myTeam)
@@ -114,11 +114,11 @@ namespace SalvagerMod.Survivors.Salvager.SkillStates.RailSpike
                     float proc = AbilityRules.RailSpikeProc(enemies, a);
                     if (proc < 0f) return false;
                     ba.procCoefficient = proc;
-                    bool pinned = BulletAttack.defaultHitCallback(ba, ref hit);
+                    bool goesOn = BulletAttack.defaultHitCallback(ba, ref hit);
                     enemies++;
                     // The bullet goes on only if the default hit allowed it and the next enemy
                     // would still fit the budget.
-                    return pinned && AbilityRules.RailSpikeProc(enemies, a) >= 0f;
+                    return goesOn && AbilityRules.RailSpikeProc(enemies, a) >= 0f;
                 }
             };
             attack.Fire();

@@ -34,7 +34,7 @@ namespace SalvagerMod.Survivors.Salvager.SkillStates.Weapons
             {
                 // The wind-up plays only from a cold barrel; Overdrive skips it because spin jumps
                 // straight to full.
-                Util.PlaySound("Play_item_goldgat_windup", gameObject);
+                Util.PlaySound(SalvagerWeapons.ShredderSpinUpSound, gameObject);
             }
             if (overdrive) spin = 1f;
             if (fx) fx.shredderSpin = spin;
@@ -146,9 +146,9 @@ namespace SalvagerMod.Survivors.Salvager.SkillStates.Weapons
 
         public override void OnExit()
         {
-            if ((bool)fx && fx.shredderSpin > 0.5f)
+            if (fx && fx.shredderSpin > 0.5f)
             {
-                Util.PlaySound("Play_item_goldgat_winddown", gameObject);
+                Util.PlaySound(SalvagerWeapons.ShredderSpinDownSound, gameObject);
             }
             // Removes the last penalty so the slowdown never outlives the state.
             if (characterMotor && movePenalty != null) characterMotor.RemoveWalkSpeedPenalty(movePenalty);
