@@ -173,7 +173,7 @@ namespace SalvagerMod.DevTools
             // An absolute release time, not a duration; negative holds clamp to 0 so the spike
             // releases at once. It must be set before the state starts below.
             Survivors.Salvager.SkillStates.RailSpike.RailSpikeCharge.devHoldUntil = UnityEngine.Time.time + UnityEngine.Mathf.Max(0f, hold);
-            RoR2.CharacterBody aim = null;
+            CharacterBody aim = null;
             if (args.Count > 1 && args.GetArgString(1) == "nearest")
             {
                 // Starting "best" at the 80 m cap means only enemies closer than that can win.
@@ -236,12 +236,12 @@ namespace SalvagerMod.DevTools
             // Missing, zero or negative radius falls back to 60 m.
             float r = (radius.HasValue && radius.Value > 0) ? radius.Value : 60f;
             int shown = 0;
-            foreach (var body in RoR2.CharacterBody.readOnlyInstancesList)
+            foreach (var body in CharacterBody.readOnlyInstancesList)
             {
                 if (!body || body == n.body) continue;
                 // Only the player team is excluded, so monsters and any other non-player team are
                 // listed; bodies without a team are skipped.
-                if (!body.teamComponent || body.teamComponent.teamIndex == RoR2.TeamIndex.Player) continue;
+                if (!body.teamComponent || body.teamComponent.teamIndex == TeamIndex.Player) continue;
                 // Squared distances avoid a square root, e.g. r = 60 compares against 3600.
                 if ((body.corePosition - n.body.corePosition).sqrMagnitude > r * r) continue;
                 bool heavy = Combat.HarpoonTargeting.IsHeavy(body, SalvagerConfig.Harpoon, out var why);

@@ -98,8 +98,8 @@ namespace SalvagerMod.DevTools
                 string liveLabel = "live";
                 if (v)
                 {
-                    v.ActiveConcept(out int c, out _);
-                    liveLabel = $"live ({c} mod)";
+                    v.ActiveConcept(out int modules, out _);
+                    liveLabel = $"live ({modules} mod)";
                 }
                 // Fresh list because only the console line matters here; the try/finally clears
                 // busy even if the coroutine is stopped mid-sample.
@@ -304,7 +304,7 @@ namespace SalvagerMod.DevTools
                 tex.Apply();
                 RenderTexture.active = prev;
                 Directory.CreateDirectory(Folder);
-                File.WriteAllBytes(Path.Combine(Folder, $"{System.DateTime.Now:HHmmss_fff}_{Sanitize(label)}.png"), tex.EncodeToPNG());
+                File.WriteAllBytes(Path.Combine(Folder, $"{DateTime.Now:HHmmss_fff}_{Sanitize(label)}.png"), tex.EncodeToPNG());
                 cam.targetTexture = null;
             }
             catch (Exception e)

@@ -56,7 +56,7 @@ namespace SalvagerMod.DevTools
                 // Server with a client is a host; a server without a client is dedicated.
                 string side = NetworkServer.active ? (NetworkClient.active ? "HOST" : "SERVER") : (NetworkClient.active ? "CLIENT" : "OFFLINE");
                 sb.AppendLine($"==== SALVAGER REPORT {DateTime.Now:yyyy-MM-dd HH:mm:ss} ({why}) ====");
-                sb.AppendLine("  mod 0.8.2, game build " + RoR2Application.GetBuildId() + ", this machine is " + side + ", " +
+                sb.AppendLine("  mod " + SalvagerPlugin.MODVERSION + ", game build " + RoR2Application.GetBuildId() + ", this machine is " + side + ", " +
                               $"players {NetworkUser.readOnlyInstancesList.Count}, stage {(Run.instance ? Run.instance.stageClearCount + 1 : 0)}");
 
                 foreach (NetworkUser user in NetworkUser.readOnlyInstancesList)
