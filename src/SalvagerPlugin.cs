@@ -11,7 +11,7 @@ namespace SalvagerMod
     [BepInDependency("com.bepis.r2api.language")]
     [BepInDependency("com.bepis.r2api.commandhelper")]
     [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.EveryoneNeedSameModVersion)]
-    [BepInPlugin(MODUID, MODNAME, "0.8.2")]
+    [BepInPlugin(MODUID, MODNAME, MODVERSION)]
     public class SalvagerPlugin : BaseUnityPlugin
     {
         public const string MODUID = "com.zenlavex.salvager";

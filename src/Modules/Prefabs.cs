@@ -72,9 +72,9 @@ namespace SalvagerMod.Modules
         /// The body's main machine: it starts in the initial state, returns to the main state, and
         /// is the machine that death and stuns take over.
         /// </summary>
-        internal static void AddMainEntityStateMachine(GameObject bodyPrefab, string machineName, Type mainStateType, Type initalStateType)
+        internal static void AddMainEntityStateMachine(GameObject bodyPrefab, string machineName, Type mainStateType, Type initialStateType)
         {
-            EntityStateMachine machine = AddEntityStateMachine(bodyPrefab, machineName, mainStateType, initalStateType, false, false);
+            EntityStateMachine machine = AddEntityStateMachine(bodyPrefab, machineName, mainStateType, initialStateType, false, false);
 
             CharacterDeathBehavior deathBehavior = bodyPrefab.GetComponent<CharacterDeathBehavior>();
             if (deathBehavior) deathBehavior.deathStateMachine = machine;
@@ -87,12 +87,12 @@ namespace SalvagerMod.Modules
         /// Adds a networked machine; a null state type means Idle. The two flags make it go idle
         /// when the body dies and when it is stunned.
         /// </summary>
-        internal static EntityStateMachine AddEntityStateMachine(GameObject bodyPrefab, string machineName, Type mainStateType, Type initalStateType, bool idleOnDeath, bool idleOnStun)
+        internal static EntityStateMachine AddEntityStateMachine(GameObject bodyPrefab, string machineName, Type mainStateType, Type initialStateType, bool idleOnDeath, bool idleOnStun)
         {
             EntityStateMachine machine = bodyPrefab.AddComponent<EntityStateMachine>();
             machine.customName = machineName;
             machine.mainStateType = new SerializableEntityStateType(mainStateType ?? typeof(Idle));
-            machine.initialStateType = new SerializableEntityStateType(initalStateType ?? typeof(Idle));
+            machine.initialStateType = new SerializableEntityStateType(initialStateType ?? typeof(Idle));
 
             NetworkStateMachine networkStateMachine = bodyPrefab.GetComponent<NetworkStateMachine>();
             if (!networkStateMachine) networkStateMachine = bodyPrefab.AddComponent<NetworkStateMachine>();

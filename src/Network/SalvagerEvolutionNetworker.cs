@@ -241,18 +241,18 @@ namespace SalvagerMod.Network
         private void PushFromServer()
         {
             if (!NetworkServer.active || !serverProgress) return;
-            var sp = serverProgress.state;
+            var state = serverProgress.state;
             // Thresholds come from the current config, not from the progress state.
             int[] newThresholds = SalvagerConfig.Evolution.tierThresholds;
             int[] newChoices = new int[5];
             int[] newPlanned = new int[5];
             // Slot 0 stays 0 here, but ApplySnapshot only copies 1..4, so it is ignored.
-            for (int i = 1; i <= 4; i++)
+            for (int i = 1; i <= EvolutionRules.MaxTier; i++)
             {
-                newChoices[i] = sp.GetChoice(i);
-                newPlanned[i] = sp.GetPlanned(i);
+                newChoices[i] = state.GetChoice(i);
+                newPlanned[i] = state.GetPlanned(i);
             }
-            ApplySnapshot(sp.SalvageTotal, sp.ReachedTier, newThresholds, newChoices, newPlanned, serverProgress.AutoInstall);
+            ApplySnapshot(state.SalvageTotal, state.ReachedTier, newThresholds, newChoices, newPlanned, serverProgress.AutoInstall);
             SetDirtyBit(DirtyBitSnapshot);
         }
         #endregion
@@ -264,7 +264,7 @@ namespace SalvagerMod.Network
             // machine, not a direct call.
             if (!body || !body.hasEffectiveAuthority) return false;
 
-            var machine = EntityStateMachine.FindByCustomName(gameObject, "Evolution");
+            var machine = EntityStateMachine.FindByCustomName(gameObject, SalvagerSurvivor.EvolutionMachineName);
             if (!machine) return false;
 
             machine.SetNextState(new SalvagerMod.Survivors.Salvager.SkillStates.RequestUpgradeState((byte)tier, (byte)option));
@@ -276,11 +276,11 @@ namespace SalvagerMod.Network
             // -1 tells listeners this is the first snapshot, not a tier change.
             int oldTier = hasSnapshot ? reachedTier : -1;
             salvageTotal = total;
-            reachedTier = Mathf.Clamp(tier, 0, 4);
+            reachedTier = Mathf.Clamp(tier, 0, EvolutionRules.MaxTier);
             // A thresholds array is used only if it has exactly 4 entries; otherwise the previous
             // thresholds stay.
-            if (newThresholds != null && newThresholds.Length == 4) thresholds = newThresholds;
-            for (int i = 1; i <= 4; i++)
+            if (newThresholds != null && newThresholds.Length == EvolutionRules.MaxTier) thresholds = newThresholds;
+            for (int i = 1; i <= EvolutionRules.MaxTier; i++)
             {
                 choices[i] = newChoices[i];
                 planned[i] = newPlanned[i];
@@ -299,27 +299,27 @@ namespace SalvagerMod.Network
             // sent as sbyte, so -1 survives but values above 127 do not.
             writer.WritePackedUInt32((uint)Mathf.Max(0, salvageTotal));
             writer.Write((byte)reachedTier);
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < EvolutionRules.MaxTier; i++)
                 writer.WritePackedUInt32((uint)Mathf.Max(0, thresholds[i]));
-            for (int i = 1; i <= 4; i++) writer.Write((sbyte)choices[i]);
+            for (int i = 1; i <= EvolutionRules.MaxTier; i++) writer.Write((sbyte)choices[i]);
             // autoInstall sits between choices and planned; ReadSnapshot must keep this exact
             // order.
             writer.Write(autoInstall);
-            for (int i = 1; i <= 4; i++) writer.Write((sbyte)planned[i]);
+            for (int i = 1; i <= EvolutionRules.MaxTier; i++) writer.Write((sbyte)planned[i]);
         }
 
         private void ReadSnapshot(NetworkReader reader)
         {
             int total = (int)reader.ReadPackedUInt32();
             int tier = reader.ReadByte();
-            var newThresholds = new int[4];
-            for (int i = 0; i < 4; i++) newThresholds[i] = (int)reader.ReadPackedUInt32();
+            var newThresholds = new int[EvolutionRules.MaxTier];
+            for (int i = 0; i < EvolutionRules.MaxTier; i++) newThresholds[i] = (int)reader.ReadPackedUInt32();
             // Slot 0 is set to -1 to match the "none" default; it is never sent.
             var newChoices = new int[5]; newChoices[0] = -1;
-            for (int i = 1; i <= 4; i++) newChoices[i] = reader.ReadSByte();
+            for (int i = 1; i <= EvolutionRules.MaxTier; i++) newChoices[i] = reader.ReadSByte();
             bool newAutoInstall = reader.ReadBoolean();
             var newPlanned = new int[5]; newPlanned[0] = -1;
-            for (int i = 1; i <= 4; i++) newPlanned[i] = reader.ReadSByte();
+            for (int i = 1; i <= EvolutionRules.MaxTier; i++) newPlanned[i] = reader.ReadSByte();
             ApplySnapshot(total, tier, newThresholds, newChoices, newPlanned, newAutoInstall);
         }
 
