@@ -12,11 +12,11 @@ namespace SalvagerMod.DevTools
     /// <summary>
     /// Art-review photo booth. Saves PNG screenshots into BepInEx/SalvagerShots/.
     /// salvager_shot [label]  one capture of the current view
-    /// salvager_tour          walks through every evolution state in both ways the model is shown:
+    /// salvager_photo_tour    walks through every evolution state in both ways the model is shown:
     ///                        a direct screenshot of the normal gameplay camera, and five orbit views
     ///                        around the model pivot. Upgrade choices are forced through the debug
     ///                        preview, and the performance numbers for each state are logged at the end.
-    /// salvager_burst [sec]   one screenshot every 0.5 s for the given time (default 14) so the
+    /// salvager_photo_burst [sec] one screenshot every 0.5 s for the given time (default 8) so the
     ///                        animations and effects can be reviewed while actually playing
     /// salvager_perf  [sec]   no console, no screenshots: samples frame time for the given time
     ///                        and prints average and worst frame
