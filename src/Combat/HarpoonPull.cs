@@ -101,7 +101,7 @@ namespace SalvagerMod.Combat
             // Masterless bodies and projectile bodies are passed through so the rules can reject
             // them.
             return b && EvolutionRules.IsSalvageableVictim(
-                (bool)b.master, (bool)b.GetComponent<RoR2.Projectile.ProjectileController>(), b.name);
+                b.master, b.GetComponent<RoR2.Projectile.ProjectileController>(), b.name);
         }
 
         /// <summary>True when the configured heavy rules see this body as a heavy target.</summary>
@@ -109,7 +109,7 @@ namespace SalvagerMod.Combat
         {
             CharacterMotor motor = b.characterMotor;
             RigidbodyMotor rb = b.GetComponent<RigidbodyMotor>();
-            bool hasMotor = (bool)motor || (rb && rb.rigid);
+            bool hasMotor = motor || (rb && rb.rigid);
             // Mass 0 when there is no motor; the no-motor flag is passed separately.
             float mass = motor ? motor.mass : rb && rb.rigid ? rb.rigid.mass : 0f;
             bool largeHull = b.hullClassification != HullClassification.Human;

@@ -20,25 +20,25 @@ namespace SalvagerMod.Combat
         private static readonly List<HurtBox> buffer = new List<HurtBox>();
 
         public static SalvagerEvolutionNetworker Net(CharacterBody body) =>
-            (bool)(UnityEngine.Object)body ? body.GetComponent<SalvagerEvolutionNetworker>() : null;
+            body ? body.GetComponent<SalvagerEvolutionNetworker>() : null;
 
         /// <summary>
         /// Returns -1 when the tier has not been reached, so comparisons like "== 0" fail for
         /// locked tiers.
         /// </summary>
         public static int Installed(SalvagerEvolutionNetworker net, int tier) =>
-            !(bool)(UnityEngine.Object)net || net.reachedTier < tier ? -1 : net.GetChoice(tier);
+            !net || net.reachedTier < tier ? -1 : net.GetChoice(tier);
 
         public static int Installed(CharacterBody body, int tier) => Installed(Net(body), tier);
 
         public static bool Overdrive(CharacterBody body) =>
-            (bool)(UnityEngine.Object)body && (bool)(UnityEngine.Object)SalvagerBuffs.overdriveBuff &&
+            body && SalvagerBuffs.overdriveBuff &&
             body.HasBuff(SalvagerBuffs.overdriveBuff);
 
         public static float PrimaryRateMultiplier(CharacterBody body)
         {
             SalvagerEvolutionNetworker net = Net(body);
-            if (!(bool)(UnityEngine.Object)net) return 1f;
+            if (!net) return 1f;
             SalvagerWeaponFx fx = body.GetComponent<SalvagerWeaponFx>();
             // Tier 2 choice 0 and tier 4 choice 0 feed the rate rules; no fire effect component
             // counts as zero seconds of continuous fire.
@@ -52,18 +52,18 @@ namespace SalvagerMod.Combat
             HealthComponent exclude = null, Action<HealthComponent> onHit = null,
             ICollection<HealthComponent> alreadyHit = null)
         {
-            if (!NetworkServer.active || !(bool)(UnityEngine.Object)attacker || damage <= 0f) return 0;
+            if (!NetworkServer.active || !attacker || damage <= 0f) return 0;
             // An attacker with no team component is treated as a player, so enemy-team filtering
             // still applies.
-            TeamIndex team = (bool)(UnityEngine.Object)attacker.teamComponent ? attacker.teamComponent.teamIndex : TeamIndex.Player;
+            TeamIndex team = attacker.teamComponent ? attacker.teamComponent.teamIndex : TeamIndex.Player;
             buffer.Clear();
             new SphereSearch { origin = position, radius = radius, mask = LayerIndex.entityPrecise.mask, queryTriggerInteraction = QueryTriggerInteraction.UseGlobal }
                 .RefreshCandidates().FilterCandidatesByHurtBoxTeam(TeamMask.GetEnemyTeams(team)).FilterCandidatesByDistinctHurtBoxEntities().GetHurtBoxes(buffer);
             int count = 0;
             foreach (HurtBox box in buffer)
             {
-                HealthComponent hc = (bool)(UnityEngine.Object)box ? box.healthComponent : null;
-                if (!(bool)(UnityEngine.Object)hc || !hc.alive || hc == exclude || hc.gameObject == attacker.gameObject) continue;
+                HealthComponent hc = box ? box.healthComponent : null;
+                if (!hc || !hc.alive || hc == exclude || hc.gameObject == attacker.gameObject) continue;
                 if (alreadyHit != null)
                 {
                     // A shared alreadyHit set lets several calls hit each victim only once
@@ -71,7 +71,7 @@ namespace SalvagerMod.Combat
                     if (alreadyHit.Contains(hc)) continue;
                     alreadyHit.Add(hc);
                 }
-                Vector3 direction = (bool)(UnityEngine.Object)hc.body ? hc.body.corePosition - position : Vector3.up;
+                Vector3 direction = hc.body ? hc.body.corePosition - position : Vector3.up;
                 // Force always has an upward component of at least 0.3 of its length, so targets
                 // at the same height are lifted, not just pushed.
                 direction.y = Mathf.Max(direction.y, 0.3f * direction.magnitude);
@@ -86,12 +86,12 @@ namespace SalvagerMod.Combat
 
         public static void Hit(CharacterBody attacker, HealthComponent victim, HurtBox hurtBox, Vector3 position, float damage, float proc, bool crit, DamageTypeCombo type, ProcChainMask chain, Vector3 force)
         {
-            if (!NetworkServer.active || !(bool)(UnityEngine.Object)victim || !victim.alive) return;
+            if (!NetworkServer.active || !victim || !victim.alive) return;
             DamageInfo info = new DamageInfo
             {
                 damage = damage,
-                attacker = (bool)(UnityEngine.Object)attacker ? attacker.gameObject : null,
-                inflictor = (bool)(UnityEngine.Object)attacker ? attacker.gameObject : null,
+                attacker = attacker ? attacker.gameObject : null,
+                inflictor = attacker ? attacker.gameObject : null,
                 crit = crit,
                 position = position,
                 force = force,
