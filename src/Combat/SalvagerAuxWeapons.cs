@@ -67,7 +67,7 @@ namespace SalvagerMod.Combat
                         mount = ShoulderMountData.For(shoulder, i),
                         wf = shoulder == (int)ShoulderWeapon.Rotary ? ShoulderMountData.For(shoulder, i, weaponsFreeHead: true) : null
                     };
-                    net.ServerSetShoulder(i, null, 0);
+                    net.ServerSetShoulder(i, null, SalvagerEvolutionNetworker.ShoulderIdle);
                 }
                 lockLeft = -1f;
             }
@@ -300,9 +300,9 @@ namespace SalvagerMod.Combat
                 for (int n = 0; n < fired; n++)
                     FireRound(t, model, s, fingersAvailable);
                 // Light level 0 idle, 1 tracking, 2 firing.
-                byte spinUp = !valid ? (byte)0
-                    : t.burst.Firing || fired > 0 ? (byte)2 : (byte)1;
-                net.ServerSetShoulder(i, t.target ? t.target.healthComponent.gameObject : null, spinUp);
+                byte lightState = !valid ? SalvagerEvolutionNetworker.ShoulderIdle
+                    : t.burst.Firing || fired > 0 ? SalvagerEvolutionNetworker.ShoulderFiring : SalvagerEvolutionNetworker.ShoulderTracking;
+                net.ServerSetShoulder(i, t.target ? t.target.healthComponent.gameObject : null, lightState);
             }
         }
 
@@ -374,7 +374,7 @@ namespace SalvagerMod.Combat
                     // Nothing to lock: retry after 0.25 s with lights off.
                     timer = 0.25f;
                     for (int i = 0; i < 2; i++)
-                        net.ServerSetShoulder(i, null, 0);
+                        net.ServerSetShoulder(i, null, SalvagerEvolutionNetworker.ShoulderIdle);
                     return;
                 }
                 // First status-light state: both pods marking.
@@ -384,7 +384,7 @@ namespace SalvagerMod.Combat
                     // With fewer picked targets than pods, both pods index the last entry, so a
                     // single target lights both status lights.
                     HurtBox hb = picked[Mathf.Min(i, picked.Count - 1)];  // both pods, even on one target
-                    net.ServerSetShoulder(i, hb.healthComponent.gameObject, 2);
+                    net.ServerSetShoulder(i, hb.healthComponent.gameObject, SalvagerEvolutionNetworker.ShoulderFiring);
                 }
                 return;
             }
@@ -406,7 +406,7 @@ namespace SalvagerMod.Combat
             for (int i = 0; i < 2; i++)
             {
                 HurtBox hb = picked.Count > 0 ? picked[Mathf.Min(i, picked.Count - 1)] : null;
-                net.ServerSetShoulder(i, hb ? hb.healthComponent.gameObject : null, (byte)(hb ? 1 : 0));
+                net.ServerSetShoulder(i, hb ? hb.healthComponent.gameObject : null, hb ? SalvagerEvolutionNetworker.ShoulderTracking : SalvagerEvolutionNetworker.ShoulderIdle);
             }
         }
 
@@ -467,7 +467,7 @@ namespace SalvagerMod.Combat
                     crit = body.RollCrit(),
                     force = 200f,
                     target = hb.transform.gameObject,
-                    damageTypeOverride = (DamageTypeCombo?)SalvagerAbilities.Typed(DamageSource.NoneSpecified, DamageType.Generic)
+                    damageTypeOverride = SalvagerAbilities.Typed(DamageSource.NoneSpecified, DamageType.Generic)
                 });
                 net.ServerPulseShoulder(side);
             }
@@ -567,7 +567,7 @@ namespace SalvagerMod.Combat
             for (int i = 0; i < 2; i++)
             {
                 net.ServerSetShoulder(i, chosen[i] ? chosen[i].healthComponent.gameObject : null,
-                    (byte)(chosen[i] ? 2 : 0));
+                    chosen[i] ? SalvagerEvolutionNetworker.ShoulderFiring : SalvagerEvolutionNetworker.ShoulderIdle);
                 if (chosen[i])
                     net.ServerPulseShoulder(i);  // one discharge flash per coil that fired
             }
