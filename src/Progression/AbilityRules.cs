@@ -306,7 +306,7 @@ namespace SalvagerMod.Progression
         {
             // Negative tiers give no armor and tiers past 4 give no more than tier 4, e.g. tier 4
             // is 12 armor.
-            return Math.Max(0, Math.Min(4, reachedTier)) * s.armorPerTier;
+            return Math.Max(0, Math.Min(EvolutionRules.MaxTier, reachedTier)) * s.armorPerTier;
         }
 
         /// <summary>

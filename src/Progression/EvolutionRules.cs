@@ -183,7 +183,7 @@ namespace SalvagerMod.Progression
         public static int ThresholdForTier(int tier, int[] thresholds)
         {
             // Tier 0 and below need nothing; tiers above the last share its threshold.
-            return tier <= 0 ? 0 : thresholds[Math.Min(tier, EvolutionRules.MaxTier) - 1];
+            return tier <= 0 ? 0 : thresholds[Math.Min(tier, MaxTier) - 1];
         }
 
         /// <summary>

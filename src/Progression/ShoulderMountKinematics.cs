@@ -92,15 +92,15 @@ namespace SalvagerMod.Progression
         public static ShoulderMount For(int shoulder, int side, bool weaponsFreeHead = false)
         {
             // Any side other than 0 maps to R.
-            string sfx = side == 0 ? "L" : "R";
+            string suffix = side == 0 ? "L" : "R";
             switch (shoulder)
             {
-                case 0:
+                case (int)ShoulderWeapon.Rotary:
                     // The weapons-free head swaps only the rotary record; missile and tesla use
                     // the same record either way.
-                    return Find((weaponsFreeHead ? "WFRotary" : "Rotary") + sfx);
-                case 1: return Find("Missile" + sfx);
-                case 2: return Find("Tesla" + sfx);
+                    return Find((weaponsFreeHead ? "WFRotary" : "Rotary") + suffix);
+                case (int)ShoulderWeapon.MissilePods: return Find("Missile" + suffix);
+                case (int)ShoulderWeapon.Tesla: return Find("Tesla" + suffix);
                 // Shoulder numbers outside 0..2 give null, as does an unknown id in Find.
                 default: return null;
             }
