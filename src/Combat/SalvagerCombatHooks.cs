@@ -118,11 +118,11 @@ public static class SalvagerCombatHooks
         // Only the server applies damage and tracks cooldowns; clients fall through doing nothing.
         if (!NetworkServer.active || !hit.attacker || !hit.victim) return;
 
-        int arc = SalvagerAbilities.Installed(hit.attacker, StrikeSlot);
+        int strikeModule = SalvagerAbilities.Installed(hit.attacker, StrikeSlot);
         bool siege = SalvagerAbilities.Installed(hit.attacker, ProtocolSlot) == SiegeProtocolModule && SalvagerAbilities.Overdrive(hit.attacker);
         // Exits before creating any state when no relevant module is active, so bodies without
         // these modules never get a dictionary entry.
-        if (arc != FragmentationModule && arc != OverchargeModule && !siege) return;
+        if (strikeModule != FragmentationModule && strikeModule != OverchargeModule && !siege) return;
 
         AbilitySettings abilities = SalvagerConfig.Abilities;
         ModState state;
@@ -131,7 +131,7 @@ public static class SalvagerCombatHooks
         float now = Time.fixedTime;
         Vector3 at = hit.victim.body ? hit.victim.body.corePosition : hit.damageInfo.position;
         ProcChainMask mask = hit.damageInfo.procChainMask;
-        DamageTypeCombo typing = SalvagerAbilities.Typed(default, default);
+        DamageTypeCombo typing = SalvagerAbilities.Typed(DamageSource.NoneSpecified, DamageType.Generic);
 
         // Overdrive's own pulse: whatever else is installed it strikes on its own clock, drawn in
         // its own effect so the player can see which pulse is which.
@@ -148,9 +148,9 @@ public static class SalvagerCombatHooks
 
         // Siege protocol may have fired above; the strike-slot modules still run independently on
         // the same hit.
-        if (arc != FragmentationModule && arc != OverchargeModule) return;
+        if (strikeModule != FragmentationModule && strikeModule != OverchargeModule) return;
 
-        if (arc == FragmentationModule)
+        if (strikeModule == FragmentationModule)
         {
             // A hit during cooldown does nothing; it does not bank toward the next blast.
             if (now < state.fragReadyAt) return;
@@ -170,10 +170,10 @@ public static class SalvagerCombatHooks
         // -100 start puts that timestamp far in the past.
         if (!state.charge.TryGetValue(hit.victim, out charged)) state.charge[hit.victim] = charged = new float[] { 0f, -100f };
         float level = charged[0];
-        float strikes = charged[1];
-        bool over = AbilityRules.OverchargeAdd(ref level, ref strikes, now, fraction, abilities);
+        float lastHitTime = charged[1];
+        bool over = AbilityRules.OverchargeAdd(ref level, ref lastHitTime, now, fraction, abilities);
         charged[0] = level;
-        charged[1] = strikes;
+        charged[1] = lastHitTime;
         if (!over) return;
         // When the burst is on cooldown the level is held just under the threshold, so the next
         // hit after the cooldown ends triggers it at once.

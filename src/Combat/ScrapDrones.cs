@@ -261,10 +261,10 @@ namespace SalvagerMod.Combat
             // Vanilla lights go dark too; the scrap model brings its own.
             foreach (var l in anchor.GetComponentsInChildren<Light>(true)) l.enabled = false;
 
-            var drms = anchor.GetComponent<RoR2.ModelSkinController>();
+            var skins = anchor.GetComponent<RoR2.ModelSkinController>();
             // The skin controller is removed so it cannot reapply vanilla renderers or materials
             // over the scrap model.
-            if (drms) UnityEngine.Object.DestroyImmediate(drms);
+            if (skins) UnityEngine.Object.DestroyImmediate(skins);
 
             var modelBase = locator.modelBaseTransform ? locator.modelBaseTransform : body.transform;
 

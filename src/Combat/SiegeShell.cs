@@ -65,18 +65,14 @@ namespace SalvagerMod.Combat
                 HealthComponent direct = ResolveEnemy(hitCollider, team);
                 if (direct)
                 {
-                    HealthComponent victim = direct;
-                    Vector3 hitPosition = point;
                     // The direct hit uses the rules' direct-hit coefficient, with zero distance
                     // from the impact.
                     float damageGain = WeaponRules.SiegeDamageCoefficient(true, 0f, siege);
                     float proc = siege.directProcCoefficient;
-                    bool isCrit = crit;
-                    GameObject attacker = owner;
                     DamageTypeCombo type = DamageTypeCombo.GenericPrimary;
                     ProcChainMask chain = controller ? controller.procChainMask : default(ProcChainMask);
                     HurtBox hurtBox = hitCollider ? hitCollider.GetComponent<HurtBox>() : null;
-                    Hit(victim, hitPosition, damage * damageGain, proc, isCrit, attacker,
+                    Hit(direct, point, damage * damageGain, proc, crit, owner,
                         type, chain, hurtBox, DamageColorIndex.Default);
                 }
 
