@@ -16,7 +16,7 @@ namespace SalvagerMod.Art
         public int PivotsFound { get; private set; }
 
         /// <summary>
-        /// Indexed [core, side]: core 0 rotary, 1 missile, 2 tesla; side 0 left, 1 right. A slot
+        /// Indexed [shoulder, side]: shoulder 0 rotary, 1 missile, 2 tesla; side 0 left, 1 right. A slot
         /// stays null when its mount has no yaw or pitch pivot.
         /// </summary>
         private readonly Head[,] heads = new Head[3, 2];
@@ -24,11 +24,11 @@ namespace SalvagerMod.Art
         public ShoulderAnimator(ConceptModel concept)
         {
             this.concept = concept;
-            for (int core = 0; core < 3; core++)
+            for (int shoulder = 0; shoulder < 3; shoulder++)
             {
                 for (int side = 0; side < 2; side++)
                 {
-                    var mountData = ShoulderMountData.For(core, side, false);
+                    var mountData = ShoulderMountData.For(shoulder, side, false);
                     if (mountData == null)
                     {
                         continue;
@@ -45,20 +45,20 @@ namespace SalvagerMod.Art
                         continue;
                     }
                     string s = side == 0 ? "L" : "R";
-                    if (core == 0)
+                    if (shoulder == AbilityRules.ShoulderRotary)
                     {
                         h.spin = Find("RotarySpin" + s);
                         h.wfSpin = Find("WFRotarySpin" + s);
                         h.wfMuzzle = Find("WFRotaryMuzzle" + s);
                     }
-                    if (core == 1)
+                    if (shoulder == AbilityRules.ShoulderMissiles)
                     {
                         h.doors = new[] { Find("MissileDoorTop" + s), Find("MissileDoorBot" + s) };
                     }
                     // The pitch pivot's rest position is kept so that recoil offsets never build
                     // up over frames.
                     h.pitchBase = h.pitch.t ? h.pitch.t.localPosition : Vector3.zero;
-                    heads[core, side] = h;
+                    heads[shoulder, side] = h;
                     PivotsFound++;
                 }
             }
@@ -84,33 +84,33 @@ namespace SalvagerMod.Art
         public void Tick(SalvagerEvolutionNetworker net, RoR2.CharacterBody body, int tier, int[] choices,
                          bool overdrive, bool visible)
         {
-            // The core comes from choice slot 3 and only exists from tier 3. Before that, or for
+            // The shoulder weapon comes from choice slot 3 and only exists from tier 3. Before that, or for
             // an out-of-range choice, nothing is animated.
-            int core = tier >= 3 ? choices[3] : -1;
-            if (core < 0 || core > 2)
+            int shoulder = tier >= 3 ? choices[3] : -1;
+            if (shoulder < 0 || shoulder > 2)
             {
                 return;
             }
             var s = SalvagerConfig.Abilities;
-            bool primaryBranch = tier >= 4 && choices[4] == 0;
-            bool doubleBranch = primaryBranch && overdrive;
+            bool weaponsFree = tier >= 4 && choices[4] == AbilityRules.ApexWeaponsFree;
+            bool doubleBranch = weaponsFree && overdrive;
             float dt = Time.deltaTime;
             float now = Time.time;
 
             for (int side = 0; side < 2; side++)
             {
-                var h = heads[core, side];
+                var h = heads[shoulder, side];
                 if (h == null || !h.yaw.t)
                 {
                     continue;
                 }
                 var shooter = net ? net.GetShoulderTarget(side) : null;
-                byte state = net ? net.GetShoulderState(side) : (byte)0;
+                byte state = net ? net.GetShoulderState(side) : SalvagerEvolutionNetworker.ShoulderIdle;
                 // A stale state with no shooter is forced to idle, so barrels don't spin up at
                 // nothing.
                 if (!shooter)
                 {
-                    state = 0;
+                    state = SalvagerEvolutionNetworker.ShoulderIdle;
                 }
                 var mount = h.mount;
 
@@ -118,8 +118,8 @@ namespace SalvagerMod.Art
                 bool haveTarget = false;
                 if (shooter)
                 {
-                    var body0 = shooter.GetComponent<RoR2.CharacterBody>();
-                    target = body0 ? body0.corePosition : shooter.transform.position;
+                    var shooterBody = shooter.GetComponent<RoR2.CharacterBody>();
+                    target = shooterBody ? shooterBody.corePosition : shooter.transform.position;
                     haveTarget = true;
                 }
                 // Aim is measured in the yaw pivot's rest frame, so the computed angles line up
@@ -170,7 +170,7 @@ namespace SalvagerMod.Art
                     pitchNow = ShoulderRules.SafePitch(mount, h.curYaw, wantPitch);
                     if (doubleBranch && mount.Kind == MountKind.Rotary)
                     {
-                        var worst = ShoulderMountData.For(core, side, true);
+                        var worst = ShoulderMountData.For(shoulder, side, true);
                         if (worst != null)
                         {
                             // In the doubled branch the pitch is also limited by the worst-case
@@ -185,7 +185,7 @@ namespace SalvagerMod.Art
                 h.pitch.t.localRotation = Quaternion.AngleAxis(
                     mount.Kind == MountKind.Tesla ? h.curPitch : -h.curPitch, U(mount.Lateral));
 
-                bool firing = state == 2;
+                bool firing = state == SalvagerEvolutionNetworker.ShoulderFiring;
                 switch (mount.Kind)
                 {
                     case MountKind.Rotary:
@@ -203,7 +203,7 @@ namespace SalvagerMod.Art
         {
             // Spin targets are 1500°/s when firing, 360°/s when state 1, otherwise stop. It spins
             // up at 4000°/s² and winds down at 900°/s², so it coasts.
-            float target = firing ? 1500f : state == 1 ? 360f : 0f;
+            float target = firing ? 1500f : state == SalvagerEvolutionNetworker.ShoulderTracking ? 360f : 0f;
             h.spinSpeed = Mathf.MoveTowards(h.spinSpeed, target, (target > h.spinSpeed ? 4000f : 900f) * dt);
             h.spinAngle = Mathf.Repeat(h.spinAngle + h.spinSpeed * dt, 360f);
             var spinRot = Quaternion.AngleAxis(h.spinAngle, U(h.mount.Forward));
@@ -226,8 +226,8 @@ namespace SalvagerMod.Art
             {
                 return;
             }
-            bool worstDoubled = body && SalvagerAbilities.Installed(body, 4) == 0;
-            float interval = AbilityRules.AuxInterval(s.rotaryInterval, overdrive, worstDoubled, s);
+            bool weaponsFreeInstalled = body && SalvagerAbilities.Installed(body, 4) == AbilityRules.ApexWeaponsFree;
+            float interval = AbilityRules.AuxInterval(s.rotaryInterval, overdrive, weaponsFreeInstalled, s);
             // Flashes are rate-limited to the aux fire interval; nextFlash starts at 0, so the
             // first flash fires at once.
             if (now < h.nextFlash)
