@@ -269,7 +269,7 @@ namespace SalvagerMod.Art
                 var mesh = new Mesh { name = "SalvagerR27_" + pm.Id };
                 // A mesh over 65000 vertices needs 32-bit indices, because the default 16-bit
                 // format cannot address them.
-                if (n > 65000) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
+                if (n > 65000) mesh.indexFormat = IndexFormat.UInt32;
                 mesh.vertices = pos;
                 mesh.normals = nrm;
                 mesh.colors32 = col;

@@ -207,7 +207,7 @@ namespace SalvagerMod.Art
             {
                 if (!string.Equals(s.Child, child, StringComparison.Ordinal)) continue;
                 if (s.Core == core) return s;
-                if (s.Core == -2) fallback = s;
+                if (s.Core == BlockoutCond.Any) fallback = s;
             }
             return fallback;
         }
@@ -223,15 +223,15 @@ namespace SalvagerMod.Art
         {
             // A condition is seven 32-bit integers followed by a 32-bit flag, where any nonzero
             // flag means true.
-            int c0 = r.ReadInt32();
-            int c1 = r.ReadInt32();
-            int c2 = r.ReadInt32();
-            int c3 = r.ReadInt32();
-            int c4 = r.ReadInt32();
-            int c5 = r.ReadInt32();
-            int c6 = r.ReadInt32();
-            int flag = r.ReadInt32();
-            return new BlockoutCond(c0, c1, c2, c3, c4, c5, c6, flag != 0);
+            int minTier = r.ReadInt32();
+            int maxTier = r.ReadInt32();
+            int core = r.ReadInt32();
+            int mod = r.ReadInt32();
+            int shoulder = r.ReadInt32();
+            int apex = r.ReadInt32();
+            int overdrive = r.ReadInt32();
+            int chassis = r.ReadInt32();
+            return new BlockoutCond(minTier, maxTier, core, mod, shoulder, apex, overdrive, chassis != 0);
         }
 
         private static int Count(BinaryReader r, int max)

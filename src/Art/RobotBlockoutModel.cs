@@ -91,9 +91,9 @@ namespace SalvagerMod.Art
         static bool SlotMatches(int want, int slotTier, int tier, int[] choices)
         {
             if (want == BlockoutCond.Any) return true;
-            int r = tier >= slotTier && choices != null && slotTier < choices.Length ? choices[slotTier] : -1;
-            if (want == BlockoutCond.None) return r < 0;
-            return r == want;
+            int chosen = tier >= slotTier && choices != null && slotTier < choices.Length ? choices[slotTier] : -1;
+            if (want == BlockoutCond.None) return chosen < 0;
+            return chosen == want;
         }
 
         public static BlockoutMuzzle MuzzleFor(BlockoutMuzzle[] muzzles, string childName, int installedCore)
