@@ -168,7 +168,7 @@ namespace SalvagerMod.UI
             // turns itself off and Update and OnGUI never run.
             if (!net || !body)
             {
-                base.enabled = false;
+                enabled = false;
                 return;
             }
             net.onSnapshotChanged += OnSnapshotChanged;
@@ -204,7 +204,7 @@ namespace SalvagerMod.UI
 
         private void Sound(string evt)
         {
-            Util.PlaySound(evt, base.gameObject);
+            Util.PlaySound(evt, gameObject);
         }
 
         /// <summary>
@@ -369,7 +369,7 @@ namespace SalvagerMod.UI
 
         private static float SharedWidth(float vw)
         {
-            return Mathf.Min(440f, vw - 32f);
+            return Mathf.Min(PanelWidth, vw - 32f);
         }
 
         /// <summary>
@@ -403,7 +403,7 @@ namespace SalvagerMod.UI
             }
             // Frame-rate independent easing: at 60 fps each frame closes about 15% of the gap (1 -
             // e^(-10/60)).
-            displayedFill = Mathf.Lerp(displayedFill, data.fill, 1f - Mathf.Exp(-10f * Time.unscaledDeltaTime));
+            displayedFill = Mathf.Lerp(displayedFill, data.fill, 1f - Mathf.Exp(-BarEaseRate * Time.unscaledDeltaTime));
             // Snaps once it is within 0.001 so the lerp does not creep toward the target forever.
             if (Mathf.Abs(displayedFill - data.fill) < 0.001f)
             {
@@ -445,7 +445,7 @@ namespace SalvagerMod.UI
             float num6 = (vw - num4) * 0.5f;
             // The panel sits 150 units above the bottom edge and grows upward as extra lines are
             // added.
-            float num7 = vh - 150f - num5;
+            float num7 = vh - BottomOffset - num5;
             float width = num4 - 32f;
             DrawPanel(new Rect(num6, num7, num4, num5), 1f);
             float num8 = num7 + 10f;
@@ -582,7 +582,7 @@ namespace SalvagerMod.UI
             value.fontSize = num;
             // Shrinks one point at a time until the text fits, but never below size 10; past that
             // it just overflows the rect.
-            while (num > 10 && value.CalcSize(gUIContent).x > r.width)
+            while (num > MinFontSize && value.CalcSize(gUIContent).x > r.width)
             {
                 value.fontSize = --num;
             }
@@ -602,7 +602,7 @@ namespace SalvagerMod.UI
             Fill(new Rect(num, num2, 760f, 176f), Panel);
             Fill(new Rect(num, num2, 760f, 3f), Orange);
             int num3 = net.mirror.PendingCount;
-            string text = $"TIER {shownTier:00} {TierName(shownTier)}  -  {Language.GetString("ZENLAVEX_SALVAGER_TIER_" + shownTier + "_PROMPT")}" + ((num3 > 1) ? $"   <color=#85827A>({num3 - 1} more queued)</color>" : "");
+            string text = $"TIER {shownTier:00} {TierName(shownTier)}  -  {Language.GetString(SalvagerSurvivor.SALVAGER_PREFIX + "TIER_" + shownTier + "_PROMPT")}" + ((num3 > 1) ? $"   <color=#85827A>({num3 - 1} more queued)</color>" : "");
             GUI.Label(new Rect(num + 14f, num2 + 8f, 732f, 26f), text, styleTitle);
             // (760 - 2*14 - 2*10) / 3: three cards with 14-unit side margins and 10-unit gaps
             // between them.
@@ -648,7 +648,7 @@ namespace SalvagerMod.UI
         {
             // The tier is clamped to 0..4 so an out-of-range tier cannot index past the tier
             // table.
-            return Language.GetString("ZENLAVEX_SALVAGER_TIER_" + EvolutionRules.TierIds[Mathf.Clamp(tier, 0, 4)] + "_NAME");
+            return Language.GetString(SalvagerSurvivor.SALVAGER_PREFIX + "TIER_" + EvolutionRules.TierIds[Mathf.Clamp(tier, 0, 4)] + "_NAME");
         }
 
         private static string OptionName(int tier, int option)
@@ -657,7 +657,7 @@ namespace SalvagerMod.UI
             {
                 return "?";
             }
-            return Language.GetString("ZENLAVEX_SALVAGER_OPT_" + EvolutionRules.OptionIds[tier][option] + "_NAME");
+            return Language.GetString(SalvagerSurvivor.SALVAGER_PREFIX + "OPT_" + EvolutionRules.OptionIds[tier][option] + "_NAME");
         }
 
         private static string OptionDescription(int tier, int option)
@@ -666,7 +666,7 @@ namespace SalvagerMod.UI
             {
                 return "";
             }
-            return Language.GetString("ZENLAVEX_SALVAGER_OPT_" + EvolutionRules.OptionIds[tier][option] + "_DESC");
+            return Language.GetString(SalvagerSurvivor.SALVAGER_PREFIX + "OPT_" + EvolutionRules.OptionIds[tier][option] + "_DESC");
         }
 
         private void Fill(Rect r, Color c)
@@ -767,27 +767,26 @@ namespace SalvagerMod.UI
         {
             Texture2D texture2D = new Texture2D(size, size, TextureFormat.RGBA32, mipChain: false);
             texture2D.wrapMode = TextureWrapMode.Clamp;
-            Texture2D texture2D2 = texture2D;
             // Checkmark corner points as fractions of the icon size; Unity texture rows start at
             // the bottom, so the lower y is the bottom of the tick.
             Vector2 vector = new Vector2(0.16f, 0.52f) * size;
             Vector2 vector2 = new Vector2(0.4f, 0.26f) * size;
             Vector2 vector3 = new Vector2(0.86f, 0.78f) * size;
-            float num = (float)size * 0.09f;
+            float num = size * 0.09f;
             for (int i = 0; i < size; i++)
             {
                 for (int j = 0; j < size; j++)
                 {
-                    Vector2 p = new Vector2((float)j + 0.5f, (float)i + 0.5f);
+                    Vector2 p = new Vector2(j + 0.5f, i + 0.5f);
                     float num2 = Mathf.Min(SegmentDistance(p, vector, vector2), SegmentDistance(p, vector2, vector3));
                     // One-pixel soft edge: fully opaque inside the stroke half-width, fading to
                     // clear over the next pixel.
                     float a = Mathf.Clamp01(num - num2 + 0.5f);
-                    texture2D2.SetPixel(j, i, new Color(color.r, color.g, color.b, a));
+                    texture2D.SetPixel(j, i, new Color(color.r, color.g, color.b, a));
                 }
             }
-            texture2D2.Apply();
-            return texture2D2;
+            texture2D.Apply();
+            return texture2D;
         }
 
         private static float SegmentDistance(Vector2 p, Vector2 a, Vector2 b)

@@ -62,14 +62,14 @@ namespace SalvagerMod.UI
 
         private static void ChatBox_Update(On.RoR2.UI.ChatBox.orig_Update orig, RoR2.UI.ChatBox self)
         {
-            bool flag = Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter);
+            bool enterPressed = Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter);
             // The 0.25-second window also covers the frame after the selector closes on Enter,
             // since chat may handle the same press later. Only applies when the confirm key is
             // Enter.
-            bool flag2 = (selectorOpen || Time.unscaledTime - lastConfirmKeyAt < 0.25f) && ConfirmIsEnter();
+            bool guardEnter = (selectorOpen || Time.unscaledTime - lastConfirmKeyAt < Window) && ConfirmIsEnter();
             // While chat is already open, Enter is still passed on so the player can send or close
             // the message.
-            if (flag && flag2 && !ChatBox.IsActive)
+            if (enterPressed && guardEnter && !ChatBox.IsActive)
             {
                 return;
             }
@@ -78,10 +78,10 @@ namespace SalvagerMod.UI
 
         private static void PauseManager_CCTogglePause(On.RoR2.PauseManager.orig_CCTogglePause orig, ConCommandArgs args)
         {
-            bool flag = (selectorOpen || Time.unscaledTime - lastCloseKeyAt < 0.25f) && CloseIsEscape();
+            bool guardEscape = (selectorOpen || Time.unscaledTime - lastCloseKeyAt < Window) && CloseIsEscape();
             // Only opening the pause menu is blocked; if the game is already paused, Escape goes
             // through so the player can unpause.
-            if (!PauseManager.isPaused && flag && Input.GetKey(KeyCode.Escape))
+            if (!PauseManager.isPaused && guardEscape && Input.GetKey(KeyCode.Escape))
             {
                 return;
             }
