@@ -226,11 +226,11 @@ namespace SalvagerMod.UI
                 Sound("Play_UI_menuClick");
             }
             // A jump of several tiers at once shows one banner for the newest tier, with the jump
-            // size (num - previousTier) passed for display.
+            // size (newTier - previousTier) passed for display.
             if (previousTier >= 0 && net.reachedTier > previousTier)
             {
-                int num = net.reachedTier;
-                banner = (net.autoInstall ? EvolutionHudModel.InstalledBanner(num, OptionName(num, net.GetChoice(num)), num - previousTier, OptionDescription(num, net.GetChoice(num))) : EvolutionHudModel.ReadyBanner(num, KeyName(SalvagerConfig.SelectorToggleKey)));
+                int newTier = net.reachedTier;
+                banner = (net.autoInstall ? EvolutionHudModel.InstalledBanner(newTier, OptionName(newTier, net.GetChoice(newTier)), newTier - previousTier, OptionDescription(newTier, net.GetChoice(newTier))) : EvolutionHudModel.ReadyBanner(newTier, KeyName(SalvagerConfig.SelectorToggleKey)));
                 bannerStart = Time.unscaledTime;
                 Sound("Play_UI_skill_unlock");
             }
@@ -302,8 +302,8 @@ namespace SalvagerMod.UI
                 {
                     // Maps the first pressed option key to 0, 1 or 2, with keypad digits as fixed
                     // alternates; -1 when none is down.
-                    int num = Pressed(SalvagerConfig.SelectorOption1Key, KeyCode.Keypad1) ? 0 : (Pressed(SalvagerConfig.SelectorOption2Key, KeyCode.Keypad2) ? 1 : (Pressed(SalvagerConfig.SelectorOption3Key, KeyCode.Keypad3) ? 2 : (-1)));
-                    if (num >= 0 && selector.SetHighlight(num) == SelectorEvent.Highlighted)
+                    int option = Pressed(SalvagerConfig.SelectorOption1Key, KeyCode.Keypad1) ? 0 : (Pressed(SalvagerConfig.SelectorOption2Key, KeyCode.Keypad2) ? 1 : (Pressed(SalvagerConfig.SelectorOption3Key, KeyCode.Keypad3) ? 2 : (-1)));
+                    if (option >= 0 && selector.SetHighlight(option) == SelectorEvent.Highlighted)
                     {
                         Sound("Play_UI_menuHover");
                     }
@@ -347,21 +347,21 @@ namespace SalvagerMod.UI
             EnsureStyles();
             // Layout is authored for a 1080-pixel-tall screen. For example, a 2160-pixel screen at
             // scale 1 gives 2, so every rect and font is drawn at double size.
-            float num = (float)Screen.height / 1080f * Mathf.Clamp(SalvagerConfig.HudScale.Value, 0.5f, 3f);
+            float scale = (float)Screen.height / 1080f * Mathf.Clamp(SalvagerConfig.HudScale.Value, 0.5f, 3f);
             Matrix4x4 matrix = GUI.matrix;
-            GUI.matrix = Matrix4x4.Scale(new Vector3(num, num, 1f));
+            GUI.matrix = Matrix4x4.Scale(new Vector3(scale, scale, 1f));
             // Virtual width and height in unscaled layout units, so panels centre correctly under
             // the scale matrix.
-            float num2 = (float)Screen.width / num;
-            float num3 = (float)Screen.height / num;
-            float counterTop = DrawCounter(num2, num3);
+            float virtualWidth = (float)Screen.width / scale;
+            float virtualHeight = (float)Screen.height / scale;
+            float counterTop = DrawCounter(virtualWidth, virtualHeight);
             if (selector.IsOpen)
             {
-                DrawSelector(num2, counterTop);
+                DrawSelector(virtualWidth, counterTop);
             }
             else
             {
-                DrawBanner(num2, counterTop);
+                DrawBanner(virtualWidth, counterTop);
             }
             // The matrix is restored so other IMGUI drawing this frame is not scaled.
             GUI.matrix = matrix;
@@ -552,12 +552,12 @@ namespace SalvagerMod.UI
         {
             // The right-hand text takes at most 45% of the row and leaves a 16-unit gap, so the
             // left text always keeps some space.
-            float num = ((!string.IsNullOrEmpty(right)) ? Mathf.Min(rightStyle.CalcSize(new GUIContent(right)).x, row.width * 0.45f) : 0f);
-            float num2 = ((num > 0f) ? 16f : 0f);
-            FitLabel(new Rect(row.x, row.y, Mathf.Max(0f, row.width - num - num2), row.height), left, leftStyle);
-            if (num > 0f)
+            float rightWidth = ((!string.IsNullOrEmpty(right)) ? Mathf.Min(rightStyle.CalcSize(new GUIContent(right)).x, row.width * 0.45f) : 0f);
+            float gap = ((rightWidth > 0f) ? 16f : 0f);
+            FitLabel(new Rect(row.x, row.y, Mathf.Max(0f, row.width - rightWidth - gap), row.height), left, leftStyle);
+            if (rightWidth > 0f)
             {
-                FitLabel(new Rect(row.xMax - num, row.y, num, row.height), right, rightStyle);
+                FitLabel(new Rect(row.xMax - rightWidth, row.y, rightWidth, row.height), right, rightStyle);
             }
         }
 
@@ -567,26 +567,26 @@ namespace SalvagerMod.UI
             {
                 return;
             }
-            GUIStyle value;
-            if (!fitStyles.TryGetValue(baseStyle, out value))
+            GUIStyle style;
+            if (!fitStyles.TryGetValue(baseStyle, out style))
             {
-                value = new GUIStyle(baseStyle)
+                style = new GUIStyle(baseStyle)
                 {
                     wordWrap = false,
                     clipping = TextClipping.Overflow
                 };
-                fitStyles[baseStyle] = value;
+                fitStyles[baseStyle] = style;
             }
-            GUIContent gUIContent = new GUIContent(text);
-            int num = baseStyle.fontSize;
-            value.fontSize = num;
+            GUIContent content = new GUIContent(text);
+            int fontSize = baseStyle.fontSize;
+            style.fontSize = fontSize;
             // Shrinks one point at a time until the text fits, but never below size 10; past that
             // it just overflows the rect.
-            while (num > MinFontSize && value.CalcSize(gUIContent).x > r.width)
+            while (fontSize > MinFontSize && style.CalcSize(content).x > r.width)
             {
-                value.fontSize = --num;
+                style.fontSize = --fontSize;
             }
-            GUI.Label(r, gUIContent, value);
+            GUI.Label(r, content, style);
         }
 
         private void DrawSelector(float vw, float counterTop)
@@ -765,37 +765,37 @@ namespace SalvagerMod.UI
 
         private static Texture2D MakeCheckIcon(int size, Color color)
         {
-            Texture2D texture2D = new Texture2D(size, size, TextureFormat.RGBA32, mipChain: false);
-            texture2D.wrapMode = TextureWrapMode.Clamp;
+            Texture2D icon = new Texture2D(size, size, TextureFormat.RGBA32, mipChain: false);
+            icon.wrapMode = TextureWrapMode.Clamp;
             // Checkmark corner points as fractions of the icon size; Unity texture rows start at
             // the bottom, so the lower y is the bottom of the tick.
-            Vector2 vector = new Vector2(0.16f, 0.52f) * size;
-            Vector2 vector2 = new Vector2(0.4f, 0.26f) * size;
-            Vector2 vector3 = new Vector2(0.86f, 0.78f) * size;
-            float num = size * 0.09f;
+            Vector2 tickStart = new Vector2(0.16f, 0.52f) * size;
+            Vector2 tickCorner = new Vector2(0.4f, 0.26f) * size;
+            Vector2 tickEnd = new Vector2(0.86f, 0.78f) * size;
+            float halfWidth = size * 0.09f;
             for (int i = 0; i < size; i++)
             {
                 for (int j = 0; j < size; j++)
                 {
                     Vector2 p = new Vector2(j + 0.5f, i + 0.5f);
-                    float num2 = Mathf.Min(SegmentDistance(p, vector, vector2), SegmentDistance(p, vector2, vector3));
+                    float distance = Mathf.Min(SegmentDistance(p, tickStart, tickCorner), SegmentDistance(p, tickCorner, tickEnd));
                     // One-pixel soft edge: fully opaque inside the stroke half-width, fading to
                     // clear over the next pixel.
-                    float a = Mathf.Clamp01(num - num2 + 0.5f);
-                    texture2D.SetPixel(j, i, new Color(color.r, color.g, color.b, a));
+                    float a = Mathf.Clamp01(halfWidth - distance + 0.5f);
+                    icon.SetPixel(j, i, new Color(color.r, color.g, color.b, a));
                 }
             }
-            texture2D.Apply();
-            return texture2D;
+            icon.Apply();
+            return icon;
         }
 
         private static float SegmentDistance(Vector2 p, Vector2 a, Vector2 b)
         {
-            Vector2 vector = b - a;
+            Vector2 segment = b - a;
             // The projection is clamped to the segment so distances beyond an end are measured to
             // that end point.
-            float t = Mathf.Clamp01(Vector2.Dot(p - a, vector) / vector.sqrMagnitude);
-            return Vector2.Distance(p, a + vector * t);
+            float t = Mathf.Clamp01(Vector2.Dot(p - a, segment) / segment.sqrMagnitude);
+            return Vector2.Distance(p, a + segment * t);
         }
     }
 }
