@@ -657,7 +657,7 @@ namespace SalvagerMod.UI
             {
                 return "?";
             }
-            return Language.GetString(SalvagerSurvivor.SALVAGER_PREFIX + "OPT_" + EvolutionRules.OptionIds[tier][option] + "_NAME");
+            return Language.GetString(SalvagerEvolutionLoadout.OptionNameToken(tier, option));
         }
 
         private static string OptionDescription(int tier, int option)

@@ -112,9 +112,8 @@ namespace SalvagerMod.Survivors.Salvager.SkillStates
             {
                 // Fixed at 6 s here, independent of the 0.35 s state length, so the buff outlasts
                 // the state.
-                const float overdriveDuration = SalvagerStaticValues.overdriveDuration;
-                characterBody.AddTimedBuff(SalvagerBuffs.overdriveBuff, overdriveDuration);
-                Log.Info($"[Salvager] Overdrive ON for {overdriveDuration} s ({characterBody.name})");
+                characterBody.AddTimedBuff(SalvagerBuffs.overdriveBuff, SalvagerStaticValues.overdriveDuration);
+                Log.Info($"[Salvager] Overdrive ON for {SalvagerStaticValues.overdriveDuration} s ({characterBody.name})");
 
                 Ignition();
             }
