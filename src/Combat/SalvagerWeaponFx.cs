@@ -22,13 +22,15 @@ public class SalvagerWeaponFx : MonoBehaviour
     public float lastArcShotTime { get; private set; } = -100f;
     private float lastPrimaryShotTime = -100f;
     private float firingStartTime = -100f;
-    private float lastInterval = 1.5f;
+    // The longest interval remembered, and the one a fresh streak starts from.
+    private const float LongestInterval = 1.5f;
+    private float lastInterval = LongestInterval;
     public bool lastArcOverdrive { get; private set; }
     /// <summary>
     /// Gap allowed between shots before firing counts as stopped: the last interval, capped at 1.5
     /// s, plus the configured feed gap.
     /// </summary>
-    private float Allowed => Mathf.Min(lastInterval, 1.5f) + SalvagerConfig.Abilities.accelFeedGap;
+    private float Allowed => Mathf.Min(lastInterval, LongestInterval) + SalvagerConfig.Abilities.accelFeedGap;
     /// <summary>
     /// Reports seconds of unbroken firing, or 0 once the gap since the last shot exceeds the
     /// allowed gap.
@@ -39,7 +41,7 @@ public class SalvagerWeaponFx : MonoBehaviour
         float interval = Time.time - lastPrimaryShotTime;
         // A gap too long restarts the streak and forgets the old rhythm; otherwise the interval is
         // remembered so the allowed gap follows the weapon's own rhythm.
-        if (interval > Allowed) { firingStartTime = Time.time; lastInterval = 1.5f; } else lastInterval = interval;
+        if (interval > Allowed) { firingStartTime = Time.time; lastInterval = LongestInterval; } else lastInterval = interval;
         lastPrimaryShotTime = Time.time;
     }
     /// <summary>
